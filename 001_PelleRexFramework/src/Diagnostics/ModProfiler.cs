@@ -124,7 +124,7 @@ namespace PelleRex.Framework.Diagnostics
                         }
                     }
                 }
-                probe.PatchAll(typeof(ModProfilerPatches));
+                probe.CreateClassProcessor(typeof(ModProfilerPatches)).Patch();
                 installed = true;
                 if (info != null) info("[EasyFramework] 性能面板统计补丁已安装（" + HarmonyId + "）");
                 return true;

@@ -24,7 +24,7 @@ public static class EmcAccount
     private static readonly HashSet<int> unlocked = new();
 
     /// <summary>注册存档块时使用的命名空间。</summary>
-    public const string SaveNamespace = "PelleRexExchange";
+    public const string SaveNamespace = "PelleRex.Exchange";
 
     /// <summary>本局账户是否注册成功。</summary>
     public static bool Persisted { get; private set; }

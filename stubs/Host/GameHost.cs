@@ -1,0 +1,346 @@
+// The start: does the loader's and the game's part (boot the game stand-in, load the plug-ins as
+// BepInEx does, run the game's start-up) and carries out the player's commands, one a line,
+// through the game's own methods. It does none of the plug-ins' work.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BepInEx;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public sealed class GameHost
+    {
+        private readonly Dictionary<string, Action<string[], string>> commands;
+
+        public GameHost(string root)
+        {
+            Root = Path.GetFullPath(root);
+            commands = new Dictionary<string, Action<string[], string>>
+            {
+                ["frame"] = (a, _) => Frames(a.Length > 0 ? int.Parse(a[0]) : 1),
+                ["key"] = (a, _) => Key(a[0], a.Length > 1 ? a[1] : null),
+                ["click"] = (a, _) => Click(a),
+                ["drag"] = (a, _) => Drag(a),
+                ["type"] = (a, rest) => Type(a[0], rest.Substring(rest.IndexOf(a[0], StringComparison.Ordinal) + a[0].Length).Trim()),
+                ["screen"] = (a, _) => Screen(),
+                ["give"] = (a, _) => Give(a),
+                ["hand"] = (a, _) => { GameMain.mainPlayer.SetHandItems(ItemId(a[0]), int.Parse(a[1]), 0); Player(); },
+                ["sand"] = (a, _) => { GameMain.mainPlayer.SetSandCount(long.Parse(a[0]), ESandSource.Player); Player(); },
+                ["player"] = (a, _) => Player(),
+                ["stats"] = (a, _) => Stats(),
+                ["picker"] = (a, _) => OpenPicker(),
+                ["pick"] = (a, _) => Pick(ItemId(a[0])),
+                ["save"] = (a, _) => GameSave.SaveCurrentGame(a[0]),
+                ["load"] = (a, _) => GameSave.LoadCurrentGame(a[0]),
+                ["newgame"] = (a, _) => { GameMain.NewGame(); Console.WriteLine("[游戏] 新游戏"); },
+                ["profiler"] = (a, _) => Profiler(a.Length == 0 || a[0] != "off"),
+            };
+        }
+
+        public string Root { get; }
+
+        public List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
+
+        /// <summary>The game boots, the plug-ins load, the game starts up.</summary>
+        public void Boot()
+        {
+            Paths.SetGameRoot(Root);
+            GameSave.saveFolder = Path.Combine(Root, "Save");
+            LDB.Load();
+            UIRoot.Create();
+            GameMain.NewGame();
+            LoadPlugins();
+        }
+
+        /// <summary>Every PelleRex.*.dll beside the host is scanned for [BepInPlugin] classes, each
+        /// of which gets its own GameObject and AddComponent, so its Awake runs.</summary>
+        private void LoadPlugins()
+        {
+            foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "PelleRex.*.dll").OrderBy(p => p))
+            {
+                System.Type[] types;
+                try
+                {
+                    types = Assembly.Load(AssemblyName.GetAssemblyName(path)).GetTypes();
+                }
+                catch (Exception e) when (e is FileNotFoundException || e is ReflectionTypeLoadException)
+                {
+                    continue; // not a plug-in this process can load (a test assembly beside the host)
+                }
+                foreach (System.Type t in types)
+                {
+                    if (!typeof(BaseUnityPlugin).IsAssignableFrom(t) || t.GetCustomAttribute<BepInPlugin>() == null) continue;
+                    BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
+                    Console.WriteLine("[Info   :BepInEx] Loading [" + meta.Name + " " + meta.Version + "]");
+                    var go = new GameObject(meta.GUID);
+                    Plugins.Add((BaseUnityPlugin)go.AddComponent(t));
+                }
+            }
+        }
+
+        /// <summary>Runs one command line; an unknown or malformed command says so.</summary>
+        public void Run(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return;
+            Console.WriteLine("> " + line);
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (!commands.TryGetValue(words[0], out var command))
+            {
+                Console.WriteLine("未知命令：" + words[0]);
+                return;
+            }
+            try
+            {
+                command(words.Skip(1).ToArray(), line.Substring(words[0].Length).Trim());
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is HostError)
+            {
+                Console.WriteLine("命令有误：" + (e is HostError ? e.Message : line));
+            }
+        }
+
+        private sealed class HostError : Exception
+        {
+            public HostError(string message) : base(message) { }
+        }
+
+        // --- frames and input --------------------------------------------------------------------
+
+        public void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                long t0 = Stopwatch.GetTimestamp();
+                PlayerLoop.RunFrame();
+                long t1 = Stopwatch.GetTimestamp();
+                GameMain.Tick();
+                long t2 = Stopwatch.GetTimestamp();
+                PerformanceMonitor.Record("界面与脚本", (t1 - t0) / (double)Stopwatch.Frequency);
+                PerformanceMonitor.Record("游戏逻辑", (t2 - t1) / (double)Stopwatch.Frequency);
+            }
+        }
+
+        private static KeyCode Modifier(string word) =>
+            word == "shift" ? KeyCode.LeftShift : word == "ctrl" ? KeyCode.LeftControl : KeyCode.None;
+
+        private void Key(string name, string modifier)
+        {
+            if (!Enum.TryParse(name, true, out KeyCode key)) throw new HostError("没有这个键：" + name);
+            KeyCode mod = modifier != null ? Modifier(modifier) : KeyCode.None;
+            if (mod != KeyCode.None) Input.SetKey(mod, true);
+            Input.SetKey(key, true);
+            Frames(1);
+            Input.SetKey(key, false);
+            if (mod != KeyCode.None) Input.SetKey(mod, false);
+        }
+
+        private void Click(string[] a)
+        {
+            KeyCode mod = a.Length > 1 ? Modifier(a[^1]) : KeyCode.None;
+            string target = string.Join(" ", mod == KeyCode.None ? a : a[..^1]);
+            RectTransform rt = Find(target);
+            Input.SetMouse(rt.WorldRect().center);
+            Frames(1);
+            if (mod != KeyCode.None) Input.SetKey(mod, true);
+            Input.SetMouseButton(0, true);
+            Frames(1);
+            Input.SetMouseButton(0, false);
+            if (mod != KeyCode.None) Input.SetKey(mod, false);
+        }
+
+        private void Drag(string[] a)
+        {
+            float dx = float.Parse(a[^2]), dy = float.Parse(a[^1]);
+            RectTransform rt = Find(string.Join(" ", a[..^2]));
+            Vector2 start = rt.WorldRect().center;
+            Input.SetMouse(start);
+            Frames(1);
+            Input.SetMouseButton(0, true);
+            Frames(1);
+            for (int step = 1; step <= 4; step++)
+            {
+                Input.SetMouse(start + new Vector2(dx, dy) * (step / 4f));
+                Frames(1);
+            }
+            Input.SetMouseButton(0, false);
+            Frames(1);
+            Console.WriteLine("位置 " + (Vector2)rt.WorldRect().center);
+        }
+
+        private void Type(string field, string text)
+        {
+            InputField input = Visible().Select(t => t.GetComponent<InputField>()).FirstOrDefault(f => f != null && f.name == field)
+                               ?? throw new HostError("没有输入框：" + field);
+            EventSystem.current.SetSelectedGameObject(input.gameObject);
+            input.text = input.Filter(text);
+            Frames(1);
+            Console.WriteLine(field + " = \"" + input.text + "\"");
+        }
+
+        // --- the screen -------------------------------------------------------------------------
+
+        private static IEnumerable<Transform> Walk(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) yield break;
+            yield return t;
+            foreach (Transform c in t.Cast<Transform>().ToList())
+                foreach (Transform x in Walk(c)) yield return x;
+        }
+
+        private static IEnumerable<Transform> Visible() => Walk(UIRoot.instance.transform);
+
+        private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+        /// <summary>What the player would point at: a name or the end of a path of names, else a
+        /// label's text (exact, then the start of it); the front-most of several.</summary>
+        private static RectTransform Find(string target)
+        {
+            List<Transform> all = Visible().Where(t => t is RectTransform).ToList();
+            Transform hit = all.LastOrDefault(t => t.name == target || PathOf(t).EndsWith("/" + target, StringComparison.Ordinal))
+                            ?? all.LastOrDefault(t => t.GetComponent<Text>()?.text.Trim() == target)
+                            ?? all.LastOrDefault(t => t.GetComponent<Text>()?.text.StartsWith(target, StringComparison.Ordinal) == true);
+            return (RectTransform)hit ?? throw new HostError("屏幕上没有：" + target);
+        }
+
+        private void Screen()
+        {
+            Frames(1);
+            foreach (Transform window in UIRoot.instance.uiGame.transform.Cast<Transform>())
+            {
+                if (!window.gameObject.activeInHierarchy) continue;
+                var sb = new StringBuilder();
+                Describe(window, 1, sb);
+                if (window.GetComponent<UIItemPicker>() != null) sb.AppendLine("  图标：" + string.Join("，", Shown().Select(p => p.ID + " " + p.name)));
+                if (sb.Length > 0) Console.Write("[" + window.name + "]\n" + sb);
+            }
+        }
+
+        private static void Describe(Transform t, int depth, StringBuilder sb)
+        {
+            foreach (Transform c in t.Cast<Transform>())
+            {
+                if (!c.gameObject.activeInHierarchy) continue;
+                string pad = new string(' ', depth * 2);
+                Button b = c.GetComponent<Button>();
+                InputField f = c.GetComponent<InputField>();
+                Slider s = c.GetComponent<Slider>();
+                Text text = c.GetComponent<Text>();
+                if (b != null)
+                {
+                    string label = string.Join(" ", c.GetComponentsInChildren<Text>(false).Select(x => x.text).Where(x => x.Length > 0));
+                    sb.AppendLine(pad + "[" + label + "]" + (b.interactable ? "" : " (不可用)"));
+                    continue;
+                }
+                if (f != null)
+                {
+                    sb.AppendLine(pad + c.name + " 输入框：\"" + f.text + "\"" + (f.isFocused ? " (焦点)" : ""));
+                    continue;
+                }
+                if (s != null) sb.AppendLine(pad + c.name + " 滑块：" + s.value + "（" + s.minValue + "~" + s.maxValue + "）");
+                else if (text != null && text.text.Length > 0) sb.AppendLine(pad + c.name + "：" + text.text.Replace("\r", "").Replace("\n", " / "));
+                Describe(c, depth + 1, sb);
+            }
+        }
+
+        // --- the player -------------------------------------------------------------------------
+
+        private static int ItemId(string word)
+        {
+            if (int.TryParse(word, out int id)) return id;
+            ItemProto item = LDB.items.dataArray.FirstOrDefault(p => p.Name == word || p.name == word);
+            return item?.ID ?? throw new HostError("没有这个物品：" + word);
+        }
+
+        private static string Name(int id) => LDB.items.Select(id)?.name ?? "物品 " + id;
+
+        private void Give(string[] a)
+        {
+            int id = ItemId(a[0]);
+            int added = GameMain.mainPlayer.TryAddItemToPackage(id, int.Parse(a[1]), 0, false);
+            Console.WriteLine("背包放入 " + Name(id) + " ×" + added);
+        }
+
+        private static void Player()
+        {
+            Player p = GameMain.mainPlayer;
+            var package = new SortedDictionary<int, int>();
+            foreach (StorageComponent.GRID g in p.package.grids)
+                if (g.count > 0) package[g.itemId] = package.GetValueOrDefault(g.itemId) + g.count;
+            int free = p.package.grids.Count(g => g.count <= 0);
+            Console.WriteLine("手上：" + (p.inhandItemCount > 0 ? Name(p.inhandItemId) + " ×" + p.inhandItemCount : "空"));
+            Console.WriteLine("沙土：" + p.sandCount);
+            Console.WriteLine("背包：" + string.Join("，", package.Select(kv => Name(kv.Key) + " ×" + kv.Value)) + "（空格 " + free + "）");
+        }
+
+        private static void Stats()
+        {
+            FactoryProductionStat stat = GameMain.statistics.production.factoryStatPool[GameMain.mainPlayer.nearestFactory.index];
+            for (int id = 0; id < stat.productRegister.Length; id++)
+            {
+                if (stat.productRegister[id] != 0) Console.WriteLine("生产 " + Name(id) + " ×" + stat.productRegister[id]);
+                if (stat.consumeRegister[id] != 0) Console.WriteLine("消耗 " + Name(id) + " ×" + stat.consumeRegister[id]);
+            }
+        }
+
+        // --- the game's windows -----------------------------------------------------------------
+
+        private static readonly FieldInfo ProtoArray = typeof(UIItemPicker).GetField("protoArray", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static ItemProto[] Cells() => (ItemProto[])ProtoArray.GetValue(UIRoot.instance.uiGame.itemPicker);
+
+        private static IEnumerable<ItemProto> Shown() => Cells().Where(p => p != null);
+
+        private void OpenPicker()
+        {
+            UIItemPicker.Popup(Vector2.zero, p => Console.WriteLine("选中 " + p.ID + " " + p.name));
+            Screen();
+        }
+
+        /// <summary>A click on the picker's cell that holds the item.</summary>
+        private void Pick(int id)
+        {
+            UIItemPicker picker = UIRoot.instance.uiGame.itemPicker;
+            int index = picker.active ? Array.FindIndex(Cells(), p => p != null && p.ID == id) : -1;
+            if (index < 0) throw new HostError("选择器里没有 " + id);
+            Vector3 corner = picker.transform.position;
+            Input.SetMouse(new Vector2(corner.x + UIItemPicker.GridLeft + (index % UIItemPicker.Cols + 0.5f) * UIItemPicker.Cell,
+                                       corner.y - UIItemPicker.GridTop - (index / UIItemPicker.Cols + 0.5f) * UIItemPicker.Cell));
+            Input.SetMouseButton(0, true);
+            Frames(1);
+            Input.SetMouseButton(0, false);
+        }
+
+        private void Profiler(bool on)
+        {
+            PerformanceMonitor.CpuProfilerOn = on;
+            UIPerformancePanel panel = UIRoot.instance.uiGame.performancePanel;
+            panel._Open();
+            Frames(1);
+            panel.RefreshCpuStatTexts();
+            string[] l = panel.cpuLabelText.text.Replace("\r", "").Split('\n');
+            string[] m = panel.cpuValueText1.text.Replace("\r", "").Split('\n');
+            string[] r = panel.cpuValueText2.text.Replace("\r", "").Split('\n');
+            for (int i = 0; i < l.Length && (l[i].Trim().Length > 0 || i + 1 < l.Length); i++)
+                Console.WriteLine(l[i].PadRight(24) + (i < m.Length ? m[i] : "").PadLeft(12) + (i < r.Length ? r[i] : "").PadLeft(10));
+        }
+    }
+
+    internal static class RectExtensions
+    {
+        /// <summary>The rect in screen pixels: the local rect moved to the world position.</summary>
+        public static Rect WorldRect(this RectTransform rt)
+        {
+            Rect r = rt.rect;
+            Vector3 p = rt.position;
+            return new Rect(r.x + p.x, r.y + p.y, r.width, r.height);
+        }
+    }
+}
