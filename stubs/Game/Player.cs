@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using UnityEngine;
 
 public enum ESandSource { Player }
 
@@ -14,6 +15,8 @@ public class StorageComponent
         public int inc;
     }
 
+    public int id;
+    public int entityId;
     public GRID[] grids;
 
     public StorageComponent(int size) { grids = new GRID[size]; }
@@ -92,6 +95,9 @@ public class StorageComponent
 
 public class Mecha
 {
+    public double coreEnergyCap = 1.0e8;
+    public double coreEnergy = 5.0e7;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddProductionStat(int itemId, int count, PlanetFactory factory)
     {
@@ -116,6 +122,19 @@ public class Player
     public int inhandItemInc;
     public long sandCount;
     public PlanetFactory nearestFactory;
+    public PlanetFactory factory;
+    public Vector3 position;
+
+    public void SetHandItemId_Unsafe(int itemId) => inhandItemId = itemId;
+
+    public void SetHandItemCount_Unsafe(int count) => inhandItemCount = count;
+
+    public void SetHandItemInc_Unsafe(int inc) => inhandItemInc = inc;
+
+    public void AddHandItemCount_Unsafe(int delta) => inhandItemCount += delta;
+
+    /// <summary>The package shows what came in.</summary>
+    public void NotifyPackageAddItem(int itemId, int count, int inc) => UIItemup.Up(itemId, count);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSandCount(long newSandCount, ESandSource source) => sandCount = newSandCount;

@@ -15,6 +15,8 @@ public class ManualBehaviour : MonoBehaviour
 
     public void _Create() => _OnCreate();
 
+    public void _Update() => _OnUpdate();
+
     public void _Open()
     {
         gameObject.SetActive(true);
@@ -46,7 +48,8 @@ public class UIRoot : MonoBehaviour
     /// <summary>The overlay canvas's world space is screen space.</summary>
     public static Vector2 WorldToScreenPoint(Vector3 worldPoint) => worldPoint;
 
-    /// <summary>Builds the overlay canvas, the event system, UIGame and its windows (each _OnCreate run).</summary>
+    /// <summary>Builds the overlay canvas, the event system, UIGame and its windows; the windows are
+    /// created (_OnCreate) when the game starts.</summary>
     public static void Create()
     {
         var rootGo = new GameObject("UI Root", typeof(RectTransform), typeof(Canvas));
@@ -64,17 +67,33 @@ public class UIRoot : MonoBehaviour
         grt.anchorMax = Vector2.one;
         grt.sizeDelta = Vector2.zero;
         instance.uiGame = gameGo.AddComponent<UIGame>();
-        instance.uiGame.itemPicker = UIGame.Window<UIItemPicker>(grt, "Item Picker", 660f, 420f);
-        instance.uiGame.performancePanel = UIGame.Window<UIPerformancePanel>(grt, "Performance Panel", 560f, 400f);
+        UIGame g = instance.uiGame;
+        g.buildMenu = g.Window<UIBuildMenu>(grt, "Build Menu", 760f, 150f);
+        ((RectTransform)g.buildMenu.transform).anchorMin = ((RectTransform)g.buildMenu.transform).anchorMax = new Vector2(0.5f, 0f);
+        ((RectTransform)g.buildMenu.transform).anchoredPosition = new Vector2(-380f, 150f);
+        g.itemPicker = g.Window<UIItemPicker>(grt, "Item Picker", 660f, 420f);
+        g.recipePicker = g.Window<UIRecipePicker>(grt, "Recipe Picker", 660f, 420f);
+        g.replicator = g.Window<UIReplicatorWindow>(grt, "Replicator", 680f, 460f);
+        g.stationWindow = g.Window<UIStationWindow>(grt, "Station Window", 480f, 500f);
+        g.assemblerWindow = g.Window<UIAssemblerWindow>(grt, "Assembler Window", 480f, 200f);
+        g.briefInfo = g.Window<UIEntityBriefInfo>(grt, "Entity Brief Info", 240f, 60f);
+        g.performancePanel = g.Window<UIPerformancePanel>(grt, "Performance Panel", 560f, 400f);
     }
 }
 
 public class UIGame : MonoBehaviour
 {
     public UIItemPicker itemPicker;
+    public UIRecipePicker recipePicker;
+    public UIReplicatorWindow replicator;
+    public UIStationWindow stationWindow;
+    public UIAssemblerWindow assemblerWindow;
+    public UIEntityBriefInfo briefInfo;
+    public UIBuildMenu buildMenu;
     public UIPerformancePanel performancePanel;
+    private readonly List<ManualBehaviour> windows = new List<ManualBehaviour>();
 
-    internal static T Window<T>(RectTransform parent, string name, float w, float h) where T : ManualBehaviour
+    internal T Window<T>(RectTransform parent, string name, float w, float h) where T : ManualBehaviour
     {
         var go = new GameObject(name, typeof(RectTransform), typeof(Image));
         var rt = (RectTransform)go.transform;
@@ -82,9 +101,32 @@ public class UIGame : MonoBehaviour
         rt.pivot = new Vector2(0f, 1f);
         rt.sizeDelta = new Vector2(w, h);
         T window = go.AddComponent<T>();
-        window._Create();
         go.SetActive(false);
+        windows.Add(window);
         return window;
+    }
+
+    /// <summary>Runs each window's _OnCreate; the build menu is part of the HUD and always open.</summary>
+    internal void CreateWindows()
+    {
+        buildMenu._Open();
+        foreach (ManualBehaviour w in windows) w._Create();
+    }
+
+    /// <summary>The player inspects an entity (or nothing): the game's window for it opens.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnPlayerInspecteeChange(EObjectType objType, int objId)
+    {
+        PlanetFactory f = GameMain.mainPlayer.factory;
+        stationWindow._Close();
+        assemblerWindow._Close();
+        briefInfo._Close();
+        if (objType != EObjectType.Entity || f == null || objId <= 0 || objId >= f.entityCursor || f.entityPool[objId].id != objId) return;
+        EntityData e = f.entityPool[objId];
+        if (e.stationId > 0) stationWindow.OpenStation(f, e.stationId);
+        if (e.assemblerId > 0) assemblerWindow.OpenAssembler(f, e.assemblerId);
+        briefInfo.entityId = objId;
+        briefInfo._Open();
     }
 }
 
@@ -111,6 +153,8 @@ public class UIItemPicker : ManualBehaviour
     private ComputeBuffer indexBuffer;
     private int currentType = 1;
     private Action<ItemProto> onReturn;
+    public UIButton typeButton1;
+    public UIButton typeButton2;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Popup(Vector2 pos, Action<ItemProto> _onReturn)
@@ -124,14 +168,27 @@ public class UIItemPicker : ManualBehaviour
 
     public static void Close() => UIRoot.instance.uiGame.itemPicker._Close();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void _OnCreate()
     {
         protoArray = new ItemProto[Cols * Rows];
         indexArray = new uint[Cols * Rows];
         indexBuffer = new ComputeBuffer(Cols * Rows, 4);
+        typeButton1 = UIButton.Make(transform, "type-1", 14f, -10f, 48f, 32f, "物品", 1);
+        typeButton2 = UIButton.Make(transform, "type-2", 66f, -10f, 48f, 32f, "建筑", 2);
+        typeButton1.onClick += OnTypeButtonClick;
+        typeButton2.onClick += OnTypeButtonClick;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void _OnOpen() => RefreshIcons();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnTypeButtonClick(int type)
+    {
+        currentType = type;
+        RefreshIcons();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshIcons()

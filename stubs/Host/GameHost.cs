@@ -57,6 +57,7 @@ namespace Host
             UIRoot.Create();
             GameMain.NewGame();
             LoadPlugins();
+            GameMain.Begin();
         }
 
         /// <summary>Every PelleRex.*.dll beside the host is scanned for [BepInPlugin] classes, each

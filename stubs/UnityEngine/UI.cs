@@ -53,6 +53,11 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
     }
 
+    public interface IPointerClickHandler
+    {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
     public struct RaycastResult
     {
         public GameObject gameObject;
@@ -92,9 +97,20 @@ namespace UnityEngine.EventSystems
             if (!Input.GetMouseButtonDown(0)) return;
             var hits = new List<RaycastResult>();
             RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, hits);
-            UI.Selectable target = hits.Count > 0 ? hits[0].gameObject.GetComponentInParent<UI.Selectable>() : null;
+            GameObject hit = hits.Count > 0 ? hits[0].gameObject : null;
+            UI.Selectable target = hit != null ? hit.GetComponentInParent<UI.Selectable>() : null;
             SetSelectedGameObject(target != null && target.interactable ? target.gameObject : null);
-            if (target is UI.Button b && b.interactable) b.onClick.Invoke();
+            // The click goes to the nearest object up from the hit that handles clicks, to each of its handlers.
+            for (Transform t = hit != null ? hit.transform : null; t != null; t = t.parent)
+            {
+                var handlers = new List<IPointerClickHandler>();
+                foreach (Component c in t.gameObject.components)
+                    if (c is IPointerClickHandler h && (!(c is Behaviour be) || be.enabled)) handlers.Add(h);
+                if (handlers.Count == 0) continue;
+                var data = new PointerEventData(this) { position = Input.mousePosition };
+                foreach (IPointerClickHandler h in handlers) h.OnPointerClick(data);
+                break;
+            }
         }
     }
 }
@@ -140,11 +156,16 @@ namespace UnityEngine.UI
         public Graphic targetGraphic;
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : Events.UnityEvent { }
 
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (interactable) onClick.Invoke();
+        }
     }
 
     public class Slider : Selectable

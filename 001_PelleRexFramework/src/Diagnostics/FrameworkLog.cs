@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
+using PelleRex.Framework.Abnormal;
+using PelleRex.Framework.Blueprint;
 using PelleRex.Framework.Save;
 
 namespace PelleRex.Framework.Diagnostics
@@ -23,6 +25,8 @@ namespace PelleRex.Framework.Diagnostics
             Action<string> warn = m => { foreach (ManualLogSource s in Sources.ToArray()) s.LogWarning(m); };
             ModSave.LogInfo = info;
             ModSave.LogWarn = warn;
+            BlueprintChannel.LogWarn = warn;
+            AbnormalityGuard.Bind(info, warn);
         }
 
         /// <summary>启动日志里打出框架程序集的实际加载路径，方便排查用上了哪份框架。</summary>

@@ -288,4 +288,5 @@ public static class UiFactory
     public static readonly Color ButtonColor = new Color(0.17f, 0.24f, 0.30f, 0.98f);
     public static readonly Color SliderBackColor = new Color(0.12f, 0.16f, 0.19f, 1.0f);
     public static readonly Color SliderFillColor = new Color(0.35f, 0.75f, 0.95f, 1.0f);
+    public static readonly Color HintColor = new Color(0.65f, 0.72f, 0.78f, 1.0f);
 }

@@ -19,7 +19,7 @@ namespace PelleRex.Buildings.Persistence
     public static class GameState
     {
         /// <summary>本模块的条目，须与别的 mod 唯一。</summary>
-        public const string SaveNamespace = "PelleRexBuildings";
+        public const string SaveNamespace = "PelleRex.Buildings";
 
         /// <summary>
         /// Keyed by GameState.Key (planet ID in the high 32 bits, entity ID in the low 32 bits);

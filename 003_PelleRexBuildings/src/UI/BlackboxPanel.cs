@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace PelleRex.Buildings.UI;
 
 /// <summary>超级黑箱超市 — 面板里排产物 + 管住超大制造台，配方让程序去想。</summary>
-internal class BlackboxPanel : MonoBehaviour
+internal class BlackboxPanel : MonoBehaviour, IInspectPanel
 {
     // 面板要比树长，定宽得装得下一整条配方链
     private const float PanelWidth = 620f, PanelHeight = 352f, RecipeHeight = 620f, RowHeight = 38f;
@@ -640,7 +640,7 @@ internal class BlackboxPanel : MonoBehaviour
                 return;
             }
             // 只列能「被生产出来」的产物（配方的 Results）。超级黑箱是生产器，列原料/燃料没意义
-            Patch_MinerItemFilter.Pending = ProducingItems();
+            ItemPickerFilter.Begin(ProducingItems(), new ItemPickerPolicy());
             UIItemPicker.Popup(Vector2.zero, OnPicked);
             // 选择器是全局单例，可能被本面板盖住看不见 —— 这里把它拉到最前
             if (picker != null && picker.active)

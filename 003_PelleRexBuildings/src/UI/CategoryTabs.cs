@@ -34,7 +34,7 @@ namespace PelleRex.Buildings.UI
 
 				// While the miner whitelist is active the mod tab is hidden and the picker is
 				// forced onto type 1, so it cannot open on a hidden tab.
-				bool whitelist = Patch_MinerItemFilter.WhitelistActive;
+				bool whitelist = PelleRex.Framework.UI.ItemPickerFilter.ShouldHideModTab;
 				tab.gameObject.SetActive(!whitelist);
 				if (whitelist) CurrentTypeRef(__instance) = 1;
 			}

@@ -224,6 +224,19 @@ namespace PelleRex.Buildings.UI
 			return false;
 		}
 
+		/// <summary>
+		/// With no factory under the player (off the planet) nothing can be built from the mod row,
+		/// so an open mod category gives the menu back to category 0.
+		/// </summary>
+		internal static void GuardFactoryGone(UIBuildMenu menu)
+		{
+			int bc = ProtoInjector.BuildCategory;
+			if (bc < 12 || menu == null || menu.currentCategory != bc) return;
+			Player player = PlayerRef(menu);
+			if (player != null && player.factory != null) return;
+			menu.SetCurrentCategory(0);
+		}
+
 		internal static void Tick(UIBuildMenu menu)
 		{
 			int bc = ProtoInjector.BuildCategory;

@@ -107,7 +107,7 @@ namespace PelleRex.Buildings.UI
 
                 rangeSlider = UiFactory.MakeSlider(root.transform, "RangeSlider",
                     14f, -74f, PanelWidth - 28f, 20f, 0f, 15f,
-                    wholeNumbers: false, defaultValue: 3f, onChanged: OnRangeChanged);
+                    wholeNumbers: false, value: 3f, onChange: OnRangeChanged);
                 sliderRt = (RectTransform)rangeSlider.transform;
 
                 relayText = UiFactory.MakeButton("RelayToggle", root.transform, 14f, -108f, 190f, 28f, "中继器：关", ToggleRelay);
