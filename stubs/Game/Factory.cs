@@ -162,7 +162,7 @@ public class PlanetFactory
         RecalculateVeinGroup(groupIndex);
     }
 
-    internal int AddEnemy(EnemyData e, int hp)
+    public int AddEnemy(EnemyData e, int hp)
     {
         if (enemyCursor >= enemyPool.Length) Array.Resize(ref enemyPool, enemyPool.Length * 2);
         e.id = enemyCursor;
@@ -210,7 +210,7 @@ public class PlanetFactory
 
     /// <summary>Places an entity of the item and gives it the components its prefab asks for.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int AddEntityWithComponents(int protoId, Vector3 pos, Quaternion rot)
+    public int AddEntityWithComponents(int protoId, Vector3 pos, Quaternion rot, int pickTarget = 0, int insertTarget = 0)
     {
         ItemProto item = LDB.items.Select(protoId);
         PrefabDesc desc = item?.prefabDesc;
@@ -244,7 +244,12 @@ public class PlanetFactory
         if (desc.isStation) e.stationId = transport.NewStationComponent(id, e.powerConId, desc).id;
         if (desc.isAssembler) e.assemblerId = factorySystem.NewAssemblerComponent(id, desc.assemblerSpeed);
         if (desc.isLab) e.labId = factorySystem.NewLabComponent(id, desc);
-        if (desc.isInserter) e.inserterId = factorySystem.NewInserterComponent(id, desc);
+        if (desc.isInserter)
+        {
+            e.inserterId = factorySystem.NewInserterComponent(id, desc);
+            factorySystem.inserterPool[e.inserterId].pickTarget = pickTarget;
+            factorySystem.inserterPool[e.inserterId].insertTarget = insertTarget;
+        }
         if (desc.isStorage) e.storageId = factoryStorage.NewStorageComponent(id, Math.Max(1, desc.storageSize));
         if (desc.isBelt) e.beltId = cargoTraffic.NewBeltComponent(id, desc.beltSpeed);
         return id;

@@ -133,6 +133,10 @@ public class Player
 
     public void AddHandItemCount_Unsafe(int delta) => inhandItemCount += delta;
 
+    public void LeavePlanet() => factory = null;
+
+    public void ArrivePlanet(PlanetFactory planetFactory) => factory = planetFactory;
+
     /// <summary>The package shows what came in.</summary>
     public void NotifyPackageAddItem(int itemId, int count, int inc) => UIItemup.Up(itemId, count);
 

@@ -241,7 +241,7 @@ public class SpaceSector
         upos = a.uPos + Maths.QRotateLF(a.uRot, lpos);
     }
 
-    internal int AddEnemy(EnemyData e, int hp)
+    public int AddEnemy(EnemyData e, int hp)
     {
         if (enemyCursor >= enemyPool.Length) Array.Resize(ref enemyPool, enemyPool.Length * 2);
         e.id = enemyCursor;

@@ -205,7 +205,7 @@ public class UIBuildMenu : ManualBehaviour
         for (int i = 1; i < categoryButtons.Length; i++)
         {
             if (categoryButtons[i] != null) categoryButtons[i].highlighted = i == category;
-            if (categoryTips[i] != null)
+            if (i < categoryTips.Length && categoryTips[i] != null)
             {
                 categoryTips[i].gameObject.SetActive(i == category);
                 categoryTips[i].text = "类别 " + i;

@@ -35,12 +35,28 @@ namespace Host
                 ["sand"] = (a, _) => { GameMain.mainPlayer.SetSandCount(long.Parse(a[0]), ESandSource.Player); Player(); },
                 ["player"] = (a, _) => Player(),
                 ["stats"] = (a, _) => Stats(),
-                ["picker"] = (a, _) => OpenPicker(),
-                ["pick"] = (a, _) => Pick(ItemId(a[0])),
+                ["picker"] = (a, _) => OpenPicker(a.Length > 0 && a[0] == "recipe"),
+                ["pick"] = (a, _) => Pick(int.TryParse(a[0], out int n) ? n : ItemId(a[0])),
                 ["save"] = (a, _) => GameSave.SaveCurrentGame(a[0]),
                 ["load"] = (a, _) => GameSave.LoadCurrentGame(a[0]),
                 ["newgame"] = (a, _) => { GameMain.NewGame(); Console.WriteLine("[游戏] 新游戏"); },
                 ["profiler"] = (a, _) => Profiler(a.Length == 0 || a[0] != "off"),
+                ["tech"] = (a, _) => GameMain.history.UnlockTech(int.Parse(a[0])),
+                ["menu"] = (a, _) => Menu(int.Parse(a[0])),
+                ["build"] = (a, _) => Build(a),
+                ["demolish"] = (a, _) => Demolish(Entity(a[0])),
+                ["entity"] = (a, _) => Console.Write(World.Describe(Factory, Entity(a[0]))),
+                ["veins"] = (a, _) => Console.Write(World.Veins(Factory)),
+                ["enemy"] = (a, _) => Console.Write(a.Length == 0 ? World.Enemies() : World.AddEnemy(Factory, a[0], int.Parse(a[1]), a.Length > 2 ? float.Parse(a[2]) : -1f)),
+                ["inspect"] = (a, _) => UIRoot.instance.uiGame.OnPlayerInspecteeChange(a[0] == "none" ? EObjectType.None : EObjectType.Entity, a[0] == "none" ? 0 : Entity(a[0])),
+                ["station"] = (a, _) => UIRoot.instance.uiGame.stationWindow.OpenStation(Factory, Component(a[0], e => e.stationId)),
+                ["assembler"] = (a, _) => UIRoot.instance.uiGame.assemblerWindow.OpenAssembler(Factory, Component(a[0], e => e.assemblerId)),
+                ["replicator"] = (a, _) => UIRoot.instance.uiGame.replicator._Open(),
+                ["slide"] = (a, _) => Slide(a[0], float.Parse(a[1])),
+                ["blueprint"] = (a, _) => Copy(a),
+                ["paste"] = (a, _) => Paste(),
+                ["leave"] = (a, _) => { GameMain.mainPlayer.LeavePlanet(); Console.WriteLine("[游戏] 离开星球"); },
+                ["land"] = (a, _) => { GameMain.mainPlayer.ArrivePlanet(GameMain.data.factories[0]); Console.WriteLine("[游戏] 降落母星"); },
             };
         }
 
@@ -102,7 +118,7 @@ namespace Host
             {
                 command(words.Skip(1).ToArray(), line.Substring(words[0].Length).Trim());
             }
-            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is HostError)
+            catch (Exception e) when (e is HostError || (e is FormatException || e is IndexOutOfRangeException) && e.TargetSite?.DeclaringType?.Assembly == typeof(GameHost).Assembly)
             {
                 Console.WriteLine("命令有误：" + (e is HostError ? e.Message : line));
             }
@@ -219,7 +235,8 @@ namespace Host
                 if (!window.gameObject.activeInHierarchy) continue;
                 var sb = new StringBuilder();
                 Describe(window, 1, sb);
-                if (window.GetComponent<UIItemPicker>() != null) sb.AppendLine("  图标：" + string.Join("，", Shown().Select(p => p.ID + " " + p.name)));
+                if (window.GetComponent<UIItemPicker>() != null) sb.AppendLine("  图标：" + string.Join("，", Shown(false).Select(p => p.ID + " " + p.name)));
+                if (window.GetComponent<UIRecipePicker>() != null) sb.AppendLine("  配方：" + string.Join("，", Shown(true).Select(p => p.ID + " " + p.name)));
                 if (sb.Length > 0) Console.Write("[" + window.name + "]\n" + sb);
             }
         }
@@ -278,6 +295,7 @@ namespace Host
             int free = p.package.grids.Count(g => g.count <= 0);
             Console.WriteLine("手上：" + (p.inhandItemCount > 0 ? Name(p.inhandItemId) + " ×" + p.inhandItemCount : "空"));
             Console.WriteLine("沙土：" + p.sandCount);
+            Console.WriteLine("机甲能量：" + (p.mecha.coreEnergy / 1e6).ToString("0.###") + " / " + (p.mecha.coreEnergyCap / 1e6).ToString("0.###") + " MJ");
             Console.WriteLine("背包：" + string.Join("，", package.Select(kv => Name(kv.Key) + " ×" + kv.Value)) + "（空格 " + free + "）");
         }
 
@@ -294,22 +312,28 @@ namespace Host
         // --- the game's windows -----------------------------------------------------------------
 
         private static readonly FieldInfo ProtoArray = typeof(UIItemPicker).GetField("protoArray", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo RecipeArray = typeof(UIRecipePicker).GetField("protoArray", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        private static ItemProto[] Cells() => (ItemProto[])ProtoArray.GetValue(UIRoot.instance.uiGame.itemPicker);
+        private static Proto[] Cells(bool recipes) => recipes
+            ? (Proto[])RecipeArray.GetValue(UIRoot.instance.uiGame.recipePicker)
+            : (Proto[])ProtoArray.GetValue(UIRoot.instance.uiGame.itemPicker);
 
-        private static IEnumerable<ItemProto> Shown() => Cells().Where(p => p != null);
+        private static IEnumerable<Proto> Shown(bool recipes) => Cells(recipes).Where(p => p != null);
 
-        private void OpenPicker()
+        private void OpenPicker(bool recipes)
         {
-            UIItemPicker.Popup(Vector2.zero, p => Console.WriteLine("选中 " + p.ID + " " + p.name));
+            if (recipes) UIRecipePicker.Popup(Vector2.zero, p => Console.WriteLine("选中配方 " + p.ID + " " + p.name), ERecipeType.None);
+            else UIItemPicker.Popup(Vector2.zero, p => Console.WriteLine("选中 " + p.ID + " " + p.name));
             Screen();
         }
 
-        /// <summary>A click on the picker's cell that holds the item.</summary>
+        /// <summary>A click on the cell of the open picker (the item picker first) that holds the entry.</summary>
         private void Pick(int id)
         {
-            UIItemPicker picker = UIRoot.instance.uiGame.itemPicker;
-            int index = picker.active ? Array.FindIndex(Cells(), p => p != null && p.ID == id) : -1;
+            UIGame g = UIRoot.instance.uiGame;
+            bool recipes = !g.itemPicker.active;
+            ManualBehaviour picker = recipes ? g.recipePicker : g.itemPicker;
+            int index = picker.active ? Array.FindIndex(Cells(recipes), p => p != null && p.ID == id) : -1;
             if (index < 0) throw new HostError("选择器里没有 " + id);
             Vector3 corner = picker.transform.position;
             Input.SetMouse(new Vector2(corner.x + UIItemPicker.GridLeft + (index % UIItemPicker.Cols + 0.5f) * UIItemPicker.Cell,
@@ -317,6 +341,81 @@ namespace Host
             Input.SetMouseButton(0, true);
             Frames(1);
             Input.SetMouseButton(0, false);
+        }
+
+        // --- the factory ------------------------------------------------------------------------
+
+        private static PlanetFactory Factory => GameMain.data.factories[0];
+
+        private int builds;
+        private BlueprintData clipboard;
+
+        private static int Entity(string word)
+        {
+            int id = int.Parse(word);
+            if (id <= 0 || id >= Factory.entityCursor || Factory.entityPool[id].id != id) throw new HostError("没有实体 " + id);
+            return id;
+        }
+
+        private static int Component(string word, Func<EntityData, int> of)
+        {
+            int c = of(Factory.entityPool[Entity(word)]);
+            return c > 0 ? c : throw new HostError("实体 " + word + " 没有这个窗口");
+        }
+
+        /// <summary>Builds from the package; a sorter takes its pick and insert ends.</summary>
+        private void Build(string[] a)
+        {
+            int item = ItemId(a[0]);
+            Player p = GameMain.mainPlayer;
+            if (p.package.GetItemCount(item) <= 0) throw new HostError("背包里没有 " + Name(item));
+            p.package.TakeItem(item, 1, out _);
+            int id = Factory.AddEntityWithComponents(item, p.position + new Vector3(12f * ++builds, 0f, 0f), Quaternion.identity,
+                                                     a.Length > 2 ? Entity(a[1]) : 0, a.Length > 2 ? Entity(a[2]) : 0);
+            Console.WriteLine("建造 " + Name(item) + " → 实体 " + id);
+        }
+
+        private static void Demolish(int id)
+        {
+            int item = Factory.entityPool[id].protoId;
+            Factory.RemoveEntityWithComponents(id);
+            GameMain.mainPlayer.TryAddItemToPackage(item, 1, 0, true);
+            Console.WriteLine("拆除实体 " + id + "（" + Name(item) + " 回到背包）");
+        }
+
+        private void Menu(int category)
+        {
+            UIButton b = UIRoot.instance.uiGame.buildMenu.categoryButtons.ElementAtOrDefault(category)
+                         ?? throw new HostError("建造栏没有类别 " + category);
+            Click(new[] { PathOf(b.transform).Substring(PathOf(b.transform).IndexOf("/Build Menu/", StringComparison.Ordinal) + 1) });
+            Screen();
+        }
+
+        private void Slide(string name, float value)
+        {
+            Slider s = Visible().Select(t => t.GetComponent<Slider>()).FirstOrDefault(x => x != null && x.name == name)
+                       ?? throw new HostError("没有滑块：" + name);
+            s.value = value;
+            Frames(1);
+            Console.WriteLine(name + " = " + s.value);
+        }
+
+        private void Copy(string[] a)
+        {
+            clipboard = BlueprintData.FromEntities(Factory, a.Select(Entity).ToArray());
+            Console.WriteLine("蓝图：" + string.Join("，", clipboard.buildings.Select(b => Name(b.itemId))));
+        }
+
+        /// <summary>Pastes the blueprint 30 m further along, using buildings from the package.</summary>
+        private void Paste()
+        {
+            if (clipboard == null) throw new HostError("还没有蓝图");
+            Player p = GameMain.mainPlayer;
+            foreach (var need in clipboard.buildings.GroupBy(b => b.itemId))
+                if (p.package.GetItemCount(need.Key) < need.Count()) throw new HostError("背包里的 " + Name(need.Key) + " 不够");
+            foreach (BlueprintBuilding b in clipboard.buildings) p.package.TakeItem(b.itemId, 1, out _);
+            int[] ids = clipboard.Paste(Factory, new Vector3(0f, 0f, 30f * ++builds));
+            Console.WriteLine("粘贴 → 实体 " + string.Join("，", ids));
         }
 
         private void Profiler(bool on)

@@ -108,7 +108,17 @@ namespace UnityEngine.EventSystems
                     if (c is IPointerClickHandler h && (!(c is Behaviour be) || be.enabled)) handlers.Add(h);
                 if (handlers.Count == 0) continue;
                 var data = new PointerEventData(this) { position = Input.mousePosition };
-                foreach (IPointerClickHandler h in handlers) h.OnPointerClick(data);
+                foreach (IPointerClickHandler h in handlers)
+                {
+                    try
+                    {
+                        h.OnPointerClick(data);
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogError(e);
+                    }
+                }
                 break;
             }
         }
