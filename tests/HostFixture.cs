@@ -24,6 +24,17 @@ namespace PelleRex.Tests
 
         public string Run(params string[] lines) => Capture(() => { foreach (string l in lines) Host.Run(l); });
 
+        /// <summary>Closes what earlier tests left open: inspected windows, pickers, the exchange panel.</summary>
+        public void Close()
+        {
+            Run("inspect none");
+            UIItemPicker.Close();
+            UIRoot.instance.uiGame.itemPicker.OnTypeButtonClick(1);
+            UIRecipePicker.Close();
+            UIRoot.instance.uiGame.performancePanel._Close();
+            if (Run("screen").Contains("[PelleRex.ExchangePanelBody]")) Run("key K");
+        }
+
         private static string Capture(Action action)
         {
             TextWriter old = Console.Out;

@@ -199,7 +199,7 @@ public class FactorySystem
             ref InserterComponent s = ref inserterPool[i];
             if (s.id != i || s.pickTarget <= 0 || s.insertTarget <= 0) continue;
             Power(s.entityId, true, out _);
-            if (++s.time < Math.Max(1, (s.stt + s.delay) / 1000)) continue;
+            if (++s.time < Math.Max(1, (s.stt + s.delay) / 10000)) continue;
             s.time = 0;
             Carry(s.pickTarget, s.insertTarget, s.canStack ? Math.Max(1, s.stackOutput) : 1);
         }

@@ -78,6 +78,7 @@ public class UIRoot : MonoBehaviour
         g.assemblerWindow = g.Window<UIAssemblerWindow>(grt, "Assembler Window", 480f, 200f);
         g.briefInfo = g.Window<UIEntityBriefInfo>(grt, "Entity Brief Info", 240f, 60f);
         g.performancePanel = g.Window<UIPerformancePanel>(grt, "Performance Panel", 560f, 400f);
+        ((RectTransform)g.performancePanel.transform).anchoredPosition = new Vector2(400f, 530f);
     }
 }
 

@@ -384,6 +384,7 @@ public class UIStationWindow : ManualBehaviour
         for (int i = 0; i < storageUIs.Length; i++)
         {
             UIStationStorage row = storageUIs[i];
+            row.name = "storage-" + i;
             row.gameObject.SetActive(i < rows);
             row.station = station;
             row.index = i;

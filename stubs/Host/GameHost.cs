@@ -39,7 +39,7 @@ namespace Host
                 ["pick"] = (a, _) => Pick(int.TryParse(a[0], out int n) ? n : ItemId(a[0])),
                 ["save"] = (a, _) => GameSave.SaveCurrentGame(a[0]),
                 ["load"] = (a, _) => GameSave.LoadCurrentGame(a[0]),
-                ["newgame"] = (a, _) => { GameMain.NewGame(); Console.WriteLine("[游戏] 新游戏"); },
+                ["newgame"] = (a, _) => { GameMain.NewGame(); builds = 0; Console.WriteLine("[游戏] 新游戏"); },
                 ["profiler"] = (a, _) => Profiler(a.Length == 0 || a[0] != "off"),
                 ["tech"] = (a, _) => GameMain.history.UnlockTech(int.Parse(a[0])),
                 ["menu"] = (a, _) => Menu(int.Parse(a[0])),

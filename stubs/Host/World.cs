@@ -80,8 +80,8 @@ namespace Host
         public static string Veins(PlanetFactory f)
         {
             var sb = new StringBuilder();
-            for (int i = 1; i < f.veinGroups.Length; i++)
-                if (f.veinGroups[i].count > 0) sb.AppendLine("矿脉组 " + i + "：" + Name(f.veinGroups[i].productId) + " ×" + f.veinGroups[i].count + "，储量 " + f.veinGroups[i].amount);
+            foreach (var g in f.veinPool.Take(f.veinCursor).Where(v => v.id > 0).GroupBy(v => v.productId))
+                sb.AppendLine("矿脉：" + Name(g.Key) + " ×" + g.Count() + "，储量 " + g.Sum(v => v.amount));
             sb.AppendLine("海洋：" + Name(f.planet.waterItemId) + "；所绕巨星：" + string.Join("，", f.planet.orbitAroundPlanet.gasItems.Select(Name)));
             return sb.ToString();
         }
