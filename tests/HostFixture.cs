@@ -28,10 +28,13 @@ namespace PelleRex.Tests
         public void Close()
         {
             Run("inspect none");
-            UIItemPicker.Close();
-            UIRoot.instance.uiGame.itemPicker.OnTypeButtonClick(1);
+            UIGame game = UIRoot.instance.uiGame;
+            foreach (ManualBehaviour w in game.GetComponentsInChildren<ManualBehaviour>(false))
+                if (!(w is UIBuildMenu)) w._Close();
             UIRecipePicker.Close();
-            UIRoot.instance.uiGame.performancePanel._Close();
+            game.itemPicker.OnTypeButtonClick(1);
+            game.recipePicker.OnTypeButtonClick(1);
+            game.buildMenu.SetCurrentCategory(0);
             if (Run("screen").Contains("[PelleRex.ExchangePanelBody]")) Run("key K");
         }
 

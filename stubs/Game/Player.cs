@@ -137,8 +137,10 @@ public class Player
 
     public void ArrivePlanet(PlanetFactory planetFactory) => factory = planetFactory;
 
-    /// <summary>The package shows what came in.</summary>
-    public void NotifyPackageAddItem(int itemId, int count, int inc) => UIItemup.Up(itemId, count);
+    /// <summary>Counts what came into the package by other ways than a pick-up.</summary>
+    public void NotifyPackageAddItem(int itemId, int count, int inc) => packageAdded += count;
+
+    public long packageAdded;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSandCount(long newSandCount, ESandSource source) => sandCount = newSandCount;

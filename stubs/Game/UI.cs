@@ -75,6 +75,7 @@ public class UIRoot : MonoBehaviour
         g.recipePicker = g.Window<UIRecipePicker>(grt, "Recipe Picker", 660f, 420f);
         g.replicator = g.Window<UIReplicatorWindow>(grt, "Replicator", 680f, 460f);
         g.stationWindow = g.Window<UIStationWindow>(grt, "Station Window", 480f, 500f);
+        ((RectTransform)g.stationWindow.transform).anchoredPosition = new Vector2(380f, 530f);
         g.assemblerWindow = g.Window<UIAssemblerWindow>(grt, "Assembler Window", 480f, 200f);
         g.briefInfo = g.Window<UIEntityBriefInfo>(grt, "Entity Brief Info", 240f, 60f);
         g.performancePanel = g.Window<UIPerformancePanel>(grt, "Performance Panel", 560f, 400f);

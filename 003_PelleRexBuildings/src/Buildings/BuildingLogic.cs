@@ -616,7 +616,8 @@ namespace PelleRex.Buildings.Buildings
             }
             else
             {
-                cons = TreeConsume(t, itemId);
+                int raw = RawIndex(t, itemId);
+                cons = raw >= 0 ? t.RawCounts[raw] : TreeConsume(t, itemId);
                 prod = TreeProduce(t, itemId);
                 count = Math.Max(cons, prod);
                 // For chain items the shown count is the larger of consumed and produced per
