@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using PelleRex.Buildings.Buildings;
 using PelleRex.Buildings.Persistence;
 using Xunit;
@@ -21,13 +20,7 @@ namespace PelleRex.Tests
 
         private static PlanetFactory F => GameMain.data.factories[0];
 
-        private int Build(string item, string ends = "")
-        {
-            string o = h.Run("give " + item + " 1", "build " + item + (ends.Length > 0 ? " " + ends : ""));
-            return int.Parse(Regex.Match(o, "→ 实体 (\\d+)").Groups[1].Value);
-        }
-
-        private int Power() => Build("超级发电机");
+        private int Power() => h.Build("超级发电机");
 
         private StationComponent Station(int id) => F.transport.stationPool[F.entityPool[id].stationId];
 
@@ -38,7 +31,7 @@ namespace PelleRex.Tests
         [Fact]
         public void SuperMinerFillsItsSlotsFromVeinsWaterAndGasAtTwelveMegawattsTimesItsRate()
         {
-            int miner = Build("超级采矿机");
+            int miner = h.Build("超级采矿机");
             SetSlot(miner, 0, 1001);
             SetSlot(miner, 1, 1000);
             SetSlot(miner, 2, 1120);
@@ -59,10 +52,10 @@ namespace PelleRex.Tests
         public void SuperAssemblerIsFasterAndItsRecipeButtonOffersEveryRecipe()
         {
             Power();
-            int box = Build("物流运输站");
-            int super = Build("超级制造机"), plain = Build("2303");
-            Build("超级分拣器", box + " " + super);
-            Build("分拣器", box + " " + plain);
+            int box = h.Build("物流运输站");
+            int super = h.Build("超级制造机"), plain = h.Build("2303");
+            h.Build("超级分拣器", box + " " + super);
+            h.Build("分拣器", box + " " + plain);
             h.Run("hand 铁块 200", "station " + box, "click storage-0/slot-icon");
             Assert.Contains("1 铁块", h.Run("assembler " + super, "click select-recipe", "screen"));
             h.Run("pick 5");
@@ -78,7 +71,7 @@ namespace PelleRex.Tests
         public void RemoteChargerFillsTheMechaFromSpareGridPowerWithAFixedHiddenCover()
         {
             Power();
-            int charger = Build("远程充电桩");
+            int charger = h.Build("远程充电桩");
             double before = GameMain.mainPlayer.mecha.coreEnergy;
             h.Run("frame 10");
             Assert.True(GameMain.mainPlayer.mecha.coreEnergy > before);
@@ -89,7 +82,7 @@ namespace PelleRex.Tests
         public void SuperGeneratorGivesFullOutputAtOnceUnlikeTheWind()
         {
             int gen = Power();
-            int wind = Build("风力涡轮机");
+            int wind = h.Build("风力涡轮机");
             string o = h.Run("frame", "entity " + gen, "entity " + wind);
             Assert.Contains("发电：360 MW（额定 360 MW），强度 1.00", o);
             Assert.Contains("发电：210 kW（额定 300 kW），强度 0.70", o);
@@ -99,7 +92,7 @@ namespace PelleRex.Tests
         public void SuperBeltIsFastAndSuperSorterStacksFourWithItsDelay()
         {
             Power();
-            int belt = Build("超级传送带"), sorter = Build("超级分拣器");
+            int belt = h.Build("超级传送带"), sorter = h.Build("超级分拣器");
             string o = h.Run("frame", "entity " + belt, "entity " + sorter);
             Assert.Contains("传送带：速度 5", o);
             Assert.Contains("堆叠 是 取 4 放 4，往返 20000，延迟 40000", o);
@@ -109,7 +102,7 @@ namespace PelleRex.Tests
         public void SuperLabResearchesTenTimesFasterFromMatricesItPullsUpToTwenty()
         {
             Power();
-            Build("超级研究站");
+            h.Build("超级研究站");
             h.Run("give 电磁矩阵 50", "frame 61");
             long start = GameMain.history.techStates[1001].hashUploaded;
             h.Run("frame 60");
@@ -122,7 +115,7 @@ namespace PelleRex.Tests
         public void EjectorLaunchesSailsAndRocketsFromStockWhileEachSwitchIsOn()
         {
             Power();
-            int ejector = Build("超级电磁-火箭发射器");
+            int ejector = h.Build("超级电磁-火箭发射器");
             h.Run("frame 61", "hand 太阳帆 10", "station " + ejector, "click storage-0/slot-icon", "hand 小型运载火箭 5", "click storage-1/slot-icon");
             BuildingLogic.SetEjectorSwitches(F, ejector, BuildingLogic.EjectSail);
             h.Run("frame 120");
@@ -137,7 +130,7 @@ namespace PelleRex.Tests
         public void SuperTurretShootsTheNearestGroundEnemyAndThoseAroundItThenIdles()
         {
             Power();
-            int turret = Build("超级炮台");
+            int turret = h.Build("超级炮台");
             h.Run("enemy ground 1200 30", "enemy ground 600 60", "enemy ground 600 400", "frame 15");
             string hit = h.Run("enemy");
             Assert.Contains("地面敌人 1：HP 700", hit);
@@ -151,7 +144,7 @@ namespace PelleRex.Tests
         public void DefenseStationHitsTheNearestSpaceTargetWakesDormantUnitsAndKillsAtZero()
         {
             Power();
-            int station = Build("太空超级防卫站");
+            int station = h.Build("太空超级防卫站");
             h.Run("enemy relay 20000 2", "enemy space 60000 2.5", "enemy space 60000 9");
             string after = h.Run("frame 300", "enemy");
             Assert.Contains("太空敌人 1 被消灭", after);
@@ -165,8 +158,8 @@ namespace PelleRex.Tests
         public void BigStationsTradeFromAnySlotAndNewMinersAndBlackboxesHaveTwentyDrones()
         {
             Power();
-            int miner = Build("超级采矿机");
-            int box = Build("超级黑箱超市");
+            int miner = h.Build("超级采矿机");
+            int box = h.Build("超级黑箱超市");
             Assert.Equal(20, Station(miner).idleDroneCount);
             Assert.Equal(20, Station(box).idleDroneCount);
             for (int slot = 0; slot < 6; slot++) SetSlot(miner, slot, new[] { 1002, 1003, 1004, 1005, 1006, 1000 }[slot]);
@@ -182,7 +175,7 @@ namespace PelleRex.Tests
         public void DemolishedBlackboxReturnsRawsToVeinsMachinesToThePackageAndForgetsItsSettings()
         {
             Power();
-            int box = Build("超级黑箱超市");
+            int box = h.Build("超级黑箱超市");
             h.Run("inspect " + box, "click 选择产物", "pick 1201", "frame 31", "hand 2303 3", "click MachineSlot", "hand 铁矿 40", "station " + box);
             int slot = System.Array.FindIndex(Station(box).storage, s => s.itemId == 1001);
             int veins = VeinTotal(1001);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using PelleRex.Buildings.Buildings;
 using PelleRex.Framework.Recipes;
 using Xunit;
@@ -21,12 +20,6 @@ namespace PelleRex.Tests
         }
 
         private static PlanetFactory F => GameMain.data.factories[0];
-
-        private int Build(string item)
-        {
-            string o = h.Run("give " + item + " 1", "build " + item);
-            return int.Parse(Regex.Match(o, "→ 实体 (\\d+)").Groups[1].Value);
-        }
 
         private StationComponent Station(int id) => F.transport.stationPool[F.entityPool[id].stationId];
 
@@ -70,7 +63,7 @@ namespace PelleRex.Tests
         public void BlackboxRoundTakesUpToOneBatchPerMachinePlusOneAndANewTargetStopsIt()
         {
             h.Run("give 超级发电机 1", "build 超级发电机");
-            int box = Build("超级黑箱超市");
+            int box = h.Build("超级黑箱超市");
             h.Run("inspect " + box, "click 选择产物", "pick 1201", "frame 31", "hand 2303 3", "click MachineSlot");
             Assert.Contains("塞入制造台 3 台：4 并发", BuildingLogic.DescribeBoost(F, box));
             int ore = System.Array.FindIndex(Station(box).storage, s => s.itemId == 1001);
@@ -88,7 +81,7 @@ namespace PelleRex.Tests
         public void MinerBatchIsThreeTimesRateTimesAHundredBelowThirtyPercentElseTen()
         {
             h.Run("give 超级发电机 1", "build 超级发电机");
-            int miner = Build("超级采矿机");
+            int miner = h.Build("超级采矿机");
             h.Run("station " + miner, "click storage-0/select-item", "pick 1001");
             int before = Station(miner).storage[0].count;
             h.Run("frame 10");
@@ -106,7 +99,7 @@ namespace PelleRex.Tests
         public void TurretTakesARelayOnlyWhenSetAndInRangeAndPaysForTheRange()
         {
             h.Run("give 超级发电机 1", "build 超级发电机");
-            int turret = Build("超级炮台");
+            int turret = h.Build("超级炮台");
             h.Run("enemy relay 20000 2.5", "frame 15");
             Assert.Contains("HP 20000", h.Run("enemy"));
             BuildingLogic.SetTurretConfig(F, turret, new BuildingLogic.TurretConfig { RangeAU = 2f, AttackRelay = true });
@@ -120,7 +113,7 @@ namespace PelleRex.Tests
         public void DefenseStationFollowsItsSwitchesAndItsFifteenAuReach()
         {
             h.Run("give 超级发电机 1", "build 超级发电机");
-            int station = Build("太空超级防卫站");
+            int station = h.Build("太空超级防卫站");
             BuildingLogic.SetDefenseConfig(F, station, new BuildingLogic.DefenseConfig { AttackRelay = false, AttackSpace = true });
             h.Run("enemy relay 20000 2", "enemy space 60000 16");
             string o = h.Run("frame 300", "enemy");

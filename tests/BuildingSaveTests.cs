@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using PelleRex.Buildings.Buildings;
 using PelleRex.Buildings.Persistence;
 using PelleRex.Buildings.Protos;
@@ -26,12 +25,6 @@ namespace PelleRex.Tests
 
         private static PlanetFactory F => GameMain.data.factories[0];
 
-        private int Build(string item)
-        {
-            string o = h.Run("give " + item + " 1", "build " + item);
-            return int.Parse(Regex.Match(o, "→ 实体 (\\d+)").Groups[1].Value);
-        }
-
         private static long Key(int id) => GameState.Key(F, id);
 
         private StationComponent Station(int id) => F.transport.stationPool[F.entityPool[id].stationId];
@@ -40,8 +33,8 @@ namespace PelleRex.Tests
         public void ModStateComesBackAfterSaveAndLoadAndANewGameClearsIt()
         {
             h.Run("tech 1999");
-            int miner = Build("超级采矿机"), turret = Build("超级炮台"), ejector = Build("超级电磁-火箭发射器");
-            int defense = Build("太空超级防卫站"), box = Build("超级黑箱超市");
+            int miner = h.Build("超级采矿机"), turret = h.Build("超级炮台"), ejector = h.Build("超级电磁-火箭发射器");
+            int defense = h.Build("太空超级防卫站"), box = h.Build("超级黑箱超市");
             BuildingLogic.SetMinerRate(F, miner, 220);
             BuildingLogic.SetTurretConfig(F, turret, new BuildingLogic.TurretConfig { RangeAU = 6.5f, AttackRelay = true });
             BuildingLogic.SetEjectorSwitches(F, ejector, BuildingLogic.EjectRocket);
@@ -75,7 +68,7 @@ namespace PelleRex.Tests
         [Fact]
         public void OldSavesImportSettingsFromTheGamesFieldsUnlockModRecipesAndGrowStations()
         {
-            int miner = Build("超级采矿机"), turret = Build("超级炮台"), box = Build("超级黑箱超市");
+            int miner = h.Build("超级采矿机"), turret = h.Build("超级炮台"), box = h.Build("超级黑箱超市");
             AnimData[] anim = F.entityAnimPool;
             anim[miner].working_length = Mark(19291, 500);
             anim[turret].working_length = Mark(19034, 75 | 1 << 8);
@@ -118,7 +111,7 @@ namespace PelleRex.Tests
         [Fact]
         public void OlderRunChunksReadWithTheirRawListsAndAreRefunded()
         {
-            int box = Build("超级黑箱超市");
+            int box = h.Build("超级黑箱超市");
             BuildingLogic.SetBlackboxTarget(F, box, 1201);
             h.Run("frame 31", "save runs");
             string path = Path.Combine(h.Root, "Save", "runs.mod.dat");
@@ -153,7 +146,7 @@ namespace PelleRex.Tests
         public void BlueprintCopiesCarryTheSettingsAndDataFailingValidationIsDropped()
         {
             h.Run("tech 1999");
-            int miner = Build("超级采矿机"), turret = Build("超级炮台"), box = Build("超级黑箱超市");
+            int miner = h.Build("超级采矿机"), turret = h.Build("超级炮台"), box = h.Build("超级黑箱超市");
             BuildingLogic.SetMinerRate(F, miner, 180);
             BuildingLogic.SetTurretConfig(F, turret, new BuildingLogic.TurretConfig { RangeAU = 4f, AttackRelay = true });
             BuildingLogic.SetBlackboxTarget(F, box, 1301);
@@ -192,7 +185,7 @@ namespace PelleRex.Tests
         public void AbnormalityGuardPassesTheModsOwnContentButNotOtherUnknowns()
         {
             h.Run("tech 1999");
-            int box = Build("超级黑箱超市");
+            int box = h.Build("超级黑箱超市");
             BuildingLogic.SetBlackboxTarget(F, box, 11505);
             string saved = h.Run("frame", "save guard");
             Assert.DoesNotContain("检测到异常", saved);

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using PelleRex.Buildings.Buildings;
 using UnityEngine;
 using Xunit;
@@ -21,12 +20,6 @@ namespace PelleRex.Tests
 
         private static PlanetFactory F => GameMain.data.factories[0];
 
-        private int Build(string item)
-        {
-            string o = h.Run("give " + item + " 1", "build " + item);
-            return int.Parse(Regex.Match(o, "→ 实体 (\\d+)").Groups[1].Value);
-        }
-
         private static string Window(string screen, string name)
         {
             int at = screen.LastIndexOf("[" + name + "]");
@@ -38,7 +31,7 @@ namespace PelleRex.Tests
         [Fact]
         public void MinerWindowSetsTheRateAndClosesWhenSomethingElseIsInspected()
         {
-            int miner = Build("超级采矿机");
+            int miner = h.Build("超级采矿机");
             string w = Window(h.Run("inspect " + miner, "screen"), "PelleRexMinerPanelBody");
             Assert.Contains("RateSlider 滑块：100（50~300）", w);
             h.Run("slide RateSlider 250");
@@ -50,7 +43,7 @@ namespace PelleRex.Tests
         [Fact]
         public void EjectorWindowSwitchesSailsAndRocketsWithItsNote()
         {
-            int ejector = Build("超级电磁-火箭发射器");
+            int ejector = h.Build("超级电磁-火箭发射器");
             string w = Window(h.Run("inspect " + ejector, "screen"), "PelleRexEjectorPanelBody");
             Assert.Contains("[发射太阳帆：开]", w);
             Assert.Contains("[发射运载火箭：开]", w);
@@ -63,7 +56,7 @@ namespace PelleRex.Tests
         [Fact]
         public void TurretWindowSetsRangeAndRelayAndServesTheDefenseStationInDefenseMode()
         {
-            int turret = Build("超级炮台"), defense = Build("太空超级防卫站");
+            int turret = h.Build("超级炮台"), defense = h.Build("太空超级防卫站");
             string w = Window(h.Run("inspect " + turret, "screen"), "PelleRexTurretWindowBody");
             Assert.Contains("RangeSlider 滑块：3（0~15）", w);
             h.Run("slide RangeSlider 7.5", "click 中继器：关");
@@ -82,7 +75,7 @@ namespace PelleRex.Tests
         [Fact]
         public void BlackboxWindowPicksProductsSwitchesMarksRawsCyclesRecipesAndHoldsMachines()
         {
-            int box = Build("超级黑箱超市");
+            int box = h.Build("超级黑箱超市");
             string picker = Window(h.Run("inspect " + box, "click 选择产物", "screen"), "Item Picker");
             Assert.Contains("1123 碳纳米管", picker);
             Assert.DoesNotContain("1001 铁矿", picker);
@@ -112,7 +105,7 @@ namespace PelleRex.Tests
         [Fact]
         public void RouterKeepsOneWindowOpenAndClosesItWhenItsBuildingIsGone()
         {
-            int miner = Build("超级采矿机"), turret = Build("超级炮台");
+            int miner = h.Build("超级采矿机"), turret = h.Build("超级炮台");
             string both = h.Run("inspect " + miner, "inspect " + turret, "screen");
             Assert.Null(Window(both, "PelleRexMinerPanelBody"));
             Assert.NotNull(Window(both, "PelleRexTurretWindowBody"));
@@ -122,7 +115,7 @@ namespace PelleRex.Tests
         [Fact]
         public void StationWindowShowsTwelveRowsInTwoColumnsOnlyForTheBlackboxAndMovesDrones()
         {
-            int box = Build("超级黑箱超市"), miner = Build("超级采矿机");
+            int box = h.Build("超级黑箱超市"), miner = h.Build("超级采矿机");
             UIStationWindow window = UIRoot.instance.uiGame.stationWindow;
             h.Run("station " + box);
             UIStationStorage[] rows = window.GetComponentsInChildren<UIStationStorage>(false);

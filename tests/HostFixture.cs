@@ -24,6 +24,13 @@ namespace PelleRex.Tests
 
         public string Run(params string[] lines) => Capture(() => { foreach (string l in lines) Host.Run(l); });
 
+        /// <summary>Gives the player one ITEM and builds it (a sorter between the entities in ends); returns its entity ID.</summary>
+        public int Build(string item, string ends = "")
+        {
+            string o = Run("give " + item + " 1", "build " + item + (ends.Length > 0 ? " " + ends : ""));
+            return int.Parse(System.Text.RegularExpressions.Regex.Match(o, "→ 实体 (\\d+)").Groups[1].Value);
+        }
+
         /// <summary>Closes what earlier tests left open: inspected windows, pickers, the exchange panel.</summary>
         public void Close()
         {

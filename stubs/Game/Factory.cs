@@ -61,9 +61,9 @@ public class CargoTraffic
 
     public int NewBeltComponent(int entityId, int speed)
     {
-        if (beltCursor >= beltPool.Length) Array.Resize(ref beltPool, beltPool.Length * 2);
-        beltPool[beltCursor] = new BeltComponent { id = beltCursor, entityId = entityId, speed = speed };
-        return beltCursor++;
+        int id = Pools.Next(ref beltPool, ref beltCursor);
+        beltPool[id] = new BeltComponent { id = id, entityId = entityId, speed = speed };
+        return id;
     }
 }
 
@@ -74,9 +74,9 @@ public class FactoryStorage
 
     public int NewStorageComponent(int entityId, int size)
     {
-        if (storageCursor >= storagePool.Length) Array.Resize(ref storagePool, storagePool.Length * 2);
-        storagePool[storageCursor] = new StorageComponent(size) { id = storageCursor, entityId = entityId };
-        return storageCursor++;
+        int id = Pools.Next(ref storagePool, ref storageCursor);
+        storagePool[id] = new StorageComponent(size) { id = id, entityId = entityId };
+        return id;
     }
 }
 
@@ -162,14 +162,7 @@ public class PlanetFactory
         RecalculateVeinGroup(groupIndex);
     }
 
-    public int AddEnemy(EnemyData e, int hp)
-    {
-        if (enemyCursor >= enemyPool.Length) Array.Resize(ref enemyPool, enemyPool.Length * 2);
-        e.id = enemyCursor;
-        e.combatStatId = skillSystem.NewStat(hp);
-        enemyPool[enemyCursor] = e;
-        return enemyCursor++;
-    }
+    public int AddEnemy(EnemyData e, int hp) => skillSystem.AddEnemy(ref enemyPool, ref enemyCursor, e, hp);
 
     internal void Export(BinaryWriter w)
     {

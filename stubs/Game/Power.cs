@@ -104,6 +104,16 @@ public class PowerSystemRenderer
     public void RefreshPowerConsumers() { }
 }
 
+/// <summary>The game's pools: slots from 1 up to the cursor, doubled when full.</summary>
+internal static class Pools
+{
+    internal static int Next<T>(ref T[] pool, ref int cursor)
+    {
+        if (cursor >= pool.Length) Array.Resize(ref pool, pool.Length * 2);
+        return cursor++;
+    }
+}
+
 public class PowerSystem
 {
     public PlanetFactory factory;
@@ -124,15 +134,9 @@ public class PowerSystem
         renderer = new PowerSystemRenderer { powerSystem = this };
     }
 
-    private static int Next<T>(ref T[] pool, ref int cursor)
-    {
-        if (cursor >= pool.Length) Array.Resize(ref pool, pool.Length * 2);
-        return cursor++;
-    }
-
     public int NewConsumerComponent(int entityId, long work, long idle)
     {
-        int id = Next(ref consumerPool, ref consumerCursor);
+        int id = Pools.Next(ref consumerPool, ref consumerCursor);
         consumerPool[id] = new PowerConsumerComponent { id = id, entityId = entityId, networkId = 1, workEnergyPerTick = work, idleEnergyPerTick = idle, requiredEnergy = idle };
         return id;
     }
@@ -140,7 +144,7 @@ public class PowerSystem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int NewNodeComponent(int entityId, float cover, float connect)
     {
-        int id = Next(ref nodePool, ref nodeCursor);
+        int id = Pools.Next(ref nodePool, ref nodeCursor);
         nodePool[id] = new PowerNodeComponent
         {
             id = id, entityId = entityId, networkId = 1, coverRadius = cover, connectDistance = connect,
@@ -152,7 +156,7 @@ public class PowerSystem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int NewGeneratorComponent(int entityId, PrefabDesc desc)
     {
-        int id = Next(ref genPool, ref genCursor);
+        int id = Pools.Next(ref genPool, ref genCursor);
         genPool[id] = new PowerGeneratorComponent
         {
             id = id, entityId = entityId, networkId = 1, wind = desc.windForcedPower, geothermal = desc.geothermal,

@@ -132,29 +132,23 @@ public class FactorySystem
 
     internal FactorySystem(PlanetFactory factory) { this.factory = factory; }
 
-    private static int Next<T>(ref T[] pool, ref int cursor)
-    {
-        if (cursor >= pool.Length) Array.Resize(ref pool, pool.Length * 2);
-        return cursor++;
-    }
-
     public int NewAssemblerComponent(int entityId, int speed)
     {
-        int id = Next(ref assemblerPool, ref assemblerCursor);
+        int id = Pools.Next(ref assemblerPool, ref assemblerCursor);
         assemblerPool[id] = new AssemblerComponent { id = id, entityId = entityId, speed = speed };
         return id;
     }
 
     public int NewLabComponent(int entityId, PrefabDesc desc)
     {
-        int id = Next(ref labPool, ref labCursor);
+        int id = Pools.Next(ref labPool, ref labCursor);
         labPool[id] = new LabComponent { id = id, entityId = entityId, researchMode = true, speed = desc.labAssembleSpeed, matrixServed = new int[6] };
         return id;
     }
 
     public int NewInserterComponent(int entityId, PrefabDesc desc)
     {
-        int id = Next(ref inserterPool, ref inserterCursor);
+        int id = Pools.Next(ref inserterPool, ref inserterCursor);
         inserterPool[id] = new InserterComponent
         {
             id = id, entityId = entityId, canStack = desc.inserterCanStack, stackInput = 1,

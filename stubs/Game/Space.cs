@@ -180,7 +180,15 @@ public class SkillSystem
         if (sid > 0) combatStats.buffer[sid].hp -= damage;
     }
 
-    internal int NewStat(int hp) => combatStats.Add(new CombatStat { hp = hp, hpMax = hp });
+    /// <summary>Puts the enemy into a pool with a combat stat of hp.</summary>
+    internal int AddEnemy(ref EnemyData[] pool, ref int cursor, EnemyData e, int hp)
+    {
+        int id = Pools.Next(ref pool, ref cursor);
+        e.id = id;
+        e.combatStatId = combatStats.Add(new CombatStat { hp = hp, hpMax = hp });
+        pool[id] = e;
+        return id;
+    }
 }
 
 /// <summary>A hive of one star: dormant units wait in formation ports until activated.</summary>
@@ -241,14 +249,7 @@ public class SpaceSector
         upos = a.uPos + Maths.QRotateLF(a.uRot, lpos);
     }
 
-    public int AddEnemy(EnemyData e, int hp)
-    {
-        if (enemyCursor >= enemyPool.Length) Array.Resize(ref enemyPool, enemyPool.Length * 2);
-        e.id = enemyCursor;
-        e.combatStatId = skillSystem.NewStat(hp);
-        enemyPool[enemyCursor] = e;
-        return enemyCursor++;
-    }
+    public int AddEnemy(EnemyData e, int hp) => skillSystem.AddEnemy(ref enemyPool, ref enemyCursor, e, hp);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void KillEnemyFinal(int enemyId, ref CombatStat stat)

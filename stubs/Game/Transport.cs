@@ -132,10 +132,10 @@ public class PlanetTransport
     [MethodImpl(MethodImplOptions.NoInlining)]
     public StationComponent NewStationComponent(int _entityId, int _pcId, PrefabDesc _desc)
     {
-        if (stationCursor >= stationPool.Length) Array.Resize(ref stationPool, stationPool.Length * 2);
+        int id = Pools.Next(ref stationPool, ref stationCursor);
         var st = new StationComponent
         {
-            id = stationCursor, entityId = _entityId, isStellar = _desc.isStellarStation,
+            id = id, entityId = _entityId, isStellar = _desc.isStellarStation,
             storage = new StationStore[_desc.stationMaxItemKinds],
             priorityLocks = new StationPriorityLock[_desc.stationMaxItemKinds],
             workDroneDatas = new DroneData[_desc.stationMaxDroneCount],
@@ -144,7 +144,7 @@ public class PlanetTransport
             tripRangeDrones = 0.5, droneDock = 1f,
             deliveryShips = 100, tripRangeShips = 2.4e10, warpEnableDist = 480000.0,
         };
-        stationPool[stationCursor++] = st;
+        stationPool[id] = st;
         RefreshStationTraffic(0);
         return st;
     }
