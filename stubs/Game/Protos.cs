@@ -236,7 +236,7 @@ public class ItemProto : Proto
     }
 }
 
-public enum ERecipeType { None, Smelt, Chemical, Refine, Assemble, Particle, Fractionate = 8, Research = 15 }
+public enum ERecipeType { None, Smelt, Chemical, Refine, Assemble, Particle, Research = 15 }
 
 public class RecipeProto : Proto
 {
@@ -337,9 +337,9 @@ public class ModelProto : Proto
     }
 }
 
-public enum EMinerType { None, Water, Vein, Oil }
+public enum EMinerType { None, Vein }
 
-public enum ETurretType { None, Gatling, Laser, Cannon, Plasma, Missile }
+public enum ETurretType { None, Gatling }
 
 /// <summary>What a building is and does: which components the game gives it and their figures.</summary>
 public class PrefabDesc

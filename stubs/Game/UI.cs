@@ -15,8 +15,6 @@ public class ManualBehaviour : MonoBehaviour
 
     public void _Create() => _OnCreate();
 
-    public void _Update() => _OnUpdate();
-
     public void _Open()
     {
         gameObject.SetActive(true);

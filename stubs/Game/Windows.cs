@@ -44,7 +44,7 @@ public static class StringBuilderUtility
 /// <summary>The game's own button: it answers a click with its data, when its Button is interactable.</summary>
 public class UIButton : MonoBehaviour, IPointerClickHandler
 {
-    public enum ItemTipType { Other, Item, Text, BuildMenu }
+    public enum ItemTipType { Text, BuildMenu }
 
     public struct TipSettings
     {

@@ -214,7 +214,7 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, IntegerNumber, DecimalNumber }
+        public enum ContentType { Standard, IntegerNumber }
 
         public Text textComponent;
         public Graphic placeholder;
@@ -242,10 +242,7 @@ namespace UnityEngine.UI
             foreach (char c in typed)
             {
                 if (characterLimit > 0 && sb.Length >= characterLimit) break;
-                bool ok = contentType == ContentType.Standard
-                          || char.IsDigit(c)
-                          || (c == '-' && sb.Length == 0)
-                          || (c == '.' && contentType == ContentType.DecimalNumber && sb.ToString().IndexOf('.') < 0);
+                bool ok = contentType == ContentType.Standard || char.IsDigit(c) || (c == '-' && sb.Length == 0);
                 if (ok) sb.Append(c);
             }
             return sb.ToString();
