@@ -96,10 +96,10 @@ public class DataPool<T> where T : struct, IPoolElement
 
     public int Add(T item)
     {
-        if (cursor >= buffer.Length) Array.Resize(ref buffer, buffer.Length * 2);
-        item.ID = cursor;
-        buffer[cursor] = item;
-        return cursor++;
+        int id = Pools.Next(ref buffer, ref cursor);
+        item.ID = id;
+        buffer[id] = item;
+        return id;
     }
 }
 
