@@ -73,10 +73,15 @@ namespace PelleRex.Tests
         }
 
         [Fact]
-        public void BlackboxWindowPicksProductsSwitchesMarksRawsCyclesRecipesAndHoldsMachines()
+        public void BlackboxWindowPicksUnlockedProductsSwitchesMarksRawsCyclesRecipesAndHoldsMachines()
         {
+            h.Run("newgame");
             int box = h.Build("超级黑箱超市");
             string picker = Window(h.Run("inspect " + box, "click 选择产物", "screen"), "Item Picker");
+            Assert.DoesNotContain("5002 星际物流运输船", picker);
+            Assert.DoesNotContain("超级", Window(h.Run("click PelleRex.ModPageTab", "screen"), "Item Picker"));
+            Assert.Contains("11505 超级传送带", Window(h.Run("tech 1999", "click 物品", "click PelleRex.ModPageTab", "screen"), "Item Picker"));
+            picker = Window(h.Run("click 物品", "screen"), "Item Picker");
             Assert.Contains("1123 碳纳米管", picker);
             Assert.DoesNotContain("1001 铁矿", picker);
             string w = Window(h.Run("pick 1123", "frame", "screen"), "PelleRexBlackboxPanelBody");

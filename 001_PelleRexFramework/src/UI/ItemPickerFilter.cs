@@ -94,14 +94,14 @@ public static class ItemPickerFilter
             if (protos == null || indices == null) return;
             int currentType = Math.Max(1, CurrentTypeRef(picker));
 
-            // Items whose page is neither 1 nor 2 have no page of their own and show on page 1.
+            // Items stay on their own page (GridIndex / 1000) and only once unlocked.
             var needed = new HashSet<int>();
             foreach (int id in allowed)
             {
                 ItemProto item = id > 0 ? LDB.items.Select(id) : null;
-                if (item == null) continue;
-                int tab = item.GridIndex / 1000;
-                if (tab == currentType || (tab != 1 && tab != 2 && currentType == 1)) needed.Add(id);
+                if (item == null || item.GridIndex / 1000 != currentType) continue;
+                if (GameMain.history != null && !GameMain.history.ItemUnlocked(id)) continue;
+                needed.Add(id);
             }
 
             bool changed = false;
