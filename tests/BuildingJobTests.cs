@@ -102,13 +102,22 @@ namespace PelleRex.Tests
         public void SuperLabResearchesTenTimesFasterFromMatricesItPullsUpToTwenty()
         {
             Power();
-            h.Build("超级研究站");
+            int lab = h.Build("超级研究站");
             h.Run("give 电磁矩阵 50", "frame 61");
             long start = GameMain.history.techStates[1001].hashUploaded;
             h.Run("frame 60");
             Assert.Equal(600, GameMain.history.techStates[1001].hashUploaded - start);
             // 20 at the first top-up, then the one cube research used.
             Assert.Equal(29, GameMain.mainPlayer.package.GetItemCount(6001));
+            // Another entity under the same id on an earlier planet does not decide.
+            var earlier = (PlanetFactory)System.Activator.CreateInstance(typeof(PlanetFactory),
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { 1, new PlanetData { id = 103 } }, null);
+            earlier.entityPool[lab] = new EntityData { id = lab, protoId = 2001 };
+            GameMain.data.factories = new[] { earlier, F };
+            GameMain.data.factoryCount = 2;
+            start = GameMain.history.techStates[1001].hashUploaded;
+            h.Run("frame 60");
+            Assert.Equal(600, GameMain.history.techStates[1001].hashUploaded - start);
         }
 
         [Fact]

@@ -75,6 +75,14 @@ namespace PelleRex.Tests
             Assert.False(BuildingLogic.GetSettings(F, box).WorkOn);
             Assert.Equal(BuildingLogic.BlackboxWorkOff, BuildingLogic.GetBlackboxProgress(F, box, out _, out _, out _, out _));
             h.Run("inspect none");
+            // Choices swapped between two items plan anew.
+            BuildingLogic.SetBlackboxTarget(F, box, 1123);
+            BuildingLogic.SetRecipeChoice(F, box, 1123, 0);
+            BuildingLogic.SetRecipeChoice(F, box, 1119, 1);
+            Assert.Contains(BuildingLogic.DescribeTree(F, box), l => l.ItemId == 1011 && l.Consume > 0);
+            BuildingLogic.SetRecipeChoice(F, box, 1123, 1);
+            BuildingLogic.SetRecipeChoice(F, box, 1119, 0);
+            Assert.Contains(BuildingLogic.DescribeTree(F, box), l => l.ItemId == 1015 && l.Consume > 0);
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace PelleRex.Tests
             string w = Window(h.Run("inspect " + turret, "screen"), "PelleRexTurretWindowBody");
             Assert.Contains("RangeSlider 滑块：3（0~15）", w);
             h.Run("slide RangeSlider 7.5", "click 中继器：关");
+            Assert.Contains("运行 10 MW（含超距附加 7 MW）", Window(h.Run("screen"), "PelleRexTurretWindowBody"));
             BuildingLogic.TurretConfig t = BuildingLogic.GetTurretConfig(F, turret);
             Assert.Equal(7.5f, t.RangeAU);
             Assert.True(t.AttackRelay);
@@ -105,6 +106,11 @@ namespace PelleRex.Tests
             h.Run("click 恢复默认");
             Assert.Empty(BuildingLogic.GetSettings(F, box).Raw);
             Assert.DoesNotContain("配方：", Window(h.Run("click 配方示意 ▲（点击折叠）", "screen"), "PelleRexBlackboxPanelBody"));
+            int other = h.Build("超级黑箱超市");
+            BuildingLogic.SetBlackboxTarget(F, other, 1123);
+            BuildingLogic.SetRecipeChoice(F, other, 1119, 1);
+            w = Window(h.Run("inspect none", "inspect " + other, "click 配方示意 ▼（点开可切配方 / 勾原矿）", "screen"), "PelleRexBlackboxPanelBody");
+            Assert.Contains("[配方：石墨烯（可燃冰） (2/2)]", w);
         }
 
         [Fact]

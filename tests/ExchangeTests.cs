@@ -106,6 +106,8 @@ namespace PelleRex.Tests
             h.Run("give 铁块 140", "click 列表：可购买");
             Assert.Contains("回收 铁块 ×100", h.Run("click Content0/Row0"));
             Assert.Contains("回收 铁块 ×141", h.Run("click Content0/Row0 shift"));
+            h.Run("give 铁块 50", "key K", "key K", "give 铁块 20", "key K", "key K");
+            Assert.Contains("回收 铁块 ×70", h.Run("click Content0/Row0 shift"));
             h.Run("click 列表：我的物品");
         }
 

@@ -255,8 +255,8 @@ namespace PelleRex.Framework.Diagnostics
                 b0.AppendLine(label);
             }
             double seconds = node.DisplaySeconds();
-            // Values under 2.5e-7 s (0.00025 ms) would print as 0.000, so a dash is shown instead.
-            if (seconds >= 2.5e-7)
+            // Values under 5e-7 s (0.0005 ms) would print as 0.000, so a dash is shown instead.
+            if (seconds >= 5e-7)
             {
                 b1.AppendFormat("{0:0.000} ms\r\n", seconds * 1000d);
             }

@@ -575,8 +575,7 @@ namespace PelleRex.Exchange.UI
         {
             float y = -index * RowHeight;
             // itemId and held are captured when the row is created. StyleRow changes the shown
-            // count but not this value; a sale in sell mode rebuilds all rows (DoTrade), which
-            // captures it again.
+            // count but not this value, so OnRowClick reads the held count again in sell mode.
             Text row = UiFactory.MakeButton("Row" + index, col.content, 0f, y, ColumnWidth, 28f, "", () => OnRowClick(itemId, held));
             row.fontSize = 12;
             row.alignment = TextAnchor.MiddleLeft;
@@ -614,6 +613,8 @@ namespace PelleRex.Exchange.UI
             bool bulk = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             if (sellMode)
             {
+                Player player = GameMain.mainPlayer;
+                held = player != null && player.package != null ? player.package.GetItemCount(itemId) : 0;
                 int stack = TradeService.StackSizeOf(itemId);
                 // A plain click sells up to one stack, Shift sells everything held. With stack 100
                 // and held 250: click → 100, Shift → 250. A stack size of 0 or less falls back to

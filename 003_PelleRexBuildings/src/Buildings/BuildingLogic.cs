@@ -90,7 +90,7 @@ namespace PelleRex.Buildings.Buildings
             public readonly HashSet<int> Raw = new HashSet<int>();
             public bool WorkOn = true;
             public bool LogisticsOn;
-            public int Signature;
+            public int Signature = 17;   // what Rehash gives with no choices and no raws
             /// <summary>
             /// The signature covers only recipe choices and raw marks. WorkOn and LogisticsOn are
             /// left out, so toggling them neither changes the tree cache key nor cancels a running
@@ -101,7 +101,7 @@ namespace PelleRex.Buildings.Buildings
                 int h = 17;
                 // Terms are added, not chained, so the result does not depend on dictionary or set
                 // enumeration order. Equal contents always give an equal signature.
-                foreach (KeyValuePair<int, int> c in RecipeChoice) h += c.Key * 73856093 + c.Value * 19349663;
+                foreach (KeyValuePair<int, int> c in RecipeChoice) h += (c.Key * 73856093) ^ (c.Value * 19349663);
                 foreach (int r in Raw) h += r * 83492791;
                 Signature = h;
             }

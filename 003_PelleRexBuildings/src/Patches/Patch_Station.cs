@@ -39,15 +39,15 @@ namespace PelleRex.Buildings.Patches
             if (entityId <= 0) return false;
             GameData d = GameMain.data;
             if (d == null || d.factories == null) return false;
-            // The entity ID is looked up in the first factory whose slot holds an entity with that
-            // ID; that factory decides the result.
+            // The entity ID is looked up in the first factory whose slot holds a lab entity with
+            // that ID and this lab's id; that factory decides the result.
             for (int i = 0; i < d.factoryCount; i++)
             {
                 PlanetFactory f = d.factories[i];
                 if (f == null || f.entityPool == null) continue;
                 if (entityId >= f.entityPool.Length) continue;
                 ref EntityData e = ref f.entityPool[entityId];
-                if (e.id != entityId) continue;
+                if (e.id != entityId || e.labId != lab.id) continue;
                 return e.protoId == Protos.ProtoInjector.SuperLab;
             }
             return false;

@@ -66,10 +66,15 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
             return;
         }
         // This must be compared before Refresh, because Refresh overwrites lastTarget with the
-        // current target and rebuilds the list.
+        // current target and rebuilds the list. With the same target, Refresh would keep the rows
+        // of the building shown before, so they are rebuilt here.
         if (lastTarget != BuildingLogic.GetBlackboxTarget(f, id))
         {
             expanded = true;   // 换了目标默认展开，看清这次排的是啥
+        }
+        else
+        {
+            RebuildList();
         }
         Refresh();
         ApplyHeight();
@@ -226,6 +231,7 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
         catch (Exception e)
         {
             Plugin.Log.LogError("[EasyBuildings] 构建黑箱超市面板失败：" + e);
+            if (root != null) Destroy(root);
             root = null;
         }
     }

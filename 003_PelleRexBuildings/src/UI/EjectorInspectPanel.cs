@@ -255,8 +255,9 @@ internal class EjectorPanel : MonoBehaviour
         catch (System.Exception e)
         {
             Plugin.Log.LogError("[EasyBuildings] 构建发射器面板失败：" + e);
-            // Clearing root makes a partly built panel count as absent, so Opened stays false and
-            // Open never shows it.
+            // A partly built panel is destroyed, and clearing root makes it count as absent, so
+            // Opened stays false and Open never shows it.
+            if (root != null) Destroy(root);
             root = null;
         }
     }

@@ -144,6 +144,7 @@ internal class EjectorPanel : MonoBehaviour, IInspectPanel
         catch (Exception e)
         {
             Plugin.Log.LogError("[EasyBuildings] 构建发射器面板失败：" + e);
+            if (root != null) Destroy(root);
             root = null;
         }
     }

@@ -172,6 +172,7 @@ internal class MinerPanel : MonoBehaviour
         catch (System.Exception e)
         {
             Plugin.Log.LogError("[EasyBuildings] 构建采矿机面板失败：" + e);
+            if (root != null) Destroy(root);
             root = null;
         }
     }

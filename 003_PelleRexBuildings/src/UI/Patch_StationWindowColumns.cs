@@ -80,8 +80,7 @@ namespace PelleRex.Buildings.UI
                     if (win.sizeDelta.x != _originalWidth) win.sizeDelta = new Vector2(_originalWidth, win.sizeDelta.y);
                     // Vein collectors are skipped when restoring the single column, and so is the
                     // case of no station.
-                    if (_wasBlackbox && station != null && !station.isVeinCollector) LayoutVertical(slots);
-                    _wasBlackbox = false;
+                    if (_wasBlackbox && station != null && !station.isVeinCollector) { LayoutVertical(slots); _wasBlackbox = false; }
                 }
             }
             catch (Exception ex)

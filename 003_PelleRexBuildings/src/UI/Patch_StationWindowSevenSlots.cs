@@ -63,8 +63,8 @@ namespace PelleRex.Buildings.UI
         private static float _originalWidth = -1f;
 
         /// <summary>
-        /// The vertical layout is restored only when leaving a blackbox station. Vein collectors
-        /// are left as they are.
+        /// The vertical layout is restored at the first station after a blackbox one that is not a
+        /// vein collector. Vein collectors are left as they are and keep the flag set.
         /// </summary>
         private static bool _wasBlackbox;
 
@@ -89,8 +89,8 @@ namespace PelleRex.Buildings.UI
                     if (_wasBlackbox && station != null && !station.isVeinCollector)
                     {
                         LayoutVertical(slots);
+                        _wasBlackbox = false;
                     }
-                    _wasBlackbox = false;
                     return;
                 }
 

@@ -102,8 +102,10 @@ namespace PelleRex.Buildings.UI {
                 RefreshToggles(tc.AttackRelay, false);
             }
             // State is filled before showing, so the panel never appears for one frame with stale
-            // or empty text; RefreshState may also close it when the entity is invalid.
+            // or empty text; RefreshState may also close it when the entity is invalid, and then it
+            // stays hidden.
             RefreshState();
+            if (entityId <= 0) return;
             root.SetActive(true);
             // 打开时置于最前
             UiFocus.BringToFront(root);
@@ -197,6 +199,7 @@ namespace PelleRex.Buildings.UI {
                 Plugin.Log.LogError("[EasyBuildings] 构建炮台面板失败：" + ex);
                 // A null root marks the build as failed, which makes Opened false and Open a
                 // no-op.
+                if (root != null) Destroy(root);
                 root = null;
             }
         }
@@ -342,7 +345,7 @@ namespace PelleRex.Buildings.UI {
                 stateText.text = string.Format(
                     "{0}\n运行 {1:0} MW（含超距附加 {2:0} MW），待机 {3:0} kW；超过 1 AU 后每 AU 额外 1 MW。\n每 {4:0.##} 秒造成 {5} 点爆炸伤害（享受爆炸 + 能量科技加成），落点 {6:0} m 内全额伤害。\n只攻击地面敌人与黑雾中继器；太空单位请用「{7}」。\n连续 3 秒检测不到目标后，检测间隔降到 1 分钟一次。",
                     grid,
-                    3f, extraW / 1e6f,
+                    3f + extraW / 1e6f, extraW / 1e6f,
                     100f,
                     0.25f,
                     500,

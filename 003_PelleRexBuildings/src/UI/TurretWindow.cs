@@ -131,6 +131,7 @@ namespace PelleRex.Buildings.UI
             {
                 Plugin.Log.LogError("[EasyBuildings] 构建炮台面板失败：" + ex);
                 // A null root makes Open return early and Opened report false.
+                if (root != null) Destroy(root);
                 root = null;
             }
         }
@@ -261,7 +262,7 @@ namespace PelleRex.Buildings.UI
             // maximum gives 14 MW.
             long extraWatts = extraMw > 0f ? (long)System.Math.Ceiling(extraMw) * 1_000_000L : 0L;
             stateText.text = $"{power}\n" +
-                $"运行 3 MW（含超距附加 {extraWatts / 1_000_000f:0} MW），待机 100 kW；超过 1 AU 后每 AU 额外 1 MW。\n" +
+                $"运行 {3 + extraWatts / 1_000_000f:0} MW（含超距附加 {extraWatts / 1_000_000f:0} MW），待机 100 kW；超过 1 AU 后每 AU 额外 1 MW。\n" +
                 "每 0.25 秒造成 500 点爆炸伤害（享受爆炸 + 能量科技加成），落点 75 m 内全额伤害。\n" +
                 "只攻击地面敌人与黑雾中继器；太空单位请用「太空超级防卫站」。\n" +
                 "连续 3 秒检测不到目标后，检测间隔降到 1 分钟一次。";
