@@ -574,9 +574,9 @@ namespace PelleRex.Exchange.UI
         private void CreateRow(Column col, int index, int itemId, int held)
         {
             float y = -index * RowHeight;
-            // itemId and held are captured when the row is created. StyleRow changes the shown
-            // count but not this value, so OnRowClick reads the held count again in sell mode.
-            Text row = UiFactory.MakeButton("Row" + index, col.content, 0f, y, ColumnWidth, 28f, "", () => OnRowClick(itemId, held));
+            // Only itemId is captured: StyleRow changes the shown count in place, so OnRowClick
+            // reads the held count at click time.
+            Text row = UiFactory.MakeButton("Row" + index, col.content, 0f, y, ColumnWidth, 28f, "", () => OnRowClick(itemId));
             row.fontSize = 12;
             row.alignment = TextAnchor.MiddleLeft;
             // MakeButton returns the label Text, so its parent is the button's own object, which
@@ -608,13 +608,13 @@ namespace PelleRex.Exchange.UI
             StyleRow(go.gameObject, itemId, held);
         }
 
-        private void OnRowClick(int itemId, int held)
+        private void OnRowClick(int itemId)
         {
             bool bulk = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             if (sellMode)
             {
                 Player player = GameMain.mainPlayer;
-                held = player != null && player.package != null ? player.package.GetItemCount(itemId) : 0;
+                int held = player != null && player.package != null ? player.package.GetItemCount(itemId) : 0;
                 int stack = TradeService.StackSizeOf(itemId);
                 // A plain click sells up to one stack, Shift sells everything held. With stack 100
                 // and held 250: click → 100, Shift → 250. A stack size of 0 or less falls back to
