@@ -33,10 +33,10 @@ namespace PelleRex.Framework.Diagnostics
         {
             try
             {
-                long test = PerformanceCounter.Frequency;
-                if (test > 0L)
+                long gameFrequency = PerformanceCounter.Frequency;
+                if (gameFrequency > 0L)
                 {
-                    frequency = test;
+                    frequency = gameFrequency;
                     useGameCounter = true;
                 }
             }
@@ -107,7 +107,7 @@ namespace PelleRex.Framework.Diagnostics
                     if (warn != null) warn("[EasyFramework] 性能面板统计：找不到 UIPerformancePanel.RefreshCpuStatTexts，已跳过");
                     return false;
                 }
-                Harmony probe = new Harmony(HarmonyId);
+                Harmony harmony = new Harmony(HarmonyId);
                 Patches patches = Harmony.GetPatchInfo(target);
                 // The installed flag belongs to this loaded copy of the class, but Harmony patches
                 // apply to the whole process. Checking the postfix owner stops a second copy from
@@ -124,7 +124,7 @@ namespace PelleRex.Framework.Diagnostics
                         }
                     }
                 }
-                probe.CreateClassProcessor(typeof(ModProfilerPatches)).Patch();
+                harmony.CreateClassProcessor(typeof(ModProfilerPatches)).Patch();
                 installed = true;
                 if (info != null) info("[EasyFramework] 性能面板统计补丁已安装（" + HarmonyId + "）");
                 return true;
@@ -206,9 +206,9 @@ namespace PelleRex.Framework.Diagnostics
                 ? PerformanceMonitor.totalTimeCostsShowingComplete
                 : PerformanceMonitor.totalTimeCostsShowing;
 
-            StringBuilder l = new StringBuilder(512);
-            StringBuilder m = new StringBuilder(256);
-            StringBuilder r = new StringBuilder(256);
+            StringBuilder left = new StringBuilder(512);
+            StringBuilder mid = new StringBuilder(256);
+            StringBuilder right = new StringBuilder(256);
             bool any = false;
             for (int i = 0; i < Modules.Count; i++)
             {
@@ -221,65 +221,65 @@ namespace PelleRex.Framework.Diagnostics
                 // Every visible row adds exactly one line to each of the three columns, and so
                 // does every nested row in AppendRow. This keeps name, ms and % on the same line.
                 // The leading blank line keeps the first row off the game's last line.
-                l.AppendLine();
-                m.AppendLine();
-                r.AppendLine();
-                AppendRow(node, l, m, r, total);
+                left.AppendLine();
+                mid.AppendLine();
+                right.AppendLine();
+                AppendRow(node, left, mid, right, total);
             }
             if (!any)
             {
                 return;
             }
 
-            leftText.text += l;
-            midText.text += m;
-            rightText.text += r;
+            leftText.text += left;
+            midText.text += mid;
+            rightText.text += right;
             // The content area is resized to the new text height so the appended rows can be
             // scrolled into view.
             content.sizeDelta = new Vector2(content.sizeDelta.x, leftText.preferredHeight - 10f);
         }
 
-        private static void AppendRow(ProfilerNode node, StringBuilder b0, StringBuilder b1, StringBuilder b2, double total)
+        private static void AppendRow(ProfilerNode node, StringBuilder left, StringBuilder mid, StringBuilder right, double total)
         {
             string label = Localization.Translate(node.Name);
             if (node.Level == 1)
             {
-                b0.Append("  · ").Append(label).AppendLine();
+                left.Append("  · ").Append(label).AppendLine();
             }
             else if (node.Level >= 2)
             {
-                b0.Append("    - ").Append(label).AppendLine();
+                left.Append("    - ").Append(label).AppendLine();
             }
             else
             {
-                b0.AppendLine(label);
+                left.AppendLine(label);
             }
             double seconds = node.DisplaySeconds();
             // Values under 5e-7 s (0.0005 ms) would print as 0.000, so a dash is shown instead.
             if (seconds >= 5e-7)
             {
-                b1.AppendFormat("{0:0.000} ms\r\n", seconds * 1000d);
+                mid.AppendFormat("{0:0.000} ms\r\n", seconds * 1000d);
             }
             else
             {
-                b1.AppendLine("-");
+                mid.AppendLine("-");
             }
             // A near-zero total would give an infinite or meaningless share, so the cell is left
             // blank. It still takes one line.
             if (total < 1e-8)
             {
-                b2.AppendLine();
+                right.AppendLine();
             }
             else
             {
-                b2.AppendFormat("{0:0.00} %\r\n", seconds / total * 100d);
+                right.AppendFormat("{0:0.00} %\r\n", seconds / total * 100d);
             }
             IReadOnlyList<ProfilerNode> children = node.Children;
             for (int c = 0; c < children.Count; c++)
             {
                 if (children[c].IsVisible)
                 {
-                    AppendRow(children[c], b0, b1, b2, total);
+                    AppendRow(children[c], left, mid, right, total);
                 }
             }
         }

@@ -135,8 +135,8 @@ public sealed class RecipeSolver
                 }
 
                 Flows(runs, out produced, out consumed);
-                long short_ = consumed[item] - produced.GetValueOrDefault(item);
-                if (short_ <= 0)
+                long shortfall = consumed[item] - produced.GetValueOrDefault(item);
+                if (shortfall <= 0)
                 {
                     continue;
                 }
@@ -147,7 +147,7 @@ public sealed class RecipeSolver
                     continue;
                 }
 
-                long add = (short_ + per - 1) / per;
+                long add = (shortfall + per - 1) / per;
                 AddRuns(runs, r, add);
                 if (Kinds(runs, target) > MaxKinds)
                 {
