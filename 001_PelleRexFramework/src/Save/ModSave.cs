@@ -254,7 +254,7 @@ public static class ModSave
 
         string path = SidecarPath(dsvPath);
 
-        // ★ 目标 namespace 内的模组块
+        // 目标 namespace 内的模组块
         List<Entry> targets = new List<Entry>();
         for (int i = 0; i < Entries.Count; i++)
         {
@@ -265,7 +265,7 @@ public static class ModSave
             }
         }
 
-        // ★ 旧文件里不是这次目标的块原样带过来（第二个 Mod 不会抹掉第一个的数据）。
+        // 旧文件里不是这次目标的块原样带过来（第二个 Mod 不会抹掉第一个的数据）。
         // 版本比当前注册更新的块也原样保留，不做降级重写。
         List<SidecarChunk> carried = new List<SidecarChunk>();
         int preserved = 0;
@@ -374,7 +374,7 @@ public static class ModSave
 
             string id = entry.Namespace + "/" + sidecar.IdText;
 
-            // ★ 比当前支持版本更新的数据块直接跳过
+            // 比当前支持版本更新的数据块直接跳过
             if (sidecar.Version > entry.Chunk.Version)
             {
                 LogWarn("[ModSave] 跳过版本过新的数据块 " + id + " v" + sidecar.Version +
@@ -413,7 +413,7 @@ public static class ModSave
         return restored > 0;
     }
 
-    // ★ 旧格式旁车的块没有命名空间，只能在 id 全局唯一时按 id 匹配。
+    // 旧格式旁车的块没有命名空间，只能在 id 全局唯一时按 id 匹配。
     private static Entry Resolve(SidecarChunk chunk, byte format)
     {
         if (format >= 2)

@@ -89,7 +89,7 @@ public class UiDrag : MonoBehaviour
         return true;
     }
 
-    private void ClampInsideParent()                                                      // ★ 整窗夹在父节点内，防甩出屏幕
+    private void ClampInsideParent()                                                      // 整窗夹在父节点内，防甩出屏幕
     {
         var pr = parentRt.rect;
         var size = target.rect.size;
@@ -118,9 +118,9 @@ public class UiDrag : MonoBehaviour
             if (pr.height > size.y + 8f)
             {
                 // Same computation on the vertical axis, measured from the parent's lower edge.
-                var top = anchorMin.y * pr.height + pos.y - pivot.y * size.y;
-                var clamped = Mathf.Clamp(top, 2f, pr.height - size.y - 2f);
-                pos.y += clamped - top;
+                var bottom = anchorMin.y * pr.height + pos.y - pivot.y * size.y;
+                var clamped = Mathf.Clamp(bottom, 2f, pr.height - size.y - 2f);
+                pos.y += clamped - bottom;
             }
         }
 

@@ -61,7 +61,7 @@ public static class UiFactory
         }
     }
 
-    // ★ 整条链路只用这一个相机：指针取射线、点落不落在控件里、都第五参数传进去。
+    // 整条链路只用这一个相机：指针取射线、点落不落在控件里、都第五参数传进去。
     // Overlay 给 null（标准约定）；Camera 和 WorldSpace 取 Canvas 的机位。
     public static Camera CanvasCamera(Component ui)
     {
@@ -219,9 +219,8 @@ public static class UiFactory
         input.characterLimit = 7;
         input.text = "";
 
-        var rtf = rt;
-        rtf.anchorMin = new Vector2(0.0f, 1.0f);
-        rtf.anchorMax = new Vector2(0.0f, 1.0f);
+        rt.anchorMin = new Vector2(0.0f, 1.0f);
+        rt.anchorMax = new Vector2(0.0f, 1.0f);
         return input;
     }
 
