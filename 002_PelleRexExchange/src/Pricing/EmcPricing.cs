@@ -51,7 +51,7 @@ public static class EmcPricing
     /// <summary>
     /// Sums past this bound count as unpriced, the same headroom the purchase statistics use.
     /// </summary>
-    private const long MaxCost = 144115188075855871L;
+    internal const long MaxCost = 144115188075855871L;
 
     // 推算最多迭代的轮数：每轮至少多定出一层配方的价格。
     private const int MaxPasses = 64;

@@ -389,7 +389,7 @@ internal static class EmcStatistics
                 cost += unit * need;
                 // Overflow wraps the sum negative; the upper limit also leaves headroom before
                 // that happens. Either way the recipe is treated as unpriced.
-                if (cost < 0 || cost > 144115188075855871L)
+                if (cost < 0 || cost > EmcPricing.MaxCost)
                 {
                     priced = false;
                     break;

@@ -27,7 +27,7 @@ public struct TradeResult
 /// </summary>
 public static class TradeService
 {
-    private const int SandItemId = 1099;
+    private const int SandItemId = EmcPricing.SandItemId;
 
     private static Player Me => GameMain.mainPlayer;
 
@@ -169,12 +169,12 @@ public static class TradeService
         }
         // The price is read before the IsPriced check, but it is used only after that check
         // passes.
-        long sell24 = EmcPricing.Table.Get(SandItemId);
+        long unit = EmcPricing.Table.Get(SandItemId);
         if (!EmcPricing.Table.IsPriced(SandItemId))
         {
             return TradeResult.Fail("沙土没有 EMC 价");
         }
-        long milli = held * sell24;
+        long milli = held * unit;
         // Sand is cleared before crediting; the count already read is what gets paid.
         player.SetSandCount(0, ESandSource.Player);
         EmcAccount.Add(milli);
@@ -316,7 +316,7 @@ public static class TradeService
         if (AllUnlocked)
         {
             // Scans the same ID range as the save limit, 1 to 11999.
-            for (int id = 1; id < 12000; id++)
+            for (int id = 1; id <= EmcTable.MaxId; id++)
             {
                 if (t.IsPriced(id) && t.IsTradeable(id))
                 {
