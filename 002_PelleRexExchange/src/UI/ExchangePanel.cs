@@ -305,9 +305,9 @@ namespace PelleRex.Exchange.UI
             col.label.text = label;
 
             col.viewport = UiFactory.Place(UiFactory.NewRect("Viewport" + index, root.transform, ColumnWidth, ViewHeight), x, -ViewTop, ColumnWidth, ViewHeight);
-            Image mask = col.viewport.gameObject.AddComponent<Image>();
-            mask.color = new Color(0f, 0f, 0f, 0.18f);
-            mask.raycastTarget = true;
+            Image backdrop = col.viewport.gameObject.AddComponent<Image>();
+            backdrop.color = new Color(0f, 0f, 0f, 0.18f);
+            backdrop.raycastTarget = true;
             col.viewport.gameObject.AddComponent<RectMask2D>();
 
             // Top-left pivot and anchor: rows placed at y = −index × RowHeight stack downward, and
@@ -581,11 +581,11 @@ namespace PelleRex.Exchange.UI
             row.alignment = TextAnchor.MiddleLeft;
             // MakeButton returns the label Text, so its parent is the button's own object, which
             // holds the Button and the row children.
-            RectTransform go = (RectTransform)row.transform.parent;
-            col.rows.Add(go.gameObject);
+            RectTransform rowRt = (RectTransform)row.transform.parent;
+            col.rows.Add(rowRt.gameObject);
             col.items.Add(itemId);
             // Cached so SetInteractable needs no per-toggle GetComponentInChildren across every row.
-            Button rowBtn = go.GetComponent<Button>();
+            Button rowBtn = rowRt.GetComponent<Button>();
             if (rowBtn != null)
             {
                 rowBtn.targetGraphic.color = RowColor;
@@ -598,14 +598,14 @@ namespace PelleRex.Exchange.UI
             // Item icon inside the row, when the proto has one.
             ItemProto proto = LDB.items.Select(itemId);
             if (proto != null && proto.iconSprite != null)
-                UiFactory.MakeImage("Icon", go, 2f, -3f, 24f, 24f, Color.white, proto.iconSprite);
+                UiFactory.MakeImage("Icon", rowRt, 2f, -3f, 24f, 24f, Color.white, proto.iconSprite);
 
             // The name starts at x=30, just past the 24 px icon drawn at x=2.
-            UiFactory.MakeText("Name", go, RowHeight, 0f, 166f, 28f, 12, TextAnchor.MiddleLeft);
-            Text price = UiFactory.MakeText("Price", go, 198f, 0f, 88f, 28f, 11, TextAnchor.MiddleRight);
+            UiFactory.MakeText("Name", rowRt, RowHeight, 0f, 166f, 28f, 12, TextAnchor.MiddleLeft);
+            Text price = UiFactory.MakeText("Price", rowRt, 198f, 0f, 88f, 28f, 11, TextAnchor.MiddleRight);
             price.color = PriceColor;
 
-            StyleRow(go.gameObject, itemId, held);
+            StyleRow(rowRt.gameObject, itemId, held);
         }
 
         private void OnRowClick(int itemId)
@@ -702,9 +702,9 @@ namespace PelleRex.Exchange.UI
                 Warn("EMC 不足：现有 " + EmcAccount.BalanceText);
                 return 0;
             }
-            // Item 1099 is limited by money alone; every other item is also capped by free bag
+            // Sand is limited by money alone; every other item is also capped by free bag
             // space.
-            long bySpace = itemId == 1099 ? byMoney : FreeSpaceFor(itemId);
+            long bySpace = itemId == EmcPricing.SandItemId ? byMoney : FreeSpaceFor(itemId);
             long max = Math.Min(byMoney, bySpace);
             if (max <= 0L)
             {

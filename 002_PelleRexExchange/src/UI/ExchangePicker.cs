@@ -72,9 +72,9 @@ internal static class Patch_ExchangePickerFilter
         }
         try
         {
-            ItemProto[] full = ProtoArrayRef.Invoke(__instance);
+            ItemProto[] protos = ProtoArrayRef.Invoke(__instance);
             uint[] indices = IndexArrayRef.Invoke(__instance);
-            if (full == null || indices == null)
+            if (protos == null || indices == null)
             {
                 return;
             }
@@ -115,9 +115,9 @@ internal static class Patch_ExchangePickerFilter
             HashSet<int> present = new();
             // Both arrays are walked only up to the shorter length, so a mismatch never indexes
             // past either.
-            for (int i = 0; i < full.Length && i < indices.Length; i++)
+            for (int i = 0; i < protos.Length && i < indices.Length; i++)
             {
-                ItemProto p = full[i];
+                ItemProto p = protos[i];
                 if (p == null)
                 {
                     continue;
@@ -129,7 +129,7 @@ internal static class Patch_ExchangePickerFilter
                 }
                 // A slot is free only when both its proto and its icon index are cleared; the fill
                 // loop below tests for exactly that pair.
-                full[i] = null;
+                protos[i] = null;
                 indices[i] = 0;
                 changed = true;
             }
@@ -154,9 +154,9 @@ internal static class Patch_ExchangePickerFilter
                     int freeSlot = -1;
                     // The search restarts from slot 0 for each item; slots filled in earlier
                     // passes are no longer free.
-                    for (int i = 0; i < full.Length && i < indices.Length; i++)
+                    for (int i = 0; i < protos.Length && i < indices.Length; i++)
                     {
-                        if (full[i] == null && indices[i] == 0)
+                        if (protos[i] == null && indices[i] == 0)
                         {
                             freeSlot = i;
                             break;
@@ -171,7 +171,7 @@ internal static class Patch_ExchangePickerFilter
                     ItemProto add = LDB.items.Select(id);
                     if (add != null)
                     {
-                        full[freeSlot] = add;
+                        protos[freeSlot] = add;
                         indices[freeSlot] = iconId;
                         present.Add(id);
                         changed = true;
