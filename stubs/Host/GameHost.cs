@@ -189,7 +189,7 @@ namespace Host
             }
             Input.SetMouseButton(0, false);
             Frames(1);
-            Console.WriteLine("位置 " + (Vector2)rt.WorldRect().center);
+            Console.WriteLine("位置 " + rt.WorldRect().center);
         }
 
         private void Type(string field, string text)

@@ -369,7 +369,7 @@ namespace UnityEngine
 
         public override Vector3 localPosition
         {
-            get => (Vector3)(ReferencePoint + anchoredV);
+            get => ReferencePoint + anchoredV;
             set => anchoredV = (Vector2)value - ReferencePoint;
         }
 
