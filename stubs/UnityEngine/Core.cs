@@ -126,7 +126,7 @@ namespace UnityEngine
         {
             if (type == typeof(RectTransform))
             {
-                if (transform is RectTransform rt0) return rt0;
+                if (transform is RectTransform existing) return existing;
                 var rt = new RectTransform { go = this };
                 transform.MoveTo(rt);
                 components[0] = rt;
