@@ -24,39 +24,39 @@ namespace Host
             Root = Path.GetFullPath(root);
             commands = new Dictionary<string, Action<string[], string>>
             {
-                ["frame"] = (a, _) => Frames(a.Length > 0 ? int.Parse(a[0]) : 1),
-                ["key"] = (a, _) => Key(a[0], a.Length > 1 ? a[1] : null),
-                ["click"] = (a, _) => Click(a),
-                ["drag"] = (a, _) => Drag(a),
-                ["type"] = (a, rest) => Type(a[0], rest.Substring(rest.IndexOf(a[0], StringComparison.Ordinal) + a[0].Length).Trim()),
-                ["screen"] = (a, _) => Screen(),
-                ["give"] = (a, _) => Give(a),
-                ["hand"] = (a, _) => { GameMain.mainPlayer.SetHandItems(ItemId(a[0]), int.Parse(a[1]), 0); Player(); },
-                ["sand"] = (a, _) => { GameMain.mainPlayer.SetSandCount(long.Parse(a[0]), ESandSource.Player); Player(); },
-                ["player"] = (a, _) => Player(),
-                ["stats"] = (a, _) => Stats(),
-                ["picker"] = (a, _) => OpenPicker(a.Length > 0 && a[0] == "recipe"),
-                ["pick"] = (a, _) => Pick(int.TryParse(a[0], out int n) ? n : ItemId(a[0])),
-                ["save"] = (a, _) => GameSave.SaveCurrentGame(a[0]),
-                ["load"] = (a, _) => GameSave.LoadCurrentGame(a[0]),
-                ["newgame"] = (a, _) => { GameMain.NewGame(); builds = 0; Console.WriteLine("[游戏] 新游戏"); },
-                ["profiler"] = (a, _) => Profiler(a.Length == 0 || a[0] != "off"),
-                ["tech"] = (a, _) => GameMain.history.UnlockTech(int.Parse(a[0])),
-                ["menu"] = (a, _) => Menu(int.Parse(a[0])),
-                ["build"] = (a, _) => Build(a),
-                ["demolish"] = (a, _) => Demolish(Entity(a[0])),
-                ["entity"] = (a, _) => Console.Write(World.Describe(Factory, Entity(a[0]))),
-                ["veins"] = (a, _) => Console.Write(World.Veins(Factory)),
-                ["enemy"] = (a, _) => Console.Write(a.Length == 0 ? World.Enemies() : World.AddEnemy(Factory, a[0], int.Parse(a[1]), a.Length > 2 ? float.Parse(a[2]) : -1f)),
-                ["inspect"] = (a, _) => UIRoot.instance.uiGame.OnPlayerInspecteeChange(a[0] == "none" ? EObjectType.None : EObjectType.Entity, a[0] == "none" ? 0 : Entity(a[0])),
-                ["station"] = (a, _) => UIRoot.instance.uiGame.stationWindow.OpenStation(Factory, Component(a[0], e => e.stationId)),
-                ["assembler"] = (a, _) => UIRoot.instance.uiGame.assemblerWindow.OpenAssembler(Factory, Component(a[0], e => e.assemblerId)),
-                ["replicator"] = (a, _) => UIRoot.instance.uiGame.replicator._Open(),
-                ["slide"] = (a, _) => Slide(a[0], float.Parse(a[1])),
-                ["blueprint"] = (a, _) => Copy(a),
-                ["paste"] = (a, _) => Paste(),
-                ["leave"] = (a, _) => { GameMain.mainPlayer.LeavePlanet(); Console.WriteLine("[游戏] 离开星球"); },
-                ["land"] = (a, _) => { GameMain.mainPlayer.ArrivePlanet(GameMain.data.factories[0]); Console.WriteLine("[游戏] 降落母星"); },
+                ["frame"] = (args, _) => Frames(args.Length > 0 ? int.Parse(args[0]) : 1),
+                ["key"] = (args, _) => Key(args[0], args.Length > 1 ? args[1] : null),
+                ["click"] = (args, _) => Click(args),
+                ["drag"] = (args, _) => Drag(args),
+                ["type"] = (args, rest) => Type(args[0], rest.Substring(rest.IndexOf(args[0], StringComparison.Ordinal) + args[0].Length).Trim()),
+                ["screen"] = (args, _) => Screen(),
+                ["give"] = (args, _) => Give(args),
+                ["hand"] = (args, _) => { GameMain.mainPlayer.SetHandItems(ItemId(args[0]), int.Parse(args[1]), 0); Player(); },
+                ["sand"] = (args, _) => { GameMain.mainPlayer.SetSandCount(long.Parse(args[0]), ESandSource.Player); Player(); },
+                ["player"] = (args, _) => Player(),
+                ["stats"] = (args, _) => Stats(),
+                ["picker"] = (args, _) => OpenPicker(args.Length > 0 && args[0] == "recipe"),
+                ["pick"] = (args, _) => Pick(int.TryParse(args[0], out int n) ? n : ItemId(args[0])),
+                ["save"] = (args, _) => GameSave.SaveCurrentGame(args[0]),
+                ["load"] = (args, _) => GameSave.LoadCurrentGame(args[0]),
+                ["newgame"] = (args, _) => { GameMain.NewGame(); builds = 0; Console.WriteLine("[游戏] 新游戏"); },
+                ["profiler"] = (args, _) => Profiler(args.Length == 0 || args[0] != "off"),
+                ["tech"] = (args, _) => GameMain.history.UnlockTech(int.Parse(args[0])),
+                ["menu"] = (args, _) => Menu(int.Parse(args[0])),
+                ["build"] = (args, _) => Build(args),
+                ["demolish"] = (args, _) => Demolish(Entity(args[0])),
+                ["entity"] = (args, _) => Console.Write(World.Describe(Factory, Entity(args[0]))),
+                ["veins"] = (args, _) => Console.Write(World.Veins(Factory)),
+                ["enemy"] = (args, _) => Console.Write(args.Length == 0 ? World.Enemies() : World.AddEnemy(Factory, args[0], int.Parse(args[1]), args.Length > 2 ? float.Parse(args[2]) : -1f)),
+                ["inspect"] = (args, _) => UIRoot.instance.uiGame.OnPlayerInspecteeChange(args[0] == "none" ? EObjectType.None : EObjectType.Entity, args[0] == "none" ? 0 : Entity(args[0])),
+                ["station"] = (args, _) => UIRoot.instance.uiGame.stationWindow.OpenStation(Factory, Component(args[0], e => e.stationId)),
+                ["assembler"] = (args, _) => UIRoot.instance.uiGame.assemblerWindow.OpenAssembler(Factory, Component(args[0], e => e.assemblerId)),
+                ["replicator"] = (args, _) => UIRoot.instance.uiGame.replicator._Open(),
+                ["slide"] = (args, _) => Slide(args[0], float.Parse(args[1])),
+                ["blueprint"] = (args, _) => Copy(args),
+                ["paste"] = (args, _) => Paste(),
+                ["leave"] = (args, _) => { GameMain.mainPlayer.LeavePlanet(); Console.WriteLine("[游戏] 离开星球"); },
+                ["land"] = (args, _) => { GameMain.mainPlayer.ArrivePlanet(GameMain.data.factories[0]); Console.WriteLine("[游戏] 降落母星"); },
             };
         }
 
@@ -159,10 +159,10 @@ namespace Host
             if (mod != KeyCode.None) Input.SetKey(mod, false);
         }
 
-        private void Click(string[] a)
+        private void Click(string[] args)
         {
-            KeyCode mod = a.Length > 1 ? Modifier(a[^1]) : KeyCode.None;
-            string target = string.Join(" ", mod == KeyCode.None ? a : a[..^1]);
+            KeyCode mod = args.Length > 1 ? Modifier(args[^1]) : KeyCode.None;
+            string target = string.Join(" ", mod == KeyCode.None ? args : args[..^1]);
             RectTransform rt = Find(target);
             Input.SetMouse(rt.WorldRect().center);
             Frames(1);
@@ -173,10 +173,10 @@ namespace Host
             if (mod != KeyCode.None) Input.SetKey(mod, false);
         }
 
-        private void Drag(string[] a)
+        private void Drag(string[] args)
         {
-            float dx = float.Parse(a[^2]), dy = float.Parse(a[^1]);
-            RectTransform rt = Find(string.Join(" ", a[..^2]));
+            float dx = float.Parse(args[^2]), dy = float.Parse(args[^1]);
+            RectTransform rt = Find(string.Join(" ", args[..^2]));
             Vector2 start = rt.WorldRect().center;
             Input.SetMouse(start);
             Frames(1);
@@ -279,10 +279,10 @@ namespace Host
 
         private static string Name(int id) => LDB.items.Select(id)?.name ?? "物品 " + id;
 
-        private void Give(string[] a)
+        private void Give(string[] args)
         {
-            int id = ItemId(a[0]);
-            int added = GameMain.mainPlayer.TryAddItemToPackage(id, int.Parse(a[1]), 0, false);
+            int id = ItemId(args[0]);
+            int added = GameMain.mainPlayer.TryAddItemToPackage(id, int.Parse(args[1]), 0, false);
             Console.WriteLine("背包放入 " + Name(id) + " ×" + added);
         }
 
@@ -364,14 +364,14 @@ namespace Host
         }
 
         /// <summary>Builds from the package; a sorter takes its pick and insert ends.</summary>
-        private void Build(string[] a)
+        private void Build(string[] args)
         {
-            int item = ItemId(a[0]);
+            int item = ItemId(args[0]);
             Player p = GameMain.mainPlayer;
             if (p.package.GetItemCount(item) <= 0) throw new HostError("背包里没有 " + Name(item));
             p.package.TakeItem(item, 1, out _);
             int id = Factory.AddEntityWithComponents(item, p.position + new Vector3(12f * ++builds, 0f, 0f), Quaternion.identity,
-                                                     a.Length > 2 ? Entity(a[1]) : 0, a.Length > 2 ? Entity(a[2]) : 0);
+                                                     args.Length > 2 ? Entity(args[1]) : 0, args.Length > 2 ? Entity(args[2]) : 0);
             Console.WriteLine("建造 " + Name(item) + " → 实体 " + id);
         }
 
@@ -400,9 +400,9 @@ namespace Host
             Console.WriteLine(name + " = " + s.value);
         }
 
-        private void Copy(string[] a)
+        private void Copy(string[] args)
         {
-            clipboard = BlueprintData.FromEntities(Factory, a.Select(Entity).ToArray());
+            clipboard = BlueprintData.FromEntities(Factory, args.Select(Entity).ToArray());
             Console.WriteLine("蓝图：" + string.Join("，", clipboard.buildings.Select(b => Name(b.itemId))));
         }
 
