@@ -933,9 +933,9 @@ namespace PelleRex.Buildings.Protos
             d.workEnergyPerTick = 200000L;
             d.idleEnergyPerTick = 2000L;
             d.isStation = true;
-            d.stationMaxItemCount = 10000;
-            d.stationMaxItemKinds = 7;
-            d.stationMaxDroneCount = 120;
+            d.stationMaxItemCount = MinerMaxItemCount;
+            d.stationMaxItemKinds = MinerMaxKinds;
+            d.stationMaxDroneCount = MinerMaxDrones;
             d.stationMaxShipCount = 0;
             d.stationCollectSpeed = 30;
         }
@@ -1048,14 +1048,14 @@ namespace PelleRex.Buildings.Protos
                         if (isBelt)
                         {
                             d.isBelt = true;
-                            d.beltSpeed = 5;
+                            d.beltSpeed = BeltSpeed;
                             return;
                         }
                         d.isInserter = true;
                         d.inserterGrade = 4;
                         d.inserterSTT = SorterOneWayTicks;
                         d.inserterCanStack = true;
-                        d.inserterStackSize = 4;
+                        d.inserterStackSize = SorterStack;
                     },
                 };
                 recipeIds[k] = injection.Inject();
@@ -1106,7 +1106,7 @@ namespace PelleRex.Buildings.Protos
         {
             d.isLab = true;
             d.labAssembleSpeed = 0;
-            d.labResearchSpeed = src.labResearchSpeed * 10f;
+            d.labResearchSpeed = src.labResearchSpeed * LabResearchMultiplier;
             d.isPowerConsumer = true;
             d.workEnergyPerTick = 200000L;
             d.idleEnergyPerTick = 16666L;
@@ -1158,9 +1158,9 @@ namespace PelleRex.Buildings.Protos
         {
             d.isStation = true;
             d.isStellarStation = false;
-            d.stationMaxItemKinds = 12;
-            d.stationMaxItemCount = 10000;
-            d.stationMaxDroneCount = 120;
+            d.stationMaxItemKinds = BlackboxKinds;
+            d.stationMaxItemCount = BlackboxItemCount;
+            d.stationMaxDroneCount = BlackboxDrones;
             d.stationMaxShipCount = 0;
             d.isPowerConsumer = true;
             d.workEnergyPerTick = 1500000L;
@@ -1214,8 +1214,8 @@ namespace PelleRex.Buildings.Protos
             d.isSilo = false;
             d.isStation = true;
             d.isStellarStation = false;
-            d.stationMaxItemKinds = 4;
-            d.stationMaxItemCount = 10000;
+            d.stationMaxItemKinds = EjectorKinds;
+            d.stationMaxItemCount = EjectorItemCount;
             d.stationMaxDroneCount = 0;
             d.stationMaxShipCount = 0;
             d.stationCollectSpeed = 30;
