@@ -27,7 +27,7 @@ namespace PelleRex.Buildings.Config
                 ConfigFile cfg = new ConfigFile(path, false);
                 // The tech ID must stay in 1000-1999; from 2000 up the game treats it as an
                 // upgrade tech and keeps it out of the main tree.
-                ConfigEntry<int> techId = cfg.Bind(SectionTech, "ID", 1999,
+                ConfigEntry<int> techId = cfg.Bind(SectionTech, "ID", ProtoInjector.DefaultTechId,
                     "「改版建筑」科技的 ID，必须 1000-1999；>=2000 会被原版归到升级页科技，不会出现在主科技树。"
                     + "和别的模组撞号时改这里，重启游戏生效。");
                 PlayMode = cfg.Bind(PlayModeConfig.Section, PlayModeConfig.Key,
@@ -37,17 +37,17 @@ namespace PelleRex.Buildings.Config
                 // reordering entries would assign IDs to the wrong buildings.
                 ConfigEntry<int>[] itemIds =
                 {
-                    cfg.Bind(SectionItem, "超级采矿机", 11500, ItemDesc("超级采矿机", "改 ID 后旧存档里已建好的本模组建筑会变成 Unknown Item，请先定好再开档。")),
-                    cfg.Bind(SectionItem, "超级制造机", 11501, "超级制造机"),
-                    cfg.Bind(SectionItem, "远程充电桩", 11502, "远程充电桩"),
-                    cfg.Bind(SectionItem, "超级发电机", 11503, "超级发电机"),
-                    cfg.Bind(SectionItem, "超级炮台", 11504, "超级炮台"),
-                    cfg.Bind(SectionItem, "超级传送带", 11505, "超级传送带"),
-                    cfg.Bind(SectionItem, "超级分拣器", 11506, "超级分拣器"),
-                    cfg.Bind(SectionItem, "超级研究站", 11507, "超级研究站"),
-                    cfg.Bind(SectionItem, "超级黑箱超市", 11508, "超级黑箱超市"),
-                    cfg.Bind(SectionItem, "超级电磁-火箭发射器", 11509, "超级电磁-火箭发射器"),
-                    cfg.Bind(SectionItem, "太空超级防卫站", 11510, "太空超级防卫站")
+                    cfg.Bind(SectionItem, "超级采矿机", ProtoInjector.DefaultSuperMiner, ItemDesc("超级采矿机", "改 ID 后旧存档里已建好的本模组建筑会变成 Unknown Item，请先定好再开档。")),
+                    cfg.Bind(SectionItem, "超级制造机", ProtoInjector.DefaultSuperAssembler, "超级制造机"),
+                    cfg.Bind(SectionItem, "远程充电桩", ProtoInjector.DefaultRemoteCharger, "远程充电桩"),
+                    cfg.Bind(SectionItem, "超级发电机", ProtoInjector.DefaultSuperGenerator, "超级发电机"),
+                    cfg.Bind(SectionItem, "超级炮台", ProtoInjector.DefaultSuperTurret, "超级炮台"),
+                    cfg.Bind(SectionItem, "超级传送带", ProtoInjector.DefaultSuperBelt, "超级传送带"),
+                    cfg.Bind(SectionItem, "超级分拣器", ProtoInjector.DefaultSuperSorter, "超级分拣器"),
+                    cfg.Bind(SectionItem, "超级研究站", ProtoInjector.DefaultSuperLab, "超级研究站"),
+                    cfg.Bind(SectionItem, "超级黑箱超市", ProtoInjector.DefaultSuperBlackbox, "超级黑箱超市"),
+                    cfg.Bind(SectionItem, "超级电磁-火箭发射器", ProtoInjector.DefaultSuperEjector, "超级电磁-火箭发射器"),
+                    cfg.Bind(SectionItem, "太空超级防卫站", ProtoInjector.DefaultSuperDefenseStation, "太空超级防卫站")
                 };
                 // Values are copied out so the applied IDs and the logged IDs are identical.
                 int[] effective = new int[itemIds.Length];
