@@ -146,11 +146,11 @@ namespace PelleRex.Buildings.Protos
                 if (spec.Ingredients == null || spec.Ingredients.Length == 0) throw new ArgumentException("游玩模式 " + mode + " 的第 " + i + " 条配方没有材料");
                 for (int j = 0; j < spec.Ingredients.Length; j++)
                 {
-                    Ingredient material = spec.Ingredients[j];
-                    if (material.Count <= 0) throw new ArgumentException("游玩模式 " + mode + " 的第 " + i + " 条配方材料数量必须大于 0");
+                    Ingredient ingredient = spec.Ingredients[j];
+                    if (ingredient.Count <= 0) throw new ArgumentException("游玩模式 " + mode + " 的第 " + i + " 条配方材料数量必须大于 0");
                     // The call is made only for its checks: an unknown or misordered material kind
                     // throws here, and the return value is discarded.
-                    Material(material.Kind);
+                    Material(ingredient.Kind);
                 }
             }
         }
