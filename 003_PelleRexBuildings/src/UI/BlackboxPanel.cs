@@ -387,8 +387,8 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
             // The lambda captures this row's Chosen value, not live state. It is only correct
             // because every recipe change calls RebuildList, which recreates the buttons with
             // fresh captures.
-            int shown2 = line.Chosen;
-            UiFactory.MakeButton("Recipe", rowRt, 276f, -5f, 216f, 28f, recipeLabel, () => OnCycleRecipe(itemId, count, shown2));
+            int chosen = line.Chosen;
+            UiFactory.MakeButton("Recipe", rowRt, 276f, -5f, 216f, 28f, recipeLabel, () => OnCycleRecipe(itemId, count, chosen));
 
             int rawId = line.ItemId;
             // The item id is copied into a local so each row's button toggles its own item.
@@ -437,14 +437,14 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
             Close();
             return;
         }
-        var s = BuildingLogic.GetSettings(factory, entityId);
+        var settings = BuildingLogic.GetSettings(factory, entityId);
         if (logiText != null)
         {
-            SetToggle(logiText, "物流：" + (s.LogisticsOn ? "开" : "关"), s.LogisticsOn);
+            SetToggle(logiText, "物流：" + (settings.LogisticsOn ? "开" : "关"), settings.LogisticsOn);
         }
         if (workText != null)
         {
-            SetToggle(workText, "制造：" + (s.WorkOn ? "开" : "关"), s.WorkOn);
+            SetToggle(workText, "制造：" + (settings.WorkOn ? "开" : "关"), settings.WorkOn);
         }
 
         int target = BuildingLogic.GetBlackboxTarget(factory, entityId);
@@ -705,8 +705,8 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
         {
             return;
         }
-        var s = BuildingLogic.GetSettings(factory, entityId);
-        BuildingLogic.SetWorkOn(factory, entityId, !s.WorkOn);
+        var settings = BuildingLogic.GetSettings(factory, entityId);
+        BuildingLogic.SetWorkOn(factory, entityId, !settings.WorkOn);
         Refresh();
     }
 
@@ -716,8 +716,8 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
         {
             return;
         }
-        var s = BuildingLogic.GetSettings(factory, entityId);
-        BuildingLogic.SetLogisticsOn(factory, entityId, !s.LogisticsOn);
+        var settings = BuildingLogic.GetSettings(factory, entityId);
+        BuildingLogic.SetLogisticsOn(factory, entityId, !settings.LogisticsOn);
         Refresh();
     }
     private void OnReset()
