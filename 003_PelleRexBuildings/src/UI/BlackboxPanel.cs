@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PelleRex.Buildings.Buildings;
+using PelleRex.Buildings.Protos;
 using PelleRex.Framework.Items;
 using PelleRex.Framework.UI;
 using UnityEngine;
@@ -310,12 +311,12 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
         string note = "";
         // Role 0 is the target and role 3 is a byproduct. Raw status is checked before the blocked
         // state, so a raw item never shows the warning mark.
-        if (line.Role == 0)
+        if (line.Role == BuildingLogic.RoleTarget)
         {
             mark = "★ ";
             col = new Color(1f, 0.85f, 0.45f, 1f);
         }
-        else if (line.Role == 3)
+        else if (line.Role == BuildingLogic.RoleByproduct)
         {
             mark = "↳ ";
             col = new Color(0.55f, 0.78f, 1f, 1f);
@@ -350,15 +351,15 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
 
         var countText = UiFactory.MakeText("Count", rowRt, 184f, 0f, 88f, RowHeight, 12, TextAnchor.MiddleRight);
         // Role 1 shows both consumption and production, and the other roles show a single count.
-        if (line.Role == 0)
+        if (line.Role == BuildingLogic.RoleTarget)
         {
             countText.text = "×" + line.Count;
         }
-        else if (line.Role == 3)
+        else if (line.Role == BuildingLogic.RoleByproduct)
         {
             countText.text = "副产 ×" + line.Count;
         }
-        else if (line.Role == 1)
+        else if (line.Role == BuildingLogic.RoleCrafted)
         {
             countText.text = "需 " + line.Consume + "/产 " + line.Produce;
         }
@@ -398,7 +399,7 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
         else
         {
             var noRecipe = UiFactory.MakeText("Fixed", rowRt, 276f, 0f, 310f, RowHeight, 12, TextAnchor.MiddleLeft);
-            noRecipe.text = line.Role == 3 ? "副产物（等物流机或分拣器拉走）" : "无配方（外部输入）";
+            noRecipe.text = line.Role == BuildingLogic.RoleByproduct ? "副产物（等物流机或分拣器拉走）" : "无配方（外部输入）";
             noRecipe.color = HintColor;
         }
     }
@@ -476,19 +477,19 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
         Color color;
         switch (cycle)
         {
-            case 3:
+            case BuildingLogic.BlackboxRunning:
                 // remain and total are in ticks at 60 per second, e.g. remain 150 gives "2.5s".
                 text = "生产中 · " + Mathf.RoundToInt(ratio * 100) + "% · 剩余 " + (remain / 60f).ToString("0.0") + "s（本批 " + (total / 60f).ToString("0.0") + "s）";
                 color = UiFactory.TextColor;
                 break;
-            case 1:
+            case BuildingLogic.BlackboxWorkOff:
                 // When paused with nothing in progress, the bar shows a plain "off" message
                 // instead of a zero percentage.
                 bool busy = remain > 0 || ratio > 0f;
                 text = busy ? "已暂停 · " + Mathf.RoundToInt(ratio * 100) + "% · 剩余 " + (remain / 60f).ToString("0.0") + "s（本批 " + (total / 60f).ToString("0.0") + "s）" : "制造已关闭（产物与原料都不会动）";
                 color = HintColor;
                 break;
-            case 2:
+            case BuildingLogic.BlackboxWaiting:
                 text = string.IsNullOrEmpty(label) ? "等待中" : label;
                 color = WarnColor;
                 break;
@@ -498,7 +499,7 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
                 break;
         }
         // Cycle 0 always shows an empty bar whatever ratio came back.
-        SetProgress(cycle == 0 ? 0f : ratio, text, color);
+        SetProgress(cycle == BuildingLogic.BlackboxNoTarget ? 0f : ratio, text, color);
 
         int machineItem = BuildingLogic.GetMachineItem(factory, entityId);
         int machineCount = BuildingLogic.GetMachineCount(factory, entityId);
@@ -582,7 +583,7 @@ internal class BlackboxPanel : MonoBehaviour, IInspectPanel
                 if (taken <= 0)
                 {
                     UIRealtimeTip.Popup(have <= 0
-                        ? "只能放入制造台（最多 " + 100 + " 台）"
+                        ? "只能放入制造台（最多 " + ProtoInjector.BlackboxMaxMachines + " 台）"
                         : "槽里已放满，或只能放同一种制造台", true, 0);
                 }
                 else
