@@ -112,9 +112,9 @@ internal class MinerPanel : MonoBehaviour, IInspectPanel
         // Slider moves while no building is bound (after Close) change nothing.
         if (factory == null || entityId <= 0) return;
         // The stored rate is a whole percent, e.g. 149.6 becomes 150.
-        int c = Mathf.RoundToInt(v);
-        BuildingLogic.SetMinerRate(factory, entityId, c);
-        if (rateValue != null) rateValue.text = c + "%";
+        int rate = Mathf.RoundToInt(v);
+        BuildingLogic.SetMinerRate(factory, entityId, rate);
+        if (rateValue != null) rateValue.text = rate + "%";
     }
 
     // 状态行：按当前功率算一次「运行功耗 MW + 采集速度」，让玩家能立刻看到效果。
@@ -127,10 +127,10 @@ internal class MinerPanel : MonoBehaviour, IInspectPanel
             Close();
             return;
         }
-        int c = BuildingLogic.GetMinerRate(factory, entityId);
+        int rate = BuildingLogic.GetMinerRate(factory, entityId);
         // 运行功耗（MW）：标准 12 MW × 功率%
-        double mw = 12000000L * c / 100f / 1e6f;
+        double mw = 12000000L * rate / 100f / 1e6f;
         // Standby 120 kW is a fixed figure, not read from the building.
-        stateText.text = $"运行功耗 {mw:0.#} MW，待机 {120f:0.#} kW；采集速度 {c}%。";
+        stateText.text = $"运行功耗 {mw:0.#} MW，待机 {120f:0.#} kW；采集速度 {rate}%。";
     }
 }
