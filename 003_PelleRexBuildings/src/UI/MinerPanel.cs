@@ -1,5 +1,6 @@
 using System;
 using PelleRex.Buildings.Buildings;
+using PelleRex.Buildings.Protos;
 using PelleRex.Framework.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -79,11 +80,11 @@ internal class MinerPanel : MonoBehaviour, IInspectPanel
             leftLab.text = "采集功率";
             rateValue = UiFactory.MakeText("RateValue", root.transform, 160f, -48f, PanelWidth - 28f - 160f + 14f, 20f, 14, TextAnchor.MiddleRight);
             // Placeholder matching the slider default until Open shows the stored rate.
-            rateValue.text = 100 + "%";
+            rateValue.text = ProtoInjector.MinerDefaultRate + "%";
 
             // 滑块
             rateSlider = UiFactory.MakeSlider(root.transform, "RateSlider", 14f, -74f,
-                PanelWidth - 28f, 20f, 50f, 300f, true, 100f,
+                PanelWidth - 28f, 20f, ProtoInjector.MinerMinRate, ProtoInjector.MinerMaxRate, true, ProtoInjector.MinerDefaultRate,
                 OnRateChanged);
 
             // 提示文字 + 状态行
@@ -129,7 +130,7 @@ internal class MinerPanel : MonoBehaviour, IInspectPanel
         }
         int rate = BuildingLogic.GetMinerRate(factory, entityId);
         // 运行功耗（MW）：标准 12 MW × 功率%
-        double mw = 12000000L * rate / 100f / 1e6f;
+        double mw = ProtoInjector.MinerWorkEnergy * rate / 100f / 1e6f;
         // Standby 120 kW is a fixed figure, not read from the building.
         stateText.text = $"运行功耗 {mw:0.#} MW，待机 {120f:0.#} kW；采集速度 {rate}%。";
     }
