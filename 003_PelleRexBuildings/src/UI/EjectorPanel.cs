@@ -69,8 +69,8 @@ internal class EjectorPanel : MonoBehaviour, IInspectPanel
         var sw = BuildingLogic.GetEjectorSwitches(factory, entityId);
         // Switches are a bit mask: bit 1 is sails, bit 2 is rockets; e.g. 3 means both on, 0 both
         // off.
-        var sailOn = (sw & 1) != 0;
-        var rocketOn = (sw & 2) != 0;
+        var sailOn = (sw & BuildingLogic.EjectSail) != 0;
+        var rocketOn = (sw & BuildingLogic.EjectRocket) != 0;
 
         sailText.text = sailOn ? "发射太阳帆：开" : "发射太阳帆：关";
         rocketText.text = rocketOn ? "发射运载火箭：开" : "发射运载火箭：关";
@@ -92,7 +92,7 @@ internal class EjectorPanel : MonoBehaviour, IInspectPanel
         if (factory == null || entityId <= 0) return;
         var sw = BuildingLogic.GetEjectorSwitches(factory, entityId);
         // XOR flips only the sail bit and keeps the rocket bit, e.g. 3 ^ 1 = 2.
-        sw ^= 1;
+        sw ^= BuildingLogic.EjectSail;
         BuildingLogic.SetEjectorSwitches(factory, entityId, sw);
         Refresh();
     }
@@ -101,7 +101,7 @@ internal class EjectorPanel : MonoBehaviour, IInspectPanel
     {
         if (factory == null || entityId <= 0) return;
         var sw = BuildingLogic.GetEjectorSwitches(factory, entityId);
-        sw ^= 2;
+        sw ^= BuildingLogic.EjectRocket;
         BuildingLogic.SetEjectorSwitches(factory, entityId, sw);
         Refresh();
     }
