@@ -255,9 +255,9 @@ namespace PelleRex.Buildings.UI
                 return;
             }
 
-            var cfg2 = BuildingLogic.GetTurretConfig(factory, entityId);
+            var turretCfg = BuildingLogic.GetTurretConfig(factory, entityId);
             // The first AU is free; ranges at or below 1 AU add nothing.
-            float extraMw = System.Math.Max(0f, cfg2.RangeAU - 1f);
+            float extraMw = System.Math.Max(0f, turretCfg.RangeAU - 1f);
             // Partial AUs round up. For example, 3.2 AU gives 2.2, which becomes 3 MW. The 15 AU
             // maximum gives 14 MW.
             long extraWatts = extraMw > 0f ? (long)System.Math.Ceiling(extraMw) * 1_000_000L : 0L;
