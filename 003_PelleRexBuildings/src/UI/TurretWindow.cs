@@ -69,7 +69,7 @@ namespace PelleRex.Buildings.UI
                 var cfg = BuildingLogic.GetTurretConfig(f, id);
                 // Without notify, so opening the panel does not run OnRangeChanged and write the
                 // config back.
-                if (rangeSlider != null) rangeSlider.SetValueWithoutNotify((float)cfg.RangeAU);
+                if (rangeSlider != null) rangeSlider.SetValueWithoutNotify(cfg.RangeAU);
                 if (rangeValue != null) rangeValue.text = cfg.RangeAU.ToString("0.0") + " AU";
                 RefreshToggles(cfg.AttackRelay, false);
             }
@@ -242,7 +242,7 @@ namespace PelleRex.Buildings.UI
                 // Both scales are clamped to at least 1, so the shown damage never drops below
                 // 25,000; no history counts as 1.
                 float energyScale = history != null ? Math.Max(1.0f, history.energyDamageScale) : 1f;
-                float combatScale = history != null ? Math.Max(1.0f, (float)history.combatShipDamageRatio) : 1f;
+                float combatScale = history != null ? Math.Max(1.0f, history.combatShipDamageRatio) : 1f;
                 // Rounds to the nearest integer. For example, 25,000 × 1.2 × 1.5 = 45,000.
                 int damage = (int)(25000d * energyScale * combatScale + 0.5);
                 string targets = cfg.AttackRelay || cfg.AttackSpace
