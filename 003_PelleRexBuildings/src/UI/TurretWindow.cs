@@ -2,6 +2,7 @@ using System;
 using PelleRex.Framework.Items;
 using PelleRex.Framework.UI;
 using PelleRex.Buildings.Buildings;
+using PelleRex.Buildings.Protos;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -103,11 +104,11 @@ namespace PelleRex.Buildings.UI
                 rangeLabel = UiFactory.MakeText("RangeLabel", root.transform, 14f, -48f, 140f, 20f, 14, TextAnchor.MiddleLeft);
                 rangeLabel.text = "攻击范围";
                 rangeValue = UiFactory.MakeText("RangeValue", root.transform, 220f, -48f, 196f, 20f, 14, TextAnchor.MiddleRight);
-                rangeValue.text = 3f.ToString("0.0") + " AU";
+                rangeValue.text = ProtoInjector.TurretDefaultRangeAU.ToString("0.0") + " AU";
 
                 rangeSlider = UiFactory.MakeSlider(root.transform, "RangeSlider",
-                    14f, -74f, PanelWidth - 28f, 20f, 0f, 15f,
-                    wholeNumbers: false, value: 3f, onChange: OnRangeChanged);
+                    14f, -74f, PanelWidth - 28f, 20f, 0f, ProtoInjector.TurretMaxRangeAU,
+                    wholeNumbers: false, value: ProtoInjector.TurretDefaultRangeAU, onChange: OnRangeChanged);
                 sliderRt = (RectTransform)rangeSlider.transform;
 
                 relayText = UiFactory.MakeButton("RelayToggle", root.transform, 14f, -108f, 190f, 28f, "中继器：关", ToggleRelay);
@@ -257,10 +258,10 @@ namespace PelleRex.Buildings.UI
 
             var turretCfg = BuildingLogic.GetTurretConfig(factory, entityId);
             // The first AU is free; ranges at or below 1 AU add nothing.
-            float extraMw = System.Math.Max(0f, turretCfg.RangeAU - 1f);
+            float extraMw = System.Math.Max(0f, turretCfg.RangeAU - ProtoInjector.TurretFreeRangeAU);
             // Partial AUs round up. For example, 3.2 AU gives 2.2, which becomes 3 MW. The 15 AU
             // maximum gives 14 MW.
-            long extraWatts = extraMw > 0f ? (long)System.Math.Ceiling(extraMw) * 1_000_000L : 0L;
+            long extraWatts = extraMw > 0f ? (long)System.Math.Ceiling(extraMw) * ProtoInjector.TurretExtraEnergyPerAU : 0L;
             stateText.text = $"{power}\n" +
                 $"运行 {3 + extraWatts / 1_000_000f:0} MW（含超距附加 {extraWatts / 1_000_000f:0} MW），待机 100 kW；超过 1 AU 后每 AU 额外 1 MW。\n" +
                 "每 0.25 秒造成 500 点爆炸伤害（享受爆炸 + 能量科技加成），落点 75 m 内全额伤害。\n" +
