@@ -62,20 +62,20 @@ internal static class InspectPanelRouter
                 continue;
             }
             if (!match) continue;
-            MonoBehaviour p;
-            try { p = e.Ensure(); }
+            MonoBehaviour panel;
+            try { panel = e.Ensure(); }
             catch (Exception ex)
             {
                 Plugin.Log.LogWarning($"[EasyBuildings] 创建{e.Name}面板失败：{ex}");
                 // A failed create stops routing here and leaves other panels as they are.
                 return;
             }
-            if (p == null) return;
-            try { ((IInspectPanel)p).Open(factory, objId); }
+            if (panel == null) return;
+            try { ((IInspectPanel)panel).Open(factory, objId); }
             catch (Exception ex) { Plugin.Log.LogWarning($"[EasyBuildings] 打开{e.Name}面板失败：{ex}"); }
             // Runs after Open so the panel just opened is kept by reference and every other open
             // panel is closed.
-            CloseAllExcept(p);
+            CloseAllExcept(panel);
             return;
         }
         // Reached when no entry matched; any non-entity target also closes everything above.
@@ -92,22 +92,22 @@ internal static class InspectPanelRouter
         for (var i = 0; i < Entries.Count; i++)
         {
             var e = Entries[i];
-            MonoBehaviour p;
-            try { p = e.Get(); }
+            MonoBehaviour panel;
+            try { panel = e.Get(); }
             catch (Exception ex) { Plugin.Log.LogWarning($"[EasyBuildings] 查询{e.Name}面板失败：{ex}"); continue; }
-            if (p == null) continue;
-            if (p == keep) continue;
-            ClosePanel(e, p);
+            if (panel == null) continue;
+            if (panel == keep) continue;
+            ClosePanel(e, panel);
         }
     }
 
     private static void CloseEntry(Entry entry)
     {
-        MonoBehaviour p;
-        try { p = entry.Get(); }
+        MonoBehaviour panel;
+        try { panel = entry.Get(); }
         catch (Exception e) { Plugin.Log.LogWarning($"[EasyBuildings] 查询{entry.Name}面板失败：{e}"); return; }
-        if (p == null) return;
-        ClosePanel(entry, p);
+        if (panel == null) return;
+        ClosePanel(entry, panel);
     }
 
     private static void ClosePanel(Entry entry, MonoBehaviour panel)
