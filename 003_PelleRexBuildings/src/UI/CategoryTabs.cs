@@ -129,8 +129,8 @@ namespace PelleRex.Buildings.UI
 
 			// GridIndex is tab*1000 + (page+1)*100 + (position+1). Tabs below 3 and other tabs are
 			// left to the game.
-			int g = recipe.GridIndex / 1000;
-			if (g < 3 || g != ProtoInjector.ItemPage) return true;
+			int tab = recipe.GridIndex / 1000;
+			if (tab < 3 || tab != ProtoInjector.ItemPage) return true;
 
 			try
 			{
@@ -141,7 +141,7 @@ namespace PelleRex.Buildings.UI
 
 				// For example, 3205 on tab 3 gives page 1, position 4, and flat index 1*14+4 = 18.
 				// Values outside 8 pages by 14 slots are dropped.
-				int page = (recipe.GridIndex - g * 1000) / 100 - 1;
+				int page = (recipe.GridIndex - tab * 1000) / 100 - 1;
 				int pos = recipe.GridIndex % 100 - 1;
 				if (page < 0 || pos < 0 || page >= 8 || pos >= 14) return false;
 
@@ -152,7 +152,7 @@ namespace PelleRex.Buildings.UI
 
 				// The tab is switched first so the index is resolved against the mod tab's recipe
 				// list.
-				onTypeClick?.Invoke(__instance, new object[] { g });
+				onTypeClick?.Invoke(__instance, new object[] { tab });
 				selectIndex?.Invoke(__instance, new object[] { page * 14 + pos, notify });
 				return false;
 			}
