@@ -108,16 +108,16 @@ namespace PelleRex.Buildings.UI
             }
 
             // 保留第一个带精灵的子图像，其余的一律关掉。
-            Image borderImage = null;
+            Image iconImg = null;
             foreach (Image childImage in go.GetComponentsInChildren<Image>(true))
             {
                 // The root's own Image is skipped because it is the outer background. Images
                 // without a sprite are also skipped.
                 if (childImage == null || childImage.gameObject == go || childImage.sprite == null)
                     continue;
-                if (borderImage == null)
+                if (iconImg == null)
                 {
-                    borderImage = childImage;
+                    iconImg = childImage;
                     continue;
                 }
                 childImage.gameObject.SetActive(false);
@@ -125,14 +125,14 @@ namespace PelleRex.Buildings.UI
 
             if (icon != null)
             {
-                if (borderImage != null)
+                if (iconImg != null)
                 {
-                    borderImage.sprite = icon;
-                    borderImage.enabled = true;
+                    iconImg.sprite = icon;
+                    iconImg.enabled = true;
                 }
                 else
                 {
-                    // No bordered child image exists, so a new icon is inset 14% from each edge.
+                    // No child icon image exists, so a new icon is inset 14% from each edge.
                     // It ignores raycasts so clicks still land on the outer image.
                     GameObject iconRoot = new GameObject("Icon", typeof(RectTransform), typeof(Image));
                     RectTransform iconTrans = (RectTransform)iconRoot.transform;
@@ -145,13 +145,13 @@ namespace PelleRex.Buildings.UI
                     iconImage.sprite = icon;
                     iconImage.preserveAspect = true;
                     iconImage.raycastTarget = false;
-                    borderImage = iconImage;
+                    iconImg = iconImage;
                 }
             }
-            else if (borderImage != null)
+            else if (iconImg != null)
             {
                 // With no icon, the kept image is hidden too, leaving only the label.
-                borderImage.gameObject.SetActive(false);
+                iconImg.gameObject.SetActive(false);
             }
 
             UIButton tab = go.GetComponent<UIButton>();
