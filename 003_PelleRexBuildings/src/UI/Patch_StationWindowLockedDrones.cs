@@ -71,11 +71,11 @@ namespace PelleRex.Buildings.UI
                         UIRealtimeTip.Popup(Localization.Translate("栏位已满"));
                         return false;
                     }
-                    int num = player.inhandItemCount;
-                    int inc = player.inhandItemInc;
+                    int heldCount = player.inhandItemCount;
+                    int heldInc = player.inhandItemInc;
                     // Works on local copies and returns the share of the held inc that goes with
                     // the entered drones; the hand is then reduced by that share.
-                    int incTake = ItemStack.SplitInc(ref num, ref inc, enter);
+                    int incTake = ItemStack.SplitInc(ref heldCount, ref heldInc, enter);
                     st.idleDroneCount += enter;
                     player.AddHandItemCount_Unsafe(-enter);
                     player.SetHandItemInc_Unsafe(player.inhandItemInc - incTake);
@@ -107,9 +107,9 @@ namespace PelleRex.Buildings.UI
                 // added leaves the station.
                 if (VFInput.shift || VFInput.control)
                 {
-                    int num2 = player.TryAddItemToPackage(DroneItemId, take, 0, false, 0, false);
-                    UIItemup.Up(DroneItemId, num2);
-                    st.idleDroneCount -= num2;
+                    int added = player.TryAddItemToPackage(DroneItemId, take, 0, false, 0, false);
+                    UIItemup.Up(DroneItemId, added);
+                    st.idleDroneCount -= added;
                 }
                 else
                 {
@@ -153,19 +153,19 @@ namespace PelleRex.Buildings.UI
                 // A set, so a product shared by several veins is listed once.
                 var items = new System.Collections.Generic.HashSet<int>();
                 if (factory.veinPool != null)
-                    for (int i = factory.veinCursor, n = 1; n < i && n < factory.veinPool.Length; n++)
+                    for (int cursor = factory.veinCursor, i = 1; i < cursor && i < factory.veinPool.Length; i++)
                     {
-                        int t = factory.veinPool[n].productId;
-                        if (t > 0) items.Add(t);
+                        int productId = factory.veinPool[i].productId;
+                        if (productId > 0) items.Add(productId);
                     }
                 var planet = factory.planet;
                 if (planet != null)
                 {
                     if (planet.waterItemId > 0) items.Add(planet.waterItemId);
                     // Gas comes from the planet this one orbits, not from this planet.
-                    var gp = planet.orbitAroundPlanet;
-                    if (gp != null && gp.gasItems != null)
-                        for (int i = 0; i < gp.gasItems.Length; i++) if (gp.gasItems[i] > 0) items.Add(gp.gasItems[i]);
+                    var gasGiant = planet.orbitAroundPlanet;
+                    if (gasGiant != null && gasGiant.gasItems != null)
+                        for (int i = 0; i < gasGiant.gasItems.Length; i++) if (gasGiant.gasItems[i] > 0) items.Add(gasGiant.gasItems[i]);
                 }
                 ItemPickerFilter.Begin(items, new ItemPickerPolicy { HideModTab = true });
             }
