@@ -63,11 +63,11 @@ namespace PelleRex.Buildings.Patches {
                         UIRealtimeTip.Popup(Localization.Translate("栏位已满"), true, 0);
                         return false;
                     }
-                    int hi = player.inhandItemCount;
-                    int hinc = player.inhandItemInc;
+                    int heldCount = player.inhandItemCount;
+                    int heldInc = player.inhandItemInc;
                     // SplitInc moves a proportional share of the held proliferator points into the
                     // placed drones; those points are taken off the hand below.
-                    int incSpill = ItemStack.SplitInc(ref hi, ref hinc, place);
+                    int incSpill = ItemStack.SplitInc(ref heldCount, ref heldInc, place);
                     cmp.idleDroneCount += place;
                     player.AddHandItemCount_Unsafe(-place);
                     player.SetHandItemInc_Unsafe(player.inhandItemInc - incSpill);
