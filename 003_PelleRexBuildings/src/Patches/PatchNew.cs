@@ -22,11 +22,11 @@ namespace PelleRex.Buildings.Patches
                 // Any missing field, property or id hands the click back to the original method,
                 // so normal assemblers keep the stock picker.
                 if (factory == null || factorySystem == null || assemblerId <= 0) return true;
-                ref AssemblerComponent ac = ref factorySystem.assemblerPool[assemblerId];
+                ref AssemblerComponent assembler = ref factorySystem.assemblerPool[assemblerId];
                 // A recycled pool slot can hold a stale id; both checks must pass before
                 // entityPool is indexed by entityId.
-                if (ac.id != assemblerId || ac.entityId <= 0) return true;
-                if (factory.entityPool[ac.entityId].protoId != ProtoInjector.SuperAssembler) return true;
+                if (assembler.id != assemblerId || assembler.entityId <= 0) return true;
+                if (factory.entityPool[assembler.entityId].protoId != ProtoInjector.SuperAssembler) return true;
 
                 // A second click on the button closes an open picker instead of stacking another
                 // popup.
