@@ -37,13 +37,13 @@ namespace PelleRex.Buildings.Patches
             if (lab.speed != 0f || lab.speedOverride != 0f) return false;
             int entityId = lab.entityId;
             if (entityId <= 0) return false;
-            GameData d = GameMain.data;
-            if (d == null || d.factories == null) return false;
+            GameData data = GameMain.data;
+            if (data == null || data.factories == null) return false;
             // The entity ID is looked up in the first factory whose slot holds a lab entity with
             // that ID and this lab's id; that factory decides the result.
-            for (int i = 0; i < d.factoryCount; i++)
+            for (int i = 0; i < data.factoryCount; i++)
             {
-                PlanetFactory f = d.factories[i];
+                PlanetFactory f = data.factories[i];
                 if (f == null || f.entityPool == null) continue;
                 if (entityId >= f.entityPool.Length) continue;
                 ref EntityData e = ref f.entityPool[entityId];
@@ -92,17 +92,17 @@ namespace PelleRex.Buildings.Patches
                 int cap = __result.workDroneDatas != null
                     ? __result.workDroneDatas.Length
                     : _desc.stationMaxDroneCount;
-                int gameDrones = 20;
-                if (gameDrones > cap)
+                int builtInDrones = 20;
+                if (builtInDrones > cap)
                 {
-                    gameDrones = cap;
+                    builtInDrones = cap;
                 }
                 // An existing count above the target is left unchanged.
-                if (gameDrones < __result.idleDroneCount)
+                if (builtInDrones < __result.idleDroneCount)
                 {
                     return;
                 }
-                __result.idleDroneCount = gameDrones;
+                __result.idleDroneCount = builtInDrones;
             }
             catch (Exception e)
             {
@@ -188,13 +188,13 @@ namespace PelleRex.Buildings.Patches
             {
                 return;
             }
-            int[] arr = new int[store.Length];
-            for (int i = 0; i < arr.Length; i++)
+            int[] allNeeds = new int[store.Length];
+            for (int i = 0; i < allNeeds.Length; i++)
             {
                 // A full slot reports 0, so no more of that item is requested.
-                arr[i] = store[i].count < store[i].max ? store[i].itemId : 0;
+                allNeeds[i] = store[i].count < store[i].max ? store[i].itemId : 0;
             }
-            __instance.needs = arr;
+            __instance.needs = allNeeds;
         }
     }
 
@@ -210,13 +210,13 @@ namespace PelleRex.Buildings.Patches
         {
             // The overload is chosen by parameter count, which means only one public 4-parameter
             // TakeItem can exist.
-            MethodInfo[] ms = typeof(StationComponent).GetMethods(
+            MethodInfo[] methods = typeof(StationComponent).GetMethods(
                 BindingFlags.Public | BindingFlags.Instance);
-            for (int i = 0; i < ms.Length; i++)
+            for (int i = 0; i < methods.Length; i++)
             {
-                if (ms[i].Name == "TakeItem" && ms[i].GetParameters().Length == 4)
+                if (methods[i].Name == "TakeItem" && methods[i].GetParameters().Length == 4)
                 {
-                    return ms[i];
+                    return methods[i];
                 }
             }
             return null;
@@ -288,9 +288,9 @@ namespace PelleRex.Buildings.Patches
                 try
                 {
                     // This is diagnostic only; catch { } ensures it cannot cause a second failure.
-                    var arr = HarmonyLib.Traverse.Create(UnityEngine.Object.FindObjectOfType<UIEntityBriefInfo>())
+                    var icons = HarmonyLib.Traverse.Create(UnityEngine.Object.FindObjectOfType<UIEntityBriefInfo>())
                         .Field("icons").GetValue<System.Array>();
-                    Plugin.Log.LogWarning("[EasyBuildings] UIEntityBriefInfo 图标越界已拦截；icons.Length=" + (arr == null ? -1 : arr.Length));
+                    Plugin.Log.LogWarning("[EasyBuildings] UIEntityBriefInfo 图标越界已拦截；icons.Length=" + (icons == null ? -1 : icons.Length));
                 }
                 catch { }
             }
