@@ -125,8 +125,8 @@ namespace PelleRex.Buildings.Persistence
                                                BuildingLogic.TurretConfig cfg)
             {
                 // 半径按 0.1AU 单位存成整数
-                int d = (int)Math.Round(cfg.RangeAU * 10f);
-                w.Write(d);
+                int rangeTenths = (int)Math.Round(cfg.RangeAU * 10f);
+                w.Write(rangeTenths);
                 // Bit 0 is AttackRelay and bit 1 is AttackSpace; DefenseChunk uses the same bit
                 // layout.
                 w.Write((byte)((cfg.AttackRelay ? 1 : 0) | (cfg.AttackSpace ? 2 : 0)));
@@ -134,11 +134,11 @@ namespace PelleRex.Buildings.Persistence
             protected override BuildingLogic.TurretConfig ReadValue(BinaryReader r,
                                                                     int version)
             {
-                int d = r.ReadInt32();
+                int rangeTenths = r.ReadInt32();
                 byte flags = r.ReadByte();
                 return new BuildingLogic.TurretConfig
                 {
-                    RangeAU = d / 10f,
+                    RangeAU = rangeTenths / 10f,
                     AttackRelay = (flags & 1) != 0,
                     AttackSpace = (flags & 2) != 0,
                 };
