@@ -349,7 +349,7 @@ namespace PelleRex.Buildings.Persistence
                         // 由 work 折算
                         int rate = Math.Max(1, 5);
                         run.Ticks = (int)Math.Floor(
-                            Math.Max(0f, run.Work) / (float)rate);
+                            Math.Max(0f, run.Work) / rate);
                     }
                     // 旧格式里还带着批次原料清单
                     int count = r.ReadInt32();
