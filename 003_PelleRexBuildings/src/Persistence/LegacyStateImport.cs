@@ -73,34 +73,34 @@ namespace PelleRex.Buildings.Persistence
                 }
                 AnimData anim = f.entityAnimPool[i];
                 // 设置在 working_length 里：高 16 位是标记，低位是载荷
-                int ww = (int)BitConverter.ToUInt32(BitConverter.GetBytes(anim.working_length), 0);
-                int mark = (ww >> 16) & 0xFFFF;
+                int workingBits = (int)BitConverter.ToUInt32(BitConverter.GetBytes(anim.working_length), 0);
+                int mark = (workingBits >> 16) & 0xFFFF;
                 bool migratedOne = false;
                 switch (mark)
                 {
                     case MinerMark:
                         // For example, a payload of 0x01F4 = 500 is clamped to 300, and 0x0014 =
                         // 20 is raised to 50.
-                        int scale = ww & 0xFFF;
+                        int scale = workingBits & 0xFFF;
                         if (scale < 50) scale = 50;
                         if (scale > 300) scale = 300;
                         GameState.MinerRates[GameState.Key(f, i)] = scale;
                         migratedOne = true;
                         break;
                     case TurretMark:
-                        var t = new BuildingLogic.TurretConfig
+                        var turret = new BuildingLogic.TurretConfig
                         {
-                            RangeAU = (ww & 0xFF) / 10f,
-                            AttackRelay = ((ww >> 8) & 1) != 0,
-                            AttackSpace = ((ww >> 9) & 1) != 0,
+                            RangeAU = (workingBits & 0xFF) / 10f,
+                            AttackRelay = ((workingBits >> 8) & 1) != 0,
+                            AttackSpace = ((workingBits >> 9) & 1) != 0,
                         };
-                        if (t.RangeAU > 15f) t.RangeAU = 15f;
-                        GameState.Turrets[GameState.Key(f, i)] = t;
+                        if (turret.RangeAU > 15f) turret.RangeAU = 15f;
+                        GameState.Turrets[GameState.Key(f, i)] = turret;
                         migratedOne = true;
                         break;
                     case BlackboxMark:
                         // A zero target is not stored, but the animation fields are still reset.
-                        int target = ww & 0xFFFF;
+                        int target = workingBits & 0xFFFF;
                         if (target > 0)
                         {
                             GameState.BlackboxTargets[GameState.Key(f, i)] = target;
@@ -108,28 +108,28 @@ namespace PelleRex.Buildings.Persistence
                         migratedOne = true;
                         break;
                     case EjectorMark:
-                        GameState.Ejectors[GameState.Key(f, i)] = ww & 0x3;
+                        GameState.Ejectors[GameState.Key(f, i)] = workingBits & 0x3;
                         migratedOne = true;
                         break;
                     case DefenseMark:
                         // 只有两个开关
-                        var dc = new BuildingLogic.DefenseConfig
+                        var defense = new BuildingLogic.DefenseConfig
                         {
-                            AttackRelay = ((ww >> 8) & 1) != 0,
-                            AttackSpace = ((ww >> 9) & 1) != 0,
+                            AttackRelay = ((workingBits >> 8) & 1) != 0,
+                            AttackSpace = ((workingBits >> 9) & 1) != 0,
                         };
-                        GameState.Defenses[GameState.Key(f, i)] = dc;
+                        GameState.Defenses[GameState.Key(f, i)] = defense;
                         migratedOne = true;
                         break;
                 }
                 // prepare_length 里带标记位时存的是产物：低 16 位物品 ID，再 5 位数量
-                int pa = BitConverter.ToInt32(BitConverter.GetBytes(anim.prepare_length), 0);
-                if ((pa & MachineMark) != 0)
+                int prepareBits = BitConverter.ToInt32(BitConverter.GetBytes(anim.prepare_length), 0);
+                if ((prepareBits & MachineMark) != 0)
                 {
-                    int id = pa & 0xFFFF;
-                    // For example, pa = 0x40030457 gives item 0x0457 = 1111 and count (pa >> 16) &
-                    // 0x1F = 3.
-                    int count = (pa >> 16) & 0x1F;
+                    int id = prepareBits & 0xFFFF;
+                    // For example, prepareBits = 0x40030457 gives item 0x0457 = 1111 and count
+                    // (prepareBits >> 16) & 0x1F = 3.
+                    int count = (prepareBits >> 16) & 0x1F;
                     if (id > 0 && count > 0)
                     {
                         GameState.Machines[GameState.Key(f, i)]
