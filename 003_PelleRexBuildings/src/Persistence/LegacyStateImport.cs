@@ -208,10 +208,10 @@ namespace PelleRex.Buildings.Persistence
 
         private static void ReadStationSettings(StationComponent st, PlanetFactory f)
         {
-            int ints = st.warperMaxCount;
-            int prodUsed = ints & 0xFF;
-            int flags = (ints >> 8) & 0x07;
-            int entryUsed = (ints >> 11) & 0x1F;
+            int header = st.warperMaxCount;
+            int prodUsed = header & 0xFF;
+            int flags = (header >> 8) & 0x07;
+            int entryUsed = (header >> 11) & 0x1F;
             // prodUsed must be 1 or 2, and at most 8 entries are read; 8 × 18 = 144 bits fit
             // within the 160 bits GetBits can read.
             if (prodUsed < 1 || prodUsed > 2 || entryUsed > 8)
@@ -225,19 +225,19 @@ namespace PelleRex.Buildings.Persistence
             {
                 // Each entry is 18 bits: bits 0..13 are the item ID, 14..16 the recipe choice, and
                 // 17 the raw flag.
-                ulong e = GetBits(st, i * 18, 18);
-                int id = (int)(e & 0x3FFFu);
+                ulong entry = GetBits(st, i * 18, 18);
+                int id = (int)(entry & 0x3FFFu);
                 if (id <= 0)
                 {
                     continue;
                 }
-                if (((e >> 17) & 1) != 0)
+                if (((entry >> 17) & 1) != 0)
                 {
                     s.Raw.Add(id);
                 }
                 else
                 {
-                    s.RecipeChoice[id] = (int)((e >> 14) & 0x7u);
+                    s.RecipeChoice[id] = (int)((entry >> 14) & 0x7u);
                 }
             }
             s.Rehash();
@@ -258,7 +258,7 @@ namespace PelleRex.Buildings.Persistence
             ulong l1 = (ulong)BitConverter.DoubleToInt64Bits(st.tripRangeShips);
             ulong l2 = (ulong)BitConverter.DoubleToInt64Bits(st.warpEnableDist);
 
-            ulong v = 0;
+            ulong result = 0;
             for (int i = 0; i < length; i++)
             {
                 int b = bit + i;
@@ -277,9 +277,9 @@ namespace PelleRex.Buildings.Persistence
                 }
                 // Bit i of the result is source bit bit + i; a run can cross field boundaries, for
                 // example bits 18..35 span l0 and l1.
-                v |= bitVal << i;
+                result |= bitVal << i;
             }
-            return v;
+            return result;
         }
 
     }
