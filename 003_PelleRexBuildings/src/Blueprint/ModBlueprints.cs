@@ -132,9 +132,9 @@ namespace PelleRex.Buildings.Blueprint
             return flags <= 3;
         }
 
-        private static byte Flags(bool a, bool b) => (byte)((a ? 1 : 0) | (b ? 2 : 0));
+        private static byte Flags(bool bit0, bool bit1) => (byte)((bit0 ? 1 : 0) | (bit1 ? 2 : 0));
 
-        private static bool InRange(int v, int min, int max) => v >= min && v <= max;
+        private static bool InRange(int value, int min, int max) => value >= min && value <= max;
 
         private static byte[] Bytes(Action<BinaryWriter> write)
         {
