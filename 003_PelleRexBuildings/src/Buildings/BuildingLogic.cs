@@ -3178,10 +3178,10 @@ namespace PelleRex.Buildings.Buildings
             public readonly float[] NearAU = new float[5];
             public readonly string[] NearInfo = new string[5];
             public long BuiltTick = -1;
-            public readonly int[] Ids = new int[16384];
-            public readonly VectorLF3[] Pos = new VectorLF3[16384];
-            public readonly int[] DmgAstro = new int[16384];
-            public readonly byte[] Frame = new byte[16384];
+            public readonly int[] Ids = new int[EnemyCacheCapacity];
+            public readonly VectorLF3[] Pos = new VectorLF3[EnemyCacheCapacity];
+            public readonly int[] DmgAstro = new int[EnemyCacheCapacity];
+            public readonly byte[] Frame = new byte[EnemyCacheCapacity];
         }
         private static readonly Dictionary<long, long> DefenseNextPoll = new Dictionary<long, long>();
         private static readonly Dictionary<long, long> DefenseIdleSince = new Dictionary<long, long>();
