@@ -1251,13 +1251,13 @@ namespace PelleRex.Buildings.Buildings
             if (tr == null || tr.stationPool == null) return;
             StationComponent st = tr.stationPool[e.stationId];
             if (st == null || st.id != e.stationId || st.storage == null) return;
-            long rk = Key(f, e.id);
-            int lastT;
+            long key = Key(f, e.id);
+            int lastTarget;
             // Boxes with no previous entry, as after loading, never trigger a switch; only a
             // change seen while running does.
-            if (BlackboxLastTarget.TryGetValue(rk, out lastT) && lastT != target)
-                SwitchBlackboxTarget(f, ref e, st, rk, target);
-            BlackboxLastTarget[rk] = target;
+            if (BlackboxLastTarget.TryGetValue(key, out lastTarget) && lastTarget != target)
+                SwitchBlackboxTarget(f, ref e, st, key, target);
+            BlackboxLastTarget[key] = target;
             BlackboxSettings cfg = GetSettings(f, e.id);
             BlackboxTree tree = GetTreeForSlots(f, target, cfg, st);
             if (tree == null) return;
@@ -1274,7 +1274,7 @@ namespace PelleRex.Buildings.Buildings
             EnsureStationEnergy(f, ref e, st);
             FlushStationSlotChanges(f);
             BlackboxRunState run;
-            GameState.BlackboxRuns.TryGetValue(rk, out run);
+            GameState.BlackboxRuns.TryGetValue(key, out run);
             if (run != null)
             {
                 // A round started under another target or recipe set no longer matches the tree.
@@ -1282,7 +1282,7 @@ namespace PelleRex.Buildings.Buildings
                 if (run.Target != target || run.Signature != cfg.Signature)
                 {
                     RefundBlackboxRound(st, run);
-                    GameState.BlackboxRuns.Remove(rk);
+                    GameState.BlackboxRuns.Remove(key);
                     run = null;
                     FlushStationSlotChanges(f);
                 }
@@ -1308,10 +1308,10 @@ namespace PelleRex.Buildings.Buildings
                 BlackboxBatchProfile p = GetBatchProfile(f, e.id, tree);
                 if (run == null)
                 {
-                    StartBlackboxRound(f, ref e, st, tree, p, cfg, rk, machineCount);
+                    StartBlackboxRound(f, ref e, st, tree, p, cfg, key, machineCount);
                     return;
                 }
-                AdvanceBlackboxRound(f, ref e, st, tree, p, rk, run, speed, machineCount);
+                AdvanceBlackboxRound(f, ref e, st, tree, p, key, run, speed, machineCount);
             }
         }
         /// <summary>
@@ -1651,11 +1651,11 @@ namespace PelleRex.Buildings.Buildings
             using (BuildingStats.DefenseSplash.Measure())
             {
                 GameHistoryData h = GameMain.history;
-                float bs = h != null ? Math.Max(1f, h.energyDamageScale) : 1f;
-                float rs = h != null ? Math.Max(1f, h.combatShipDamageRatio) : 1f;
+                float energyScale = h != null ? Math.Max(1f, h.energyDamageScale) : 1f;
+                float shipScale = h != null ? Math.Max(1f, h.combatShipDamageRatio) : 1f;
                 // Base 25000 scaled by the damage research values, each floored at 1. Example: 1.2
                 // and 1.5 give 45000.
-                dmg = (int)(25000d * bs * rs + 0.5);
+                dmg = (int)(25000d * energyScale * shipScale + 0.5);
                 if (dmg < 1) dmg = 1;
                 int statId = PrimaryCombatStat(skills, sector, w.TargetId);
                 hpBefore = statId > 0 ? skills.combatStats.buffer[statId].hp : int.MinValue;
@@ -2419,21 +2419,21 @@ namespace PelleRex.Buildings.Buildings
                 if (relayMine) c.HiveOwned++;
                 if (Verbose)
                 {
-                    int nfa;
-                    float ad = EnemyNearestAnyFrame(sector, ref en, ref starU, out nfa);
-                    if (c.NearCount < 5 || ad < c.NearAU[4])
+                    int anyFrame;
+                    float anyAU = EnemyNearestAnyFrame(sector, ref en, ref starU, out anyFrame);
+                    if (c.NearCount < 5 || anyAU < c.NearAU[4])
                     {
                         int slot = c.NearCount < 5 ? c.NearCount++ : 4;
-                        while (slot > 0 && ad < c.NearAU[slot - 1])
+                        while (slot > 0 && anyAU < c.NearAU[slot - 1])
                         {
                             c.NearAU[slot] = c.NearAU[slot - 1];
                             c.NearInfo[slot] = c.NearInfo[slot - 1];
                             slot--;
                         }
-                        c.NearAU[slot] = ad;
+                        c.NearAU[slot] = anyAU;
                         c.NearInfo[slot] = string.Format(
                             "id={0} proto={1} astro={2} origin={3} isSpace={4} relay={5} 帧={6} 距星={7:0.000}AU |pos|={8:0.0}",
-                            e, en.protoId, en.astroId, en.originAstroId, en.isSpace, en.dfRelayId, FrameName(nfa), ad, en.pos.magnitude);
+                            e, en.protoId, en.astroId, en.originAstroId, en.isSpace, en.dfRelayId, FrameName(anyFrame), anyAU, en.pos.magnitude);
                     }
                 }
                 // Ground enemies without relay or local hive ties are skipped unless they sit in a
@@ -2470,9 +2470,9 @@ namespace PelleRex.Buildings.Buildings
                     {
                         // Hive-owned enemies without a usable frame get a position from their
                         // hive's astro, recorded as frame 50.
-                        int fb = IsLocalHiveAstro(en.originAstroId) ? en.originAstroId : en.astroId;
+                        int fallbackAstro = IsLocalHiveAstro(en.originAstroId) ? en.originAstroId : en.astroId;
                         VectorLF3 center = default(VectorLF3);
-                        sector.TransformFromAstro_ref(fb, ref enemyU, ref center);
+                        sector.TransformFromAstro_ref(fallbackAstro, ref enemyU, ref center);
                         usedFrame = 50;
                         c.HiveFallback++;
                     }
@@ -3007,10 +3007,10 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         private static DefenseWindow GetDefenseWindow(PlanetFactory f, SpaceSector sector, SkillSystem ss, bool wantRelay, bool wantSpace, long now)
         {
-            int fl = (wantRelay ? 1 : 0) | (wantSpace ? 2 : 0);
+            int switchBits = (wantRelay ? 1 : 0) | (wantSpace ? 2 : 0);
             // The two switch bits sit below the planet id, so each combination keeps its own
             // window.
-            long key = ((long)f.planetId << 2) | (uint)fl;
+            long key = ((long)f.planetId << 2) | (uint)switchBits;
             DefenseWindow dw;
             if (!DefenseWindows.TryGetValue(key, out dw)) { dw = new DefenseWindow(); DefenseWindows[key] = dw; }
             if (dw.BuiltTick >= 0 && now - dw.BuiltTick < 300) return dw;
@@ -3025,7 +3025,7 @@ namespace PelleRex.Buildings.Buildings
             dw.TargetU = default(VectorLF3);
             dw.Ids.Clear(); dw.Pos.Clear(); dw.DmgAstro.Clear(); dw.SplashOk.Clear(); dw.SplashIdx.Clear();
             dw.Count = 0; dw.SplashCount = 0;
-            int tiCand = -1;
+            int targetIdx = -1;
             for (int i = 0; i < c.Count; i++)
             {
                 int id = c.Ids[i];
@@ -3042,8 +3042,8 @@ namespace PelleRex.Buildings.Buildings
                 if (au <= 10f) dw.Near10++; else if (au <= 20f) dw.Near20++; else if (au <= 60f) dw.Near60++;
                 bool switchOk = DefenseTargetAllowed(ref en, wantRelay, wantSpace);
                 bool targetable = DefenseIsOurs(id, ref en) || (!en.isInvincible && switchOk);
-                int dd = c.DmgAstro[i];
-                bool haveDmg = targetable && CanDamageAstro(f, dd);
+                int dmgAstro = c.DmgAstro[i];
+                bool haveDmg = targetable && CanDamageAstro(f, dmgAstro);
                 if (!targetable) { if (en.isInvincible) dw.InvincibleBlocked++; else dw.SwitchBlocked++; }
                 else if (!haveDmg) dw.CantDamage++;
                 else
@@ -3051,24 +3051,24 @@ namespace PelleRex.Buildings.Buildings
                     if (au < dw.NearestAU) dw.NearestAU = au;
                     // Candidates beyond 15 AU count for NearestAU but are not added.
                     if (au > 15f) continue;
-                    if (au < dw.TargetAU) { dw.TargetAU = au; tiCand = dw.Ids.Count; }
+                    if (au < dw.TargetAU) { dw.TargetAU = au; targetIdx = dw.Ids.Count; }
                     dw.Ids.Add(id);
                     dw.Pos.Add(u);
-                    dw.DmgAstro.Add(dd);
+                    dw.DmgAstro.Add(dmgAstro);
                     dw.SplashOk.Add((byte)(switchOk ? 1 : 0));
                 }
             }
             dw.Count = dw.Ids.Count;
-            if (tiCand >= 0)
+            if (targetIdx >= 0)
             {
-                dw.TargetId = dw.Ids[tiCand];
-                dw.TargetU = dw.Pos[tiCand];
+                dw.TargetId = dw.Ids[targetIdx];
+                dw.TargetU = dw.Pos[targetIdx];
                 // Splash covers everything within 40000 units (1 AU) of the target. The target
                 // itself is always included, even when only its deployed mark made it targetable.
                 const double splashRSqr = 40000.0 * 40000.0;
                 for (int i = 0; i < dw.Count; i++)
                 {
-                    if (dw.SplashOk[i] == 0 && i != tiCand) continue;
+                    if (dw.SplashOk[i] == 0 && i != targetIdx) continue;
                     if ((dw.Pos[i] - dw.TargetU).sqrMagnitude > splashRSqr) continue;
                     dw.SplashIdx.Add(i);
                 }
@@ -3342,8 +3342,8 @@ namespace PelleRex.Buildings.Buildings
                             // closest to the turret are kept.
                             const float platSqr = 300f * 300f;
                             int cap = 64;
-                            float swV = float.MaxValue;
-                            int swI = 0;
+                            float worstSqr = float.MaxValue;
+                            int worstIdx = 0;
                             for (int i = 1; i < lim; i++)
                             {
                                 ref EnemyData en = ref pool[i];
@@ -3359,13 +3359,13 @@ namespace PelleRex.Buildings.Buildings
                                     sticky.Cand[sticky.Count] = i;
                                     sticky.CandSqr[sticky.Count] = sqr;
                                     sticky.Count++;
-                                    if (sticky.Count == cap) swI = FindWorstCandidate(sticky, ref swV);
+                                    if (sticky.Count == cap) worstIdx = FindWorstCandidate(sticky, ref worstSqr);
                                 }
-                                else if (sqr < swV)
+                                else if (sqr < worstSqr)
                                 {
-                                    sticky.Cand[swI] = i;
-                                    sticky.CandSqr[swI] = sqr;
-                                    swI = FindWorstCandidate(sticky, ref swV);
+                                    sticky.Cand[worstIdx] = i;
+                                    sticky.CandSqr[worstIdx] = sqr;
+                                    worstIdx = FindWorstCandidate(sticky, ref worstSqr);
                                 }
                             }
                             sticky.Shots = 1;
@@ -3392,13 +3392,13 @@ namespace PelleRex.Buildings.Buildings
             using (BuildingStats.TurretDamage.Measure())
             {
                 GameHistoryData hd = GameMain.history;
-                float rb = hd != null ? hd.blastDamageScale : 1f;
-                float re = hd != null ? hd.energyDamageScale : 1f;
+                float blastScale = hd != null ? hd.blastDamageScale : 1f;
+                float energyScale = hd != null ? hd.energyDamageScale : 1f;
                 // Damage scale is blast + energy − 1, at least 0.01. Example: 1.2 and 1.2 give 500
                 // × 1.4 = 700.
-                float rs = rb + re - 1f;
-                if (rs < 0.01f) rs = 0.01f;
-                int dmg = (int)(500f * rs + 0.5f);
+                float damageScale = blastScale + energyScale - 1f;
+                if (damageScale < 0.01f) damageScale = 0.01f;
+                int dmg = (int)(500f * damageScale + 0.5f);
                 if (dmg < 1) dmg = 1;
                 SkillTarget caster;
                 caster.type = ETargetType.None;
