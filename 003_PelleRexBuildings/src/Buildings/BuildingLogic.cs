@@ -1817,8 +1817,8 @@ namespace PelleRex.Buildings.Buildings
             if (e.powerConId >= sys.consumerPool.Length) return false;
             ref PowerConsumerComponent c = ref sys.consumerPool[e.powerConId];
             if (c.id != e.powerConId) return false;
-            long idle = working ? 30000000L : 2000000L;
-            c.requiredEnergy = idle / 60L;
+            long energy = working ? 30000000L : 2000000L;
+            c.requiredEnergy = energy / 60L;
             if (!working) return false;
             return (c.networkId > 0 && c.networkId < sys.networkServes.Length ? sys.networkServes[c.networkId] : 0f) > 0.1f;
         }
@@ -2415,8 +2415,8 @@ namespace PelleRex.Buildings.Buildings
                 if (en.id != e) continue;
                 c.PoolLive++;
                 if (en.isInvincible) continue;
-                bool relayMine = IsLocalHiveAstro(en.originAstroId) || IsLocalHiveAstro(en.astroId);
-                if (relayMine) c.HiveOwned++;
+                bool hiveOwned = IsLocalHiveAstro(en.originAstroId) || IsLocalHiveAstro(en.astroId);
+                if (hiveOwned) c.HiveOwned++;
                 if (Verbose)
                 {
                     int anyFrame;
@@ -2438,7 +2438,7 @@ namespace PelleRex.Buildings.Buildings
                 }
                 // Ground enemies without relay or local hive ties are skipped unless they sit in a
                 // local hive frame.
-                if (!en.isSpace && en.dfRelayId <= 0 && !relayMine)
+                if (!en.isSpace && en.dfRelayId <= 0 && !hiveOwned)
                 {
                     if (en.astroId < 1000000 || !IsLocalFrame(en.astroId))
                     {
@@ -2458,7 +2458,7 @@ namespace PelleRex.Buildings.Buildings
                 }
                 if (!ok)
                 {
-                    if (!relayMine)
+                    if (!hiveOwned)
                     {
                         c.Skipped++;
                         if (!IsLocalFrame(en.astroId) && !IsLocalFrame(en.originAstroId)) continue;
@@ -2618,10 +2618,10 @@ namespace PelleRex.Buildings.Buildings
             EnemyCensusStarTick[curStar] = GameMain.gameTick;
             SpaceSector sector = GameMain.data != null ? GameMain.data.spaceSector : null;
             if (sector == null) return;
-            int cursor = sector.enemyPool != null ? sector.enemyPool.Length : 0;
-            int poolLen = sector.enemyCursor < cursor ? sector.enemyCursor : cursor;
+            int poolLen = sector.enemyPool != null ? sector.enemyPool.Length : 0;
+            int cursor = sector.enemyCursor < poolLen ? sector.enemyCursor : poolLen;
             int live = 0, nfSpace = 0, hiveCls = 0, localCls = 0, freeCls = 0, protoOnly = 0;
-            for (int e = 1; e < cursor; e++)
+            for (int e = 1; e < poolLen; e++)
             {
                 ref EnemyData en = ref sector.enemyPool[e];
                 if (en.id == e)
@@ -2682,7 +2682,7 @@ namespace PelleRex.Buildings.Buildings
             }
             Plugin.Log.LogInfo(string.Format(
                 "[EasyBuildings] 黑雾普查：太空池 游标={0} 槽={1} 存活={2}（isSpace={3} 巢穴astro={4} 行星astro={5} 自由={6} 僵尸槽={7} proto>0={13}）｜巢穴 全银河={8} 本系={9} 巢穴单位总数={14} 编队单位={16} 休眠兵={17}｜本站行星池存活={10}｜太空craft存活={15}｜表面黑雾：{12}｜星={11}",
-                poolLen, cursor, live, nfSpace, hiveCls, localCls, freeCls, protoOnly, hives, curStarHives, surfPool, curStar, planetLive, live + protoOnly, hiveUnits, crafts, curStarForms, curStarDormant));
+                cursor, poolLen, live, nfSpace, hiveCls, localCls, freeCls, protoOnly, hives, curStarHives, surfPool, curStar, planetLive, live + protoOnly, hiveUnits, crafts, curStarForms, curStarDormant));
         }
         /// <summary>
         /// Relays follow the relay switch and space enemies follow the space switch. Others count
