@@ -1382,7 +1382,7 @@ namespace PelleRex.Buildings.Buildings
             const float Range = 150f;
             if ((p.position - node.powerPoint).sqrMagnitude > Range * Range) return;
             const double MinStore = 0.5;
-            double coreNeed = (double)m.coreEnergyCap - m.coreEnergy;
+            double coreNeed = m.coreEnergyCap - m.coreEnergy;
             if (coreNeed <= MinStore) return;
             // Draw is the smaller of the surplus and the core's missing energy, on top of the
             // node's idle draw.
