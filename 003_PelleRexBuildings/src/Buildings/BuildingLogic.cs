@@ -69,7 +69,7 @@ namespace PelleRex.Buildings.Buildings
         /// Returned for boxes with no stored settings; treat it as read-only.
         /// </summary>
         private static readonly BlackboxSettings DefaultBlackboxSettings = new BlackboxSettings();
-        private static readonly PelleRex.Framework.Recipes.RecipeSolver Solver = new PelleRex.Framework.Recipes.RecipeSolver { MaxKinds = 12, SpeedScale = 5, MaxRounds = 24 };
+        private static readonly PelleRex.Framework.Recipes.RecipeSolver Solver = new PelleRex.Framework.Recipes.RecipeSolver { MaxKinds = ProtoInjector.BlackboxKinds, SpeedScale = ProtoInjector.BlackboxSpeedScale, MaxRounds = 24 };
         public const int BlackboxNoTarget = 0, BlackboxWorkOff = 1, BlackboxWaiting = 2, BlackboxRunning = 3;
         /// <summary>
         /// Slot upkeep runs every 30 ticks per box, staggered by entity id.
@@ -194,7 +194,7 @@ namespace PelleRex.Buildings.Buildings
                 int mCount = GetMachineCount(f, entityId);
                 if (mItem > 0 && mCount > 0)
                 {
-                    int over = StoreAddOvershoot(st, mItem, mCount, 10000);
+                    int over = StoreAddOvershoot(st, mItem, mCount, ProtoInjector.BlackboxItemCount);
                     int refund = mCount - over;
                     if (refund > 0) GiveToPlayer(mItem, refund);
                     SetMachine(f, entityId, 0, 0);
@@ -255,7 +255,7 @@ namespace PelleRex.Buildings.Buildings
             // Slots needed are raws + byproducts + 1 for the target, plus parked leftovers,
             // against the station's 12 slots. Example: 7 + 2 + 1 + 3 = 13 exceeds 12, so the tree
             // is replanned with 3 fewer kinds.
-            if (full.RawIds.Length + full.ByIds.Length + 1 + parked <= 12) return full;
+            if (full.RawIds.Length + full.ByIds.Length + 1 + parked <= ProtoInjector.BlackboxKinds) return full;
             return GetTree(target, cfg, parked);
         }
         /// <summary>
@@ -407,7 +407,7 @@ namespace PelleRex.Buildings.Buildings
         private static void EnsureSlots(StationComponent st, BlackboxTree tree, bool logistics)
         {
             int scale = 101;
-            const int cap = 10000;
+            const int cap = ProtoInjector.BlackboxItemCount;
             if (tree.Target > 0) EnsureSlot(st, tree.Target, cap, ELogisticStorage.Supply, logistics);
             for (int i = 0; i < tree.ByIds.Length; i++)
             {
@@ -517,7 +517,7 @@ namespace PelleRex.Buildings.Buildings
             long key = GameState.Key(f, entityId);
             if (itemId > 0 && count > 0)
             {
-                if (count > 100) count = 100;
+                if (count > ProtoInjector.BlackboxMaxMachines) count = ProtoInjector.BlackboxMaxMachines;
                 GameState.Machines[key] = new MachineSlot { ItemId = itemId, Count = count };
             }
             else GameState.Machines.Remove(key);
@@ -534,7 +534,7 @@ namespace PelleRex.Buildings.Buildings
             int curItem = GetMachineItem(f, entityId);
             int curCount = GetMachineCount(f, entityId);
             if (curItem != 0 && curItem != itemId) return 0;
-            int space = 100 - curCount;
+            int space = ProtoInjector.BlackboxMaxMachines - curCount;
             if (space <= 0) return 0;
             int add = want < space ? want : space;
             SetMachine(f, entityId, itemId, curCount + add);
@@ -560,7 +560,7 @@ namespace PelleRex.Buildings.Buildings
             float sp = 1f;
             // Per-machine speed is assemblerSpeed/10000, floored at 0.1.
             if (p != null && p.prefabDesc != null) sp = Math.Max(0.1f, p.prefabDesc.assemblerSpeed / 10000f);
-            if (count > 100) count = 100;
+            if (count > ProtoInjector.BlackboxMaxMachines) count = ProtoInjector.BlackboxMaxMachines;
             speedSum = sp * count;
         }
         /// <summary>
@@ -703,7 +703,7 @@ namespace PelleRex.Buildings.Buildings
         }
         private static bool BlackboxOutputFull(StationComponent st, BlackboxTree tree)
         {
-            if (StoreCount(st, tree.Target) >= SlotCap(st, tree.Target, 10000)) return true;
+            if (StoreCount(st, tree.Target) >= SlotCap(st, tree.Target, ProtoInjector.BlackboxItemCount)) return true;
             for (int i = 0; i < tree.ByIds.Length; i++)
                 if (StoreCount(st, tree.ByIds[i]) >= SlotCap(st, tree.ByIds[i], BlackboxByproductCap)) return true;
             return false;
@@ -748,7 +748,7 @@ namespace PelleRex.Buildings.Buildings
         {
             if (BlackboxOutputBlocked(st, tree) || BlackboxStockBatches(st, p, machines) <= 0)
             {
-                SetBlackboxPower(f, ref e, 2000000L);
+                SetBlackboxPower(f, ref e, ProtoInjector.BlackboxIdleEnergy);
                 return;
             }
             // Work accrues by the current speed each tick until it reaches Total; nothing is
@@ -763,7 +763,7 @@ namespace PelleRex.Buildings.Buildings
                 Ticks = 0
             };
             GameState.BlackboxRuns[key] = r;
-            SetBlackboxPower(f, ref e, 90000000L);
+            SetBlackboxPower(f, ref e, ProtoInjector.BlackboxWorkEnergy);
             FlushStationSlotChanges(f);
         }
         /// <summary>
@@ -782,20 +782,20 @@ namespace PelleRex.Buildings.Buildings
                 run.Ticks++;
                 if (run.Work < run.Total)
                 {
-                    SetBlackboxPower(f, ref e, 90000000L);
+                    SetBlackboxPower(f, ref e, ProtoInjector.BlackboxWorkEnergy);
                     return;
                 }
             }
             // Finished but blocked: wait at idle power with Work kept at Total.
             if (BlackboxOutputBlocked(st, tree))
             {
-                SetBlackboxPower(f, ref e, 2000000L);
+                SetBlackboxPower(f, ref e, ProtoInjector.BlackboxIdleEnergy);
                 return;
             }
             int n = BlackboxStockBatches(st, p, machines);
             if (n <= 0)
             {
-                SetBlackboxPower(f, ref e, 2000000L);
+                SetBlackboxPower(f, ref e, ProtoInjector.BlackboxIdleEnergy);
                 return;
             }
             // Inputs are drawn at completion, not at start. Stock and free slots are checked again
@@ -804,7 +804,7 @@ namespace PelleRex.Buildings.Buildings
             ConsumeBatches(f, st, p, n);
             // Output is added past the slot max. A round of several batches can overshoot, while
             // the blocked check beforehand only guarantees the slot was below its cap.
-            StoreAddOvershoot(st, p.Target, p.TargetOut * n, SlotCap(st, p.Target, 10000));
+            StoreAddOvershoot(st, p.Target, p.TargetOut * n, SlotCap(st, p.Target, ProtoInjector.BlackboxItemCount));
             for (int i = 0; i < p.ByproductIds.Length; i++)
                 StoreAddOvershoot(st, p.ByproductIds[i], p.ByproductCounts[i] * n,
                     SlotCap(st, p.ByproductIds[i], BlackboxByproductCap));
@@ -815,7 +815,7 @@ namespace PelleRex.Buildings.Buildings
             for (int i = 0; i < p.ByproductIds.Length; i++)
                 RegisterProduction(f, p.ByproductIds[i], p.ByproductCounts[i] * n);
             GameState.BlackboxRuns.Remove(key);
-            SetBlackboxPower(f, ref e, 2000000L);
+            SetBlackboxPower(f, ref e, ProtoInjector.BlackboxIdleEnergy);
             FlushStationSlotChanges(f);
         }
         /// <summary>
@@ -832,7 +832,7 @@ namespace PelleRex.Buildings.Buildings
                 int item = run.RawIds[i];
                 int count = run.RawCounts[i] * batches;
                 if (item > 0 && count > 0)
-                    StoreAddOvershoot(st, item, count, SlotCap(st, item, 10000));
+                    StoreAddOvershoot(st, item, count, SlotCap(st, item, ProtoInjector.BlackboxItemCount));
             }
         }
         /// <summary>
@@ -961,7 +961,7 @@ namespace PelleRex.Buildings.Buildings
                 ConsCounts = new int[cons],
                 ProdIds = new int[plan.Produced.Count],
                 ProdCounts = new int[plan.Produced.Count],
-                Ticks = Math.Max(1, plan.Ticks / Math.Max(1, 5)),
+                Ticks = Math.Max(1, plan.Ticks / Math.Max(1, ProtoInjector.BlackboxSpeedScale)),
                 OverflowIds = plan.Overflow
             };
             int i = 0;
@@ -991,11 +991,11 @@ namespace PelleRex.Buildings.Buildings
             int n; float speedSum;
             MachineBoost(f, entityId, out n, out speedSum);
             int concurrency = 1 + n;
-            float secs = 5f + 0.1f * speedSum;
+            float secs = ProtoInjector.BlackboxSpeedScale + 0.1f * speedSum;
             // Batch seconds = Ticks×5 / speed, rounded to whole ticks, minimum 1, then /60.
             // Example: Ticks 120 at speed 6 gives 100 ticks, about 1.67 s.
-            float batchSecs = Math.Max(1, (int)(tree.Ticks * 5 / Math.Max(1f, secs) + 0.5f)) / 60f;
-            if (n <= 0) return string.Format("制造机槽空着：1 并发，{0:0.##}x 倍速，单批 {1:0.##} 秒。\n塞入制造台可提升并发与倍速（每台 +1 并发、+单台倍率的 10%，最多 {2} 台）。", 5, batchSecs, 100);
+            float batchSecs = Math.Max(1, (int)(tree.Ticks * ProtoInjector.BlackboxSpeedScale / Math.Max(1f, secs) + 0.5f)) / 60f;
+            if (n <= 0) return string.Format("制造机槽空着：1 并发，{0:0.##}x 倍速，单批 {1:0.##} 秒。\n塞入制造台可提升并发与倍速（每台 +1 并发、+单台倍率的 10%，最多 {2} 台）。", ProtoInjector.BlackboxSpeedScale, batchSecs, ProtoInjector.BlackboxMaxMachines);
             return string.Format("塞入制造台 {0} 台：{1} 并发，{2:0.##}x 倍速，单批 {3:0.##} 秒。", n, concurrency, secs, batchSecs);
         }
         /// <summary>
@@ -1150,7 +1150,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         private static string BlackboxWaitReason(StationComponent st, BlackboxBatchProfile p, int machines)
         {
-            int cap = SlotCap(st, p.Target, 10000); int have = StoreCount(st, p.Target);
+            int cap = SlotCap(st, p.Target, ProtoInjector.BlackboxItemCount); int have = StoreCount(st, p.Target);
             if (have >= cap) return "产物已满（" + ItemName(p.Target) + " " + have + "/" + cap + "），等物流拉走";
             for (int i = 0; i < p.ByproductIds.Length; i++)
             {
@@ -1163,7 +1163,7 @@ namespace PelleRex.Buildings.Buildings
                 int need = p.RawCounts[i]; int stock = StoreCount(st, p.RawIds[i]);
                 if (stock < need)
                 {
-                    int slotCap = SlotCap(st, p.RawIds[i], 10000);
+                    int slotCap = SlotCap(st, p.RawIds[i], ProtoInjector.BlackboxItemCount);
                     string msg = "缺料（可能是中间产物）：" + ItemName(p.RawIds[i]) + " " + stock + "/" + need;
                     if (slotCap < need) msg += "；仓储格上限 " + slotCap + " 小于单批用量 " + need;
                     else if (batches > 1) msg += "（当前原料可造 " + batches + " 批）";
@@ -1190,7 +1190,7 @@ namespace PelleRex.Buildings.Buildings
             int target = GetBlackboxTarget(f, entityId);
             if (target <= 0) return "";
             BlackboxTree t = GetTree(target, GetSettings(f, entityId));
-            if (t == null) return "该产物无法拆解（需要输入的物品 + 产物 + 副产物超过 " + 12 + " 格，或没有配方）。";
+            if (t == null) return "该产物无法拆解（需要输入的物品 + 产物 + 副产物超过 " + ProtoInjector.BlackboxKinds + " 格，或没有配方）。";
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("需要输入（可能是中间产物）：");
             for (int i = 0; i < t.RawIds.Length; i++)
@@ -1299,7 +1299,7 @@ namespace PelleRex.Buildings.Buildings
                 FlushStationSlotChanges(f);
             }
             // Work off keeps any finished or partial round as it is and draws idle power only.
-            if (!cfg.WorkOn) { SetBlackboxPower(f, ref e, 2000000L); return; }
+            if (!cfg.WorkOn) { SetBlackboxPower(f, ref e, ProtoInjector.BlackboxIdleEnergy); return; }
             using (BuildingStats.BlackboxProgress.Measure())
             {
                 int machineCount; float speedSum;
@@ -1320,7 +1320,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         private static float BlackboxSpeed(float machineSpeed)
         {
-            float sp = 5f + 0.1f * machineSpeed;
+            float sp = ProtoInjector.BlackboxSpeedScale + 0.1f * machineSpeed;
             return sp < 1f ? 1f : sp;
         }
         /// <summary>
@@ -1328,7 +1328,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         private static float BlackboxWorkTotal(BlackboxTree tree)
         {
-            return Math.Max(1f, (float)(tree.Ticks * 5));
+            return Math.Max(1f, (float)(tree.Ticks * ProtoInjector.BlackboxSpeedScale));
         }
         /// <summary>
         /// Up to 1 + machines batches per round, limited by the scarcest raw. Example: 3 machines
