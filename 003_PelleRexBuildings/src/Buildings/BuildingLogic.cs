@@ -1379,7 +1379,7 @@ namespace PelleRex.Buildings.Buildings
             Player p = GameMain.mainPlayer;
             Mecha m = p != null ? p.mecha : null;
             if (m == null || p == null) return;
-            const float Range = 150f;
+            const float Range = ProtoInjector.ChargerChargeRadius;
             if ((p.position - node.powerPoint).sqrMagnitude > Range * Range) return;
             const double MinStore = 0.5;
             double coreNeed = m.coreEnergyCap - m.coreEnergy;
@@ -1937,9 +1937,9 @@ namespace PelleRex.Buildings.Buildings
                     // matrixServed counts 3600 units per cube. Example: 45000 is 12 cubes, so 8
                     // more are wanted.
                     int have = lab.matrixServed[h] / 3600;
-                    if (have >= LockedDrones) continue;
-                    int want = 100 - have;
-                    int need = LockedDrones - have;
+                    if (have >= ProtoInjector.LabMatrixTarget) continue;
+                    int want = ProtoInjector.LabMatrixMax - have;
+                    int need = ProtoInjector.LabMatrixTarget - have;
                     if (need < want) want = need;
                     if (want <= 0) continue;
                     int add = TakeMatrixFromPlanet(f, ids[h], want);
@@ -2125,8 +2125,8 @@ namespace PelleRex.Buildings.Buildings
         private static float MinerSpeedFactor(StationComponent st, int itemId)
         {
             int cap = CapOf(st, itemId);
-            if (cap > 0 && CountOf(st, itemId) < cap * 0.3f) return 100f;
-            return 10f;
+            if (cap > 0 && CountOf(st, itemId) < cap * ProtoInjector.MinerLowStockRatio) return 100f;
+            return ProtoInjector.MinerSpeedMultiplier;
         }
         /// <summary>
         /// Gives the batch to the first live vein of the product from this product's cursor onward.
@@ -2178,18 +2178,18 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         public static int GetMinerRate(PlanetFactory f, int entityId)
         {
-            if (f == null || f.entityPool == null || entityId <= 0 || entityId >= f.entityPool.Length) return 100;
+            if (f == null || f.entityPool == null || entityId <= 0 || entityId >= f.entityPool.Length) return ProtoInjector.MinerDefaultRate;
             int rate;
-            if (!GameState.MinerRates.TryGetValue(GameState.Key(f, entityId), out rate)) return 100;
-            if (rate < 50) rate = 50;
-            if (rate > 300) rate = 300;
+            if (!GameState.MinerRates.TryGetValue(GameState.Key(f, entityId), out rate)) return ProtoInjector.MinerDefaultRate;
+            if (rate < ProtoInjector.MinerMinRate) rate = ProtoInjector.MinerMinRate;
+            if (rate > ProtoInjector.MinerMaxRate) rate = ProtoInjector.MinerMaxRate;
             return rate;
         }
         public static void SetMinerRate(PlanetFactory f, int entityId, int rate)
         {
             if (f == null || f.entityPool == null || entityId <= 0 || entityId >= f.entityPool.Length) return;
-            if (rate < 50) rate = 50;
-            if (rate > 300) rate = 300;
+            if (rate < ProtoInjector.MinerMinRate) rate = ProtoInjector.MinerMinRate;
+            if (rate > ProtoInjector.MinerMaxRate) rate = ProtoInjector.MinerMaxRate;
             GameState.MinerRates[GameState.Key(f, entityId)] = rate;
         }
         /// <summary>
@@ -2203,7 +2203,7 @@ namespace PelleRex.Buildings.Buildings
             if (sys == null || sys.consumerPool == null || e.powerConId >= sys.consumerPool.Length) return;
             ref PowerConsumerComponent c = ref sys.consumerPool[e.powerConId];
             if (c.id != e.powerConId) return;
-            long req = (long)(12000000f * scale) / 60L;
+            long req = (long)(ProtoInjector.MinerWorkEnergy * scale) / 60L;
             c.requiredEnergy = req < 1L ? 1L : req;
         }
         private static float MinerPowerServe(PlanetFactory f, ref EntityData e)
@@ -2234,11 +2234,11 @@ namespace PelleRex.Buildings.Buildings
             if (fs == null || fs.inserterPool == null || e.inserterId >= fs.inserterPool.Length) return;
             ref InserterComponent ins = ref fs.inserterPool[e.inserterId];
             if (ins.id != e.inserterId) return;
-            bool ok = ins.canStack && ins.stackInput == 4 && ins.stackOutput == 4;
+            bool ok = ins.canStack && ins.stackInput == ProtoInjector.SorterStack && ins.stackOutput == ProtoInjector.SorterStack;
             if (ok) return;
             ins.canStack = true;
-            ins.stackInput = 4;
-            ins.stackOutput = 4;
+            ins.stackInput = ProtoInjector.SorterStack;
+            ins.stackOutput = ProtoInjector.SorterStack;
             ins.delay = 40000;
         }
         /// <summary>
@@ -2261,8 +2261,8 @@ namespace PelleRex.Buildings.Buildings
                 if (st.storage[i].itemId != itemId) continue;
                 if (st.storage[i].localLogic == ELogisticStorage.Demand) return 0;
                 int maxC = st.storage[i].max;
-                if (maxC <= 0) maxC = 10000;
-                if (maxC > 10000) maxC = 10000;
+                if (maxC <= 0) maxC = ProtoInjector.MinerMaxItemCount;
+                if (maxC > ProtoInjector.MinerMaxItemCount) maxC = ProtoInjector.MinerMaxItemCount;
                 int space = maxC - st.storage[i].count;
                 int add = Math.Min(count, space);
                 if (add <= 0) return 0;
@@ -2324,9 +2324,9 @@ namespace PelleRex.Buildings.Buildings
                 {
                     int m = st.storage[i].max;
                     if (m <= 0) return 0;
-                    return m < 10000 ? m : 10000;
+                    return m < ProtoInjector.MinerMaxItemCount ? m : ProtoInjector.MinerMaxItemCount;
                 }
-            return 10000;
+            return ProtoInjector.MinerMaxItemCount;
         }
         /// <summary>
         /// Unset turrets default to 3 AU with both space switches off.
