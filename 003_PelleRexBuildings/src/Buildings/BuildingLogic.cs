@@ -2333,7 +2333,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         public static TurretConfig GetTurretConfig(PlanetFactory f, int entityId)
         {
-            TurretConfig d = new TurretConfig { RangeAU = 3f, AttackRelay = false, AttackSpace = false };
+            TurretConfig d = new TurretConfig { RangeAU = ProtoInjector.TurretDefaultRangeAU, AttackRelay = false, AttackSpace = false };
             if (f == null || f.entityPool == null || entityId <= 0 || entityId >= f.entityPool.Length) return d;
             TurretConfig c;
             if (!GameState.Turrets.TryGetValue(GameState.Key(f, entityId), out c)) return d;
@@ -2348,7 +2348,7 @@ namespace PelleRex.Buildings.Buildings
             if (f == null || f.entityPool == null || entityId <= 0 || entityId >= f.entityPool.Length) return;
             float r = cfg.RangeAU;
             if (r < 0f) r = 0f;
-            if (r > 15f) r = 15f;
+            if (r > ProtoInjector.TurretMaxRangeAU) r = ProtoInjector.TurretMaxRangeAU;
             GameState.Turrets[GameState.Key(f, entityId)] = new TurretConfig
             {
                 RangeAU = r,
@@ -3152,8 +3152,8 @@ namespace PelleRex.Buildings.Buildings
                 targetInSpace = true;
                 // Example: a target at 3.4 AU adds ceil(2.4) × 1,000,000 = 3,000,000 before the
                 // /60 split.
-                float extra = bestAU - 1f;
-                if (extra > 0f) extraEnergy = (long)Math.Ceiling(extra) * 1000000L;
+                float extra = bestAU - ProtoInjector.TurretFreeRangeAU;
+                if (extra > 0f) extraEnergy = (long)Math.Ceiling(extra) * ProtoInjector.TurretExtraEnergyPerAU;
             }
         }
         private static readonly Dictionary<int, EnemyCache> EnemyCaches = new Dictionary<int, EnemyCache>();
@@ -3221,8 +3221,8 @@ namespace PelleRex.Buildings.Buildings
         private sealed class TurretSticky
         {
             public int Target, Shots, Count;
-            public readonly int[] Cand = new int[64];
-            public readonly float[] CandSqr = new float[64];
+            public readonly int[] Cand = new int[ProtoInjector.TurretStickyCandCap];
+            public readonly float[] CandSqr = new float[ProtoInjector.TurretStickyCandCap];
         }
         private static TurretSticky GetTurretStickyState(long key)
         {
@@ -3254,7 +3254,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         private static void TickTurret(PlanetFactory f, ref EntityData e)
         {
-            if ((GameMain.gameTick + e.id) % 15L != 0L) return;
+            if ((GameMain.gameTick + e.id) % ProtoInjector.TurretIntervalTicks != 0L) return;
             if (e.powerConId <= 0) return;
             PowerSystem sys = f.powerSystem;
             if (sys == null || sys.consumerPool == null || sys.networkServes == null) return;
@@ -3295,7 +3295,7 @@ namespace PelleRex.Buildings.Buildings
                     sticky = GetTurretStickyState(key);
                     // The sticky list is reused for up to 5 shots, then a full pool scan picks the
                     // nearest enemy again.
-                    bool doLocal = sticky.Count <= 0 || sticky.Shots >= 5;
+                    bool doLocal = sticky.Count <= 0 || sticky.Shots >= ProtoInjector.TurretStickyShots;
                     int lim = f.enemyCursor < pool.Length ? f.enemyCursor : pool.Length;
                     if (!doLocal)
                     {
@@ -3340,8 +3340,8 @@ namespace PelleRex.Buildings.Buildings
                         {
                             // Candidates are enemies within 300 m of the new target; the 64
                             // closest to the turret are kept.
-                            const float platSqr = 300f * 300f;
-                            int cap = 64;
+                            const float platSqr = ProtoInjector.TurretStickyRadius * ProtoInjector.TurretStickyRadius;
+                            int cap = ProtoInjector.TurretStickyCandCap;
                             float worstSqr = float.MaxValue;
                             int worstIdx = 0;
                             for (int i = 1; i < lim; i++)
@@ -3381,10 +3381,10 @@ namespace PelleRex.Buildings.Buildings
                 if (!TurretIdleSince.TryGetValue(key, out since)) since = now;
                 TurretIdleSince[key] = since;
                 // With no target for 180 ticks, polling pauses for 3600 ticks.
-                if (now - since >= 180) TurretNextPoll[key] = now + 3600;
+                if (now - since >= ProtoInjector.TurretIdleThresholdTicks) TurretNextPoll[key] = now + ProtoInjector.TurretIdlePollTicks;
             }
             // 3,000,000 per second plus range energy, over 60 ticks, while a target exists.
-            long power = hasTarget ? (3000000L + extra) / 60L : 1666L;
+            long power = hasTarget ? (ProtoInjector.TurretWorkEnergy + extra) / 60L : 1666L;
             if (power < 1L) power = 1L;
             pc.requiredEnergy = power;
             if (!hasTarget) return;
@@ -3398,7 +3398,7 @@ namespace PelleRex.Buildings.Buildings
                 // × 1.4 = 700.
                 float damageScale = blastScale + energyScale - 1f;
                 if (damageScale < 0.01f) damageScale = 0.01f;
-                int dmg = (int)(500f * damageScale + 0.5f);
+                int dmg = (int)(ProtoInjector.TurretBaseDamage * damageScale + 0.5f);
                 if (dmg < 1) dmg = 1;
                 SkillTarget caster;
                 caster.type = ETargetType.None;
@@ -3407,7 +3407,7 @@ namespace PelleRex.Buildings.Buildings
                 if (!targetInSpace && pool != null)
                 {
                     // Every ground enemy within 75 m of the aim point takes the same hit.
-                    const float platSqr = 75f * 75f;
+                    const float platSqr = ProtoInjector.TurretSplashRadius * ProtoInjector.TurretSplashRadius;
                     int hits = 0;
                     if (stickyHit && sticky != null)
                     {
@@ -3452,7 +3452,7 @@ namespace PelleRex.Buildings.Buildings
                 {
                     // In space, relay enemies within 75 units of the target take the hit in their
                     // damage astro frame.
-                    const float splashSqr = 75f * 75f;
+                    const float splashSqr = ProtoInjector.TurretSplashRadius * ProtoInjector.TurretSplashRadius;
                     int n = 0;
                     if (cache != null && sector != null)
                     {
