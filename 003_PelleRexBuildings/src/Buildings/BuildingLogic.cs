@@ -1583,7 +1583,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         private static void TickDefenseStation(PlanetFactory f, ref EntityData e)
         {
-            if ((GameMain.gameTick + e.id) % 300L != 0L) return;
+            if ((GameMain.gameTick + e.id) % ProtoInjector.DefenseIntervalTicks != 0L) return;
             if (e.powerConId <= 0) return;
             PowerSystem sys = f.powerSystem;
             if (sys == null || sys.consumerPool == null || sys.networkServes == null) return;
@@ -1636,7 +1636,7 @@ namespace PelleRex.Buildings.Buildings
                 if (!DefenseIdleSince.TryGetValue(key, out since)) { since = now; DefenseIdleSince[key] = now; }
                 // With no target for 900 ticks, polling pauses for 27000 ticks, 7.5 minutes at 60
                 // ticks per second.
-                if (now - since >= 900) DefenseNextPoll[key] = now + 27000;
+                if (now - since >= ProtoInjector.DefenseIdleThresholdTicks) DefenseNextPoll[key] = now + ProtoInjector.DefenseIdlePollTicks;
                 SetDefensePower(ref pc, false);
                 return;
             }
@@ -2537,7 +2537,7 @@ namespace PelleRex.Buildings.Buildings
         private static bool DefenseWantLog(long entityId, long now)
         {
             long last;
-            if (DefenseLastLog.TryGetValue(entityId, out last) && now - last < 6000) return false;
+            if (DefenseLastLog.TryGetValue(entityId, out last) && now - last < ProtoInjector.DefenseLogIntervalTicks) return false;
             DefenseLastLog[entityId] = now;
             return true;
         }
@@ -3050,7 +3050,7 @@ namespace PelleRex.Buildings.Buildings
                 {
                     if (au < dw.NearestAU) dw.NearestAU = au;
                     // Candidates beyond 15 AU count for NearestAU but are not added.
-                    if (au > 15f) continue;
+                    if (au > ProtoInjector.DefenseRangeAU) continue;
                     if (au < dw.TargetAU) { dw.TargetAU = au; targetIdx = dw.Ids.Count; }
                     dw.Ids.Add(id);
                     dw.Pos.Add(u);
