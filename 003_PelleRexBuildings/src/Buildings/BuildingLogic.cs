@@ -1727,8 +1727,8 @@ namespace PelleRex.Buildings.Buildings
             long tick = GameMain.gameTick;
             // Sails every 3600/120 = 30 ticks and rockets every 3600/60 = 60 ticks, tied to the
             // global tick, not staggered.
-            int sailPeriod = Math.Max(1, 3600 / Math.Max(1, 120));
-            int rocketPeriod = Math.Max(1, 3600 / Math.Max(1, 60));
+            int sailPeriod = Math.Max(1, 3600 / Math.Max(1, ProtoInjector.SailPerMinute));
+            int rocketPeriod = Math.Max(1, 3600 / Math.Max(1, ProtoInjector.RocketPerMinute));
             bool sailReady = (switches & EjectSail) != 0 && tick % sailPeriod == 0L;
             bool rocketReady = (switches & EjectRocket) != 0 && tick % rocketPeriod == 0L;
             if (!sailReady && !rocketReady) { SetEjectorPower(f, ref e, false); return; }
@@ -1799,7 +1799,7 @@ namespace PelleRex.Buildings.Buildings
             {
                 if (st.storage[i].itemId != 0) continue;
                 st.storage[i].itemId = itemId;
-                st.storage[i].max = Math.Min(BlackboxByproductCap, 10000);
+                st.storage[i].max = Math.Min(BlackboxByproductCap, ProtoInjector.EjectorItemCount);
                 st.storage[i].localLogic = ELogisticStorage.Demand;
                 st.storage[i].remoteLogic = ELogisticStorage.None;
                 SlotWrote = true;
@@ -1817,7 +1817,7 @@ namespace PelleRex.Buildings.Buildings
             if (e.powerConId >= sys.consumerPool.Length) return false;
             ref PowerConsumerComponent c = ref sys.consumerPool[e.powerConId];
             if (c.id != e.powerConId) return false;
-            long energy = working ? 30000000L : 2000000L;
+            long energy = working ? ProtoInjector.EjectorWorkEnergy : ProtoInjector.EjectorIdleEnergy;
             c.requiredEnergy = energy / 60L;
             if (!working) return false;
             return (c.networkId > 0 && c.networkId < sys.networkServes.Length ? sys.networkServes[c.networkId] : 0f) > 0.1f;
