@@ -1736,8 +1736,8 @@ namespace PelleRex.Buildings.Buildings
             {
                 EnsureEjectorSlots(st);
                 FlushStationSlotChanges(f);
-                int sails = PelleRex.Buildings.Protos.ProtoInjector.SailItemId > 0 ? StoreCount(st, PelleRex.Buildings.Protos.ProtoInjector.SailItemId) : 0;
-                int rockets = PelleRex.Buildings.Protos.ProtoInjector.RocketItemId > 0 ? StoreCount(st, PelleRex.Buildings.Protos.ProtoInjector.RocketItemId) : 0;
+                int sails = ProtoInjector.SailItemId > 0 ? StoreCount(st, ProtoInjector.SailItemId) : 0;
+                int rockets = ProtoInjector.RocketItemId > 0 ? StoreCount(st, ProtoInjector.RocketItemId) : 0;
                 bool doSail = sailReady && sails > 0;
                 bool doRocket = rocketReady && rockets > 0;
                 if (!doSail && !doRocket) { SetEjectorPower(f, ref e, false); return; }
@@ -1773,20 +1773,20 @@ namespace PelleRex.Buildings.Buildings
                 VectorLF3 upos = astros[planetId].uPos + Maths.QRotateLF(astros[planetId].uRot, (VectorLF3)local);
                 if (wantSail && TryLaunchSail(swarm, orbit, astros, planetId, local, upos))
                 {
-                    StoreTake(st, PelleRex.Buildings.Protos.ProtoInjector.SailItemId, 1);
-                    RegisterConsume(f, PelleRex.Buildings.Protos.ProtoInjector.SailItemId, 1);
+                    StoreTake(st, ProtoInjector.SailItemId, 1);
+                    RegisterConsume(f, ProtoInjector.SailItemId, 1);
                 }
                 if (wantRocket && TryLaunchRocket(sphere, f, ref e, astros, planetId, local, upos))
                 {
-                    StoreTake(st, PelleRex.Buildings.Protos.ProtoInjector.RocketItemId, 1);
-                    RegisterConsume(f, PelleRex.Buildings.Protos.ProtoInjector.RocketItemId, 1);
+                    StoreTake(st, ProtoInjector.RocketItemId, 1);
+                    RegisterConsume(f, ProtoInjector.RocketItemId, 1);
                 }
             }
         }
         private static void EnsureEjectorSlots(StationComponent st)
         {
-            EnsureDemandSlot(st, PelleRex.Buildings.Protos.ProtoInjector.SailItemId);
-            EnsureDemandSlot(st, PelleRex.Buildings.Protos.ProtoInjector.RocketItemId);
+            EnsureDemandSlot(st, ProtoInjector.SailItemId);
+            EnsureDemandSlot(st, ProtoInjector.RocketItemId);
         }
         /// <summary>
         /// Opens a 1000-cap local demand slot for the item only when none exists.
@@ -1931,7 +1931,7 @@ namespace PelleRex.Buildings.Buildings
             if (!IsLabSink(f, e.id, lab.nextLabId)) return;
             using (BuildingStats.LabMatrix.Measure())
             {
-                int[] ids = PelleRex.Buildings.Protos.ProtoInjector.MatrixIds;
+                int[] ids = ProtoInjector.MatrixIds;
                 for (int h = 0; h < ids.Length && h < lab.matrixServed.Length; h++)
                 {
                     // matrixServed counts 3600 units per cube. Example: 45000 is 12 cubes, so 8
