@@ -57,7 +57,7 @@ namespace PelleRex.Buildings.Buildings
         /// </summary>
         public const int BlackboxByproductCap = 1000;
         /// <summary>
-        /// Used below as the per-matrix stock, in whole cubes, that a research lab is topped up to.
+        /// The drones a super miner or blackbox station is built with; they cannot be taken out.
         /// </summary>
         public const int LockedDrones = 20;
         /// <summary>

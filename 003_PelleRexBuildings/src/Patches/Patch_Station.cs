@@ -92,7 +92,7 @@ namespace PelleRex.Buildings.Patches
                 int cap = __result.workDroneDatas != null
                     ? __result.workDroneDatas.Length
                     : _desc.stationMaxDroneCount;
-                int builtInDrones = 20;
+                int builtInDrones = BuildingLogic.LockedDrones;
                 if (builtInDrones > cap)
                 {
                     builtInDrones = cap;

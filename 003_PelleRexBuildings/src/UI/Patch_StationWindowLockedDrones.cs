@@ -1,4 +1,5 @@
 using System;
+using PelleRex.Buildings.Buildings;
 using PelleRex.Buildings.Protos;
 using PelleRex.Framework.Items;
 using PelleRex.Framework.UI;
@@ -96,11 +97,11 @@ namespace PelleRex.Buildings.UI
                 int free = st.idleDroneCount;
                 // Only idle drones count, and 20 always stay; drones at work are never taken. For
                 // example, 25 idle gives 5 taken.
-                int take = free - 20;            // 留 20 架保底
+                int take = free - BuildingLogic.LockedDrones;            // 留 20 架保底
                 if (take <= 0)
                 {
                     // With no idle drones, the click does nothing and shows no tip.
-                    if (free > 0) UIRealtimeTip.Popup("内置的 " + 20 + " 架运输机不能取出");
+                    if (free > 0) UIRealtimeTip.Popup("内置的 " + BuildingLogic.LockedDrones + " 架运输机不能取出");
                     return false;
                 }
                 // Shift or Ctrl sends the drones to the inventory, and only the count actually
