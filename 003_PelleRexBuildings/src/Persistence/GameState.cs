@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using PelleRex.Buildings.Buildings;
+using PelleRex.Buildings.Protos;
 using PelleRex.Framework.Save;
 
 namespace PelleRex.Buildings.Persistence
@@ -347,7 +348,7 @@ namespace PelleRex.Buildings.Persistence
                     {
                         // ---- 兼容：v1（v1 还没有续跑时长这一项） ----
                         // 由 work 折算
-                        int rate = Math.Max(1, 5);
+                        int rate = Math.Max(1, ProtoInjector.BlackboxSpeedScale);
                         run.Ticks = (int)Math.Floor(
                             Math.Max(0f, run.Work) / rate);
                     }

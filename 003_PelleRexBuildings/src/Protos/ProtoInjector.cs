@@ -35,7 +35,7 @@ namespace PelleRex.Buildings.Protos
 
         private const int MinFreePage = 3;
         private const int MaxFreePage = 15;
-        private const int MinFreeCategory = 12;
+        internal const int MinFreeCategory = 12;
         private const int MaxFreeCategory = 15;
         private const int DefaultItemPage = 3;
         private const int DefaultBuildCategory = 12;

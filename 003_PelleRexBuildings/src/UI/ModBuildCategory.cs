@@ -64,7 +64,7 @@ namespace PelleRex.Buildings.UI
 			int bc = ProtoInjector.BuildCategory;
 			// Categories below 12 would collide with the game's own rows, so the whole feature
 			// stays off.
-			if (bc < 12 || menu == null) return;
+			if (bc < ProtoInjector.MinFreeCategory || menu == null) return;
 
 			EnsureRow(Protos());
 
@@ -240,7 +240,7 @@ namespace PelleRex.Buildings.UI
 		internal static void Tick(UIBuildMenu menu)
 		{
 			int bc = ProtoInjector.BuildCategory;
-			if (bc < 12 || menu == null) return;
+			if (bc < ProtoInjector.MinFreeCategory || menu == null) return;
 
 			Ensure(menu);
 			// Re-placement repeats every tick until the parent has a real width.
